@@ -35,7 +35,7 @@ namespace Zalmevel.CentralHub
             t.rectTransform.sizeDelta = new Vector2(w, height);
             return y + height;
         }
-        private void NewsRule(Transform p, float x, float y, float w, float h = 1)
+        private void NewsRule(Transform p, float x, float y, float w = 402, float h = 1)
         {
             Flat(p, "Printer rule", x, y, w, h, new Color(.18f, .22f, .16f, .24f));
         }

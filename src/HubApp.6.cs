@@ -227,49 +227,46 @@ public sealed partial class HubApp : MonoBehaviour
         Button fullToggle = PaperMenuButton(screen, "Full window map", "Full window  ↗", 0, 119, 176, 40, () => {}, ivory);
         Right(fullToggle.transform as RectTransform, 206, 119);
         RectTransform zoom = null;
+        FieldMapSession session = new FieldMapSession { owner = this, view = viewFrame, full = fullWindowLayer, border = border, fullControls = fullWindowControls, map = mapDisplay, journal = journal, ink = ink };
         // Switching views re-homes the map each time, so a pan or zoom made in one view does not
         // carry into the other.
         Action<bool> showFullWindow = fullWindow => {
             mapsFullWindow = fullWindow;
-            // The parent is read before SetParent runs, so full window reattaches to the current
-            // parent (screen.parent on first build) and cabin view nests the layer inside the
-            // screen, where it goes when the screen does.
-            fullWindowLayer.SetParent(fullWindow ? fullWindowLayer.parent : screen, false);
+            // Full window puts the layer straight on the canvas (screen.parent, as on first build)
+            // and cabin view nests the layer inside the screen, where it goes when the screen
+            // does.
+            fullWindowLayer.SetParent(fullWindow ? screen.parent : screen, false);
             // Full window puts the layer last among the parent's children so it draws above the
-            // cabin; cabin view puts it just after the screen so the drawer and controls still
+            // cabin; cabin view puts it last inside the screen so the drawer and controls still
             // draw over the cabin art.
-            fullWindowLayer.SetSiblingIndex(fullWindow ? fullWindowLayer.parent.childCount - 1 : screen.GetSiblingIndex() + 1);
+            fullWindowLayer.SetSiblingIndex(fullWindow ? fullWindowLayer.parent.childCount - 1 : screen.childCount - 1);
             // In cabin view the map keeps a 9-unit inset so the leather border shows around it;
             // full window drops the inset so the map fills the frame edge to edge.
             view.rectTransform.offsetMin = fullWindow ? Vector2.zero : new Vector2(9, 9);
             view.rectTransform.offsetMax = fullWindow ? Vector2.zero : new Vector2(-9, -9);
             // The zoom variable is assigned further down, before the first call of this lambda at
             // the end of the method; calling showFullWindow earlier would throw on the null zoom.
-            border.gameObject.SetActive(!fullWindow); fullWindowLayer.gameObject.SetActive(true); zoom.gameObject.SetActive(!fullWindow);
+            // The view leaves the border before it hides and returns after it shows, so the map is never disabled.
+            border.gameObject.SetActive(true); session.SetFullWindow(fullWindow); border.gameObject.SetActive(!fullWindow); fullWindowLayer.gameObject.SetActive(true); zoom.gameObject.SetActive(!fullWindow);
             mapDisplay.Home();
         };
-        fullToggle.onClick.AddListener(() => showFullWindow(!mapsFullWindow));
+        session.mode = showFullWindow;
+        fullToggle.onClick.AddListener(() => session.mode(!mapsFullWindow));
         firstControl = fullToggle;
-        PaperMenuButton(fullWindowControls, "Return to map cabin", "← Cabin view", 20, 12, 180, 40, () => showFullWindow(false), ivory);
+        PaperMenuButton(fullWindowControls, "Return to map cabin", "← Cabin view", 20, 12, 180, 40, session.RestoreMap, ivory);
         Label(fullWindowControls, "ZALMEVEL / FIELD MAP", 233, 20, 460, 25, 15, ivory, true);
         RectTransform fullAttribution = Flat(fullWindowControls, "Full window map attribution", 0, 0, 1440, 28, new Color(.07f, .10f, .08f, .9f)).rectTransform;
         fullAttribution.anchorMin = Vector2.zero; fullAttribution.anchorMax = new Vector2(1, 0); fullAttribution.pivot = Vector2.zero;
         fullAttribution.offsetMin = Vector2.zero; fullAttribution.offsetMax = new Vector2(0, 28);
         Label(fullAttribution, "© OpenStreetMap contributors · Protomaps · ZALMEVEL / VVMapping · USGS · ESA WorldCover/Copernicus · USDA FS", 20, 3, 1380, 22, 11, ivory);
         Right(PaperMenuButton(fullWindowControls, "Full window home", "Northwoods", 0, 12, 150, 40, mapDisplay.Home, ivory).transform as RectTransform, 335, 12);
-        Right(PaperMenuButton(fullWindowControls, "Exit full window map", "Exit full window  ↙", 0, 12, 190, 40, () => showFullWindow(false), ivory).transform as RectTransform, 210, 12);
+        Right(PaperMenuButton(fullWindowControls, "Exit full window map", "Exit full window  ↙", 0, 12, 190, 40, session.RestoreMap, ivory).transform as RectTransform, 210, 12);
         HubMapWindowKeys keys = fullWindowLayer.gameObject.AddComponent<HubMapWindowKeys>();
-        keys.Exit = () => showFullWindow(false); keys.Toggle = () => showFullWindow(!mapsFullWindow);
-        MapLayerSwitch(journalNotebook, "Mapped roads", 174, journal.roads, HubTheme.Hex("C03F83"), value => {
-            mapDisplay.SetLayerPreference("roads", value);
-            // When roads are turned on at zoom 9.7 or lower, the map moves to zoom 10 at the
-            // current center so the roads layer can be seen.
-            if (value && mapDisplay.zoom < 9.7f) mapDisplay.ApplyZoom(10, mapDisplay.lat, mapDisplay.lon, true);
-        });
-        MapLayerSwitch(journalNotebook, "Trail corridors", 222, journal.trails, HubTheme.Hex("B59119"), value => { mapDisplay.SetLayerPreference("trails", value); });
-        // Clearing loadedStyle makes Refresh load the style again, so the label change shows.
-        MapLayerSwitch(journalNotebook, "Place / road names", 270, journal.labels, ink, value => { journal.labels = value; mapDisplay.loadedStyle = null; mapDisplay.Refresh(); });
-        MapLayerSwitch(journalNotebook, "Evening map", 318, journal.night, ink, value => { journal.night = value; mapDisplay.loadedStyle = null; mapDisplay.Refresh(); });
+        keys.Exit = session.BackOrClose; keys.Toggle = session.SetSelectMode;
+        MapLayerSwitch(journalNotebook, "Mapped roads", 174, journal.roads, HubTheme.Hex("C03F83"), session.ToggleRoads);
+        MapLayerSwitch(journalNotebook, "Trail corridors", 222, journal.trails, HubTheme.Hex("B59119"), session.ToggleTrails);
+        MapLayerSwitch(journalNotebook, "Place / road names", 270, journal.labels, ink, session.ToggleLabels);
+        MapLayerSwitch(journalNotebook, "Evening map", 318, journal.night, ink, session.ToggleNight);
         PaperMenuButton(journalNotebook, "Map cabin home", "Northwoods view", 24, 366, 210, 30, mapDisplay.Home, ink);
         PaperMenuButton(journalNotebook, "Map cabin pin", "★ Pin this view", 24, 402, 210, 30, mapDisplay.PinView, ink);
         PaperMenuButton(journalNotebook, "Map cabin refresh", "Refresh map data", 24, 438, 210, 30, mapDisplay.RefreshMap, ink);
@@ -281,8 +278,8 @@ public sealed partial class HubApp : MonoBehaviour
         input.textComponent = typedText; input.targetGraphic = searchRow.GetComponent<Image>(); input.targetGraphic.raycastTarget = true; input.characterLimit = 150;
         Text searchPlaceholder = Label(searchRow, "Search Wisconsin places, streets, or coordinates…", 14, 3, 610, 34, 16, HubTheme.Hex("756D5B"));
         input.placeholder = searchPlaceholder;
-        input.onEndEdit.AddListener(_ => PerformMapSearch());
-        PaperMenuButton(screen, "Find map place", "Find", 1012, 119, 85, 40, PerformMapSearch, ivory);
+        session.input = input; input.onEndEdit.AddListener(session.SearchFromField);
+        PaperMenuButton(screen, "Find map place", "Find", 1012, 119, 85, 40, session.SearchButton, ivory);
         RectTransform footer = Flat(screen, "Map cabin footer", 0, 809, 1440, 91, new Color(.06f, .09f, .07f, .91f)).rectTransform;
         footer.anchorMin = Vector2.zero; footer.anchorMax = new Vector2(1, 0); footer.pivot = Vector2.zero;
         footer.offsetMin = Vector2.zero; footer.offsetMax = new Vector2(0, 91);
@@ -290,21 +287,8 @@ public sealed partial class HubApp : MonoBehaviour
         mapDisplay.connection.supportRichText = false;
         mapDisplay.position = Label(footer, "", 33, 46, 900, 22, 12, ivory, false);
         Label(footer, "© OpenStreetMap contributors · Protomaps · ZALMEVEL / VVMapping · USGS · ESA WorldCover/Copernicus · USDA FS", 595, 48, 800, 22, 11, ivory, false);
-        zoom = Rect(viewFrame, "Map zoom controls", 0, 15, 47, 113); Right(zoom, 62, 15);
-        MapTool(zoom, "Map zoom in", "+", 0, 0, 47, 44, () => {
-            // When a server position exists, zoom centers on that world point turned back into
-            // latitude and longitude at the current zoom; otherwise it uses the stored lat and
-            // lon. Each click moves by half a zoom level.
-            double latitude = mapDisplay.lat; double longitude = mapDisplay.lon;
-            if (mapDisplay.HasServer)
-                HubGeography.Unproject(mapDisplay.serverWorldX, mapDisplay.serverWorldY, mapDisplay.zoom, out latitude, out longitude);
-            mapDisplay.ApplyZoom(mapDisplay.zoom + .5f, latitude, longitude, true);
-        }); MapTool(zoom, "Map zoom out", "−", 0, 49, 47, 44, () => {
-            double latitude = mapDisplay.lat; double longitude = mapDisplay.lon;
-            if (mapDisplay.HasServer) HubGeography.Unproject(mapDisplay.serverWorldX,
-                mapDisplay.serverWorldY, mapDisplay.zoom, out latitude, out longitude);
-            mapDisplay.ApplyZoom(mapDisplay.zoom - .5f, latitude, longitude, true);
-        });
+        zoom = Rect(viewFrame, "Map zoom controls", 0, 15, 47, 113); Right(zoom, 62, 15); session.zoom = zoom;
+        MapTool(zoom, "Map zoom in", "+", 0, 0, 47, 44, session.ZoomIn); MapTool(zoom, "Map zoom out", "−", 0, 49, 47, 44, session.ZoomOut);
         MapDestinationMarker liveMarker = Rect(viewFrame, "Map loading compass", 20, 135, 38, 38).gameObject
             .AddComponent<MapDestinationMarker>();
         liveMarker.kind = "Maps"; liveMarker.reducedMotion = state.reducedMotion;
@@ -318,7 +302,7 @@ public sealed partial class HubApp : MonoBehaviour
         Text noteText = Label(drawer, "", 18, 115, 265, 172, 16, ink); noteText.supportRichText = false;
         noteText.alignment = TextAnchor.UpperLeft;
         PaperMenuButton(drawer, "Close map field notes", "×", 255, 1, 37, 34, () => drawer.gameObject.SetActive(false), ink);
-        PaperMenuButton(drawer, "Clear map selection", "Clear selection", 18, 350, 262, 35, mapDisplay.ClearSelection, ink);
+        PaperMenuButton(drawer, "Clear map selection", "Clear selection", 18, 350, 262, 35, session.ClearMapAnnotation, ink);
         PaperMenuButton(drawer, "Pin selected map view", "★ Pin this view", 18, 391, 262, 31, mapDisplay.PinView, ink);
         RectTransform results = Rect(drawer, "Map note choices", 14, 112, 270, 234);
         Image clip = results.gameObject.AddComponent<Image>(); clip.color = Color.clear; clip.raycastTarget = true;
@@ -328,116 +312,19 @@ public sealed partial class HubApp : MonoBehaviour
         choiceScroll.vertical = true; choiceScroll.movementType = ScrollRect.MovementType.Clamped;
         choiceScroll.scrollSensitivity = 28;
         RectTransform choices = null;
-        // An empty key means the selection was cleared, so the drawer is hidden and the rest is
-        // skipped.
-        mapDisplay.SelectionChanged = (key, summary) => {
-            if (key == "") { drawer.gameObject.SetActive(false); return; }
-            int selectedIndex = -1;
-            // A "saved:" key is trusted only when its index parses and is inside the current pins
-            // list, for example "saved:2" needs at least three pins; anything else falls back to
-            // the key text and the summary.
-            if (key.StartsWith("saved:") && int.TryParse(key.Substring(6), out int savedIndex) &&
-                savedIndex >= 0 && mapDisplay.journal.pins.Count > savedIndex) selectedIndex = savedIndex;
-            noteTitle.text = selectedIndex >= 0 ? mapDisplay.journal.pins[selectedIndex].Title :
-                key.StartsWith("pin:") ? MapSearchPanel.DisplayTitle(key.Substring(4), "Map selection") :
-                MapSearchPanel.DisplayTitle(key, "Map selection");
-            noteText.text = selectedIndex >= 0
-                ? mapDisplay.journal.pins[selectedIndex].Details
-                : key.StartsWith("pin:") ? "ZALMEVEL map point" : summary; drawer.gameObject.SetActive(true);
-            drawer.SetAsLastSibling(); firstControl = drawer.Find("Close map field notes").GetComponent<Button>();
-            // Any list of search choices is removed so the drawer shows only the selected item's
-            // notes.
-            if (choices != null) Destroy(choices.gameObject); choices = null;
-        };
-        // Each call replaces the previous choices list; the buttons capture hits and their index,
-        // so the array passed in must stay unchanged while the list is shown.
-        mapDisplay.SearchResults = hits => {
-            // Clearing the selection first may raise SelectionChanged with an empty key and hide
-            // the drawer; the drawer is shown again just below.
-            mapDisplay.ClearSelection(); noteTitle.text = "Nearby field notes";
-            string count = hits.Count == 1 ? "1 place" : hits.Count + " places";
-            noteText.text = hits.Count == 0 ? "Nothing was found nearby." : count + " found. Open a name to read more or move there.";
-            drawer.gameObject.SetActive(true); drawer.SetAsLastSibling();
-            void selectHit(JObject hit) {
-                string kind = (string)hit["kind"];
-                // A pin moves the map to its point at zoom 10 or closer without lowering a deeper
-                // zoom; other kinds are selected as map features using the id and name from the
-                // hit.
-                if (kind == "pin") mapDisplay.ApplyZoom(Mathf.Max(mapDisplay.zoom, 10f), (double)hit["latitude"], (double)hit["longitude"], true);
-                else mapDisplay.SelectFeature(kind, (string)hit["id"], (string)hit["name"], HubGeography.ShortPlaceType(kind), null, (double)hit["longitude"], (double)hit["latitude"]);
-                // The choices are removed once a hit is used, so a later click cannot act on an
-                // old list.
-                if (choices != null) Destroy(choices.gameObject); choices = null;
-            }
-            RectTransform addHeader(int index, float height) {
-                RectTransform header = Flat(choices, "Map place header", 0, 0, 270, height,
-                    index % 2 == 0 ? new Color(.51f, .39f, .20f, .12f) : new Color(.37f, .49f, .27f, .11f)).rectTransform;
-                header.gameObject.AddComponent<LayoutElement>().preferredHeight = height;
-                Button handle = header.gameObject.AddComponent<Button>();
-                handle.targetGraphic = header.GetComponent<Image>();
-                ColorBlock block = handle.colors; block.highlightedColor = new Color(.35f, .24f, .13f, .18f);
-                block.pressedColor = new Color(.25f, .16f, .08f, .28f); handle.colors = block;
-                handle.gameObject.AddComponent<MenuFeedback>().reducedMotion = state.reducedMotion;
-                // Index is a copy for each header, so each button opens its own hit and not the
-                // last one in the loop.
-                handle.onClick.AddListener(() => selectHit(hits[index] as JObject));
-                handle.targetGraphic.raycastTarget = true;
-                return header;
-            }
-            string placeText(JObject hit) {
-                string kind = (string)hit["kind"];
-                return HubGeography.ShortPlaceType(kind) +
-                    (hit["description"] == null ? "" : ". " + (string)hit["description"]);
-            }
-
-            if (choices != null) Destroy(choices.gameObject);
-            // A new content object is built for each result set and set as the scroll content, so
-            // the scroll view never keeps a destroyed RectTransform.
-            GameObject choiceObject = new GameObject("Map note choices", typeof(RectTransform));
-            choices = (RectTransform)choiceObject.transform;
-            choices.SetParent(results, false);
-            Stretch(choices, 0, 0, 0, 0);
-            VerticalLayoutGroup grid = choiceObject.AddComponent<VerticalLayoutGroup>();
-            grid.spacing = 5; grid.padding = new RectOffset(0, 0, 0, 0);
-            grid.childForceExpandWidth = true; grid.childControlHeight = true;
-            grid.childControlWidth = true; grid.childAlignment = TextAnchor.UpperLeft;
-            ContentSizeFitter fit = choiceObject.AddComponent<ContentSizeFitter>();
-            fit.verticalFit = ContentSizeFitter.FitMode.PreferredSize;
-            choiceScroll.content = choices;
-
-            for (int i = 0; i < hits.Count; i++) {
-                JObject hit = hits[i] as JObject;
-                string kind = (string)hit["kind"];
-                string name = MapSearchPanel.DisplayTitle((string)hit["name"], "Unnamed map place");
-                // Pins show their saved details as the subtitle; places show a short type and, if
-                // present, their description.
-                string subtitle = kind == "pin" ? (string)hit["description"] : placeText(hit);
-                RectTransform header = addHeader(i, 55);
-                Label(header, name, 8, 5, 254, 31, 18, ink, true).raycastTarget = false;
-                Label(header, subtitle, 8, 36, 254, 20, 11, ink).raycastTarget = false;
-            }
-        };
+        session.note = drawer; session.noteTitle = noteTitle; session.noteBody = noteText;
+        session.results = results; session.resultScroll = choiceScroll; session.choices = choices;
+        mapDisplay.SelectionChanged = session.OpenNote;
+        mapDisplay.SearchResults = session.ShowPlaceChoices;
         Button pinsButton = PaperMenuButton(screen, "Map saved pins", "Pinned views", 0, 779, 177, 30, () => {}, ivory);
         RectTransform pinsRect = (RectTransform)pinsButton.transform;
         pinsRect.anchorMin = pinsRect.anchorMax = new Vector2(1, 0); pinsRect.pivot = Vector2.zero;
         pinsRect.anchoredPosition = new Vector2(-208, 94);
-        // Pins are changed into the same JSON shape as search hits so the drawer can list them and
-        // move to them on click.
-        Action showPins = () => {
-            JArray pins = new JArray();
-            foreach (var pin in mapDisplay.journal.pins)
-                pins.Add(new JObject { ["kind"] = "pin", ["name"] = pin.Title, ["description"] = pin.Details,
-                    ["latitude"] = pin.latitude, ["longitude"] = pin.longitude });
-            mapDisplay.SearchResults(pins);
-            // The title and the empty message are set after SearchResults because it writes its
-            // own "Nearby field notes" text first.
-            noteTitle.text = "Pinned views";
-            if (pins.Count == 0) noteText.text = "No pinned views yet.";
-        };
+        Action showPins = session.ShowPins; session.showPins = showPins;
         pinsButton.onClick.AddListener(() => showPins());
         // The journal captured by the layer switches is updated when the display replaces its
         // journal, so later toggles write to the current one.
-        mapDisplay.JournalChanged = () => journal = mapDisplay.journal;
+        mapDisplay.JournalChanged = () => session.journal = journal = mapDisplay.journal;
         AddOfflineMapUI(mapDisplay, journalNotebook, fullWindowLayer, fullWindowControls, ink, paper);
         // The drawer starts hidden and the saved full-window choice is applied last, after zoom
         // and every control exist.

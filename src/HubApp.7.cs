@@ -78,9 +78,10 @@ namespace Zalmevel.CentralHub
             status.supportRichText = false;
             RectTransform progressRail = (RectTransform)Flat(page, "Region download progress rail", 28, 648, 640, 4, new Color(.25f, .3f, .2f, .15f)).rectTransform;
             RectTransform progressFill = (RectTransform)Flat(progressRail, "Region download progress", 0, 0, 0, 4, HubTheme.Hex("8B4930")).rectTransform;
+            var folio = new OfflineMapUi { overlay = overlay, status = status, heading = heading, ink = ink, map = map, owner = this };
             PaperMenuButton(page, "Cancel region download", "Cancel download", 28, 666, 200, 31, map.Offline.Cancel, ink);
-            PaperMenuButton(page, "Clean partial regions", "Clean partials", 238, 666, 180, 31, () => map.Offline.CleanPartials(), ink);
-            PaperMenuButton(page, "Use live map", "Return to live map", 430, 666, 240, 31, () => map.Source = HubMapSource.LiveCache, ink);
+            PaperMenuButton(page, "Clean partial regions", "Clean partials", 238, 666, 180, 31, () => folio.CleanPartials(), ink);
+            PaperMenuButton(page, "Use live map", "Return to live map", 430, 666, 240, 31, () => folio.GoLive(), ink);
 
             var body = Rect(page, "Offline folio contents", 24, 153, 650, 407);
             var clip = body.gameObject.AddComponent<Image>();
@@ -99,23 +100,14 @@ namespace Zalmevel.CentralHub
             RectTransform content = null;
             RectTransform selected = null;
             int detail = 14;
-            Action showRegions = null;
-            Action refreshEstimate = null;
-            // Runs when the user finishes dragging an area. The outline is hidden and selection
-            // mode is switched off before saving, so the next drag does not start a second
-            // selection.
-            map.AreaSelected = b =>
-            {
-                selectionArea.gameObject.SetActive(false);
-                map.SelectingArea = false;
-                map.Offline.Save(b);
-                showRegions();
-                status.text = "Preparing and encrypting the selected offline area…";
-            };
+            folio.body = body; folio.scroll = scroll; folio.detail = detail;
+            Action showRegions = folio.showRegions = folio.ShowRegions;
+            Action refreshEstimate = () => folio.refreshEstimate?.Invoke();
+            // Runs when the user finishes dragging an area: the folio asks for a name and detail.
+            map.AreaSelected = folio.PromptArea;
             PaperMenuButton(notebook, "Select offline map area", "Download area", 24, 510, 210, 32, () =>
             {
-                overlay.gameObject.SetActive(true);
-                map.SelectingArea = true;
+                map.SelectArea();
                 status.text = "Drag on the map to include everything this device should preload.";
             }, ink);
             PaperMenuButton(notebook, "Manage saved regions", "Saved regions", 24, 547, 210, 32, () =>

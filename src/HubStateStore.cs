@@ -22,7 +22,7 @@ public sealed class HubStateStore {
             if (state == null || state.version != 1) throw new InvalidDataException("Unsupported state");
             state.Normalize();
             return state;
-        } catch (Exception exception) when (exception is IOException || exception is ArgumentException || exception is UnauthorizedAccessException) {
+        } catch (Exception exception) when (exception is IOException || exception is ArgumentException || exception is UnauthorizedAccessException || exception is InvalidDataException) {
             Error = "Saved preferences could not be read. Defaults loaded.";
             // Keeps a copy of the bad file before defaults can overwrite it on the next save.
             try { if (File.Exists(path)) File.Copy(path, path + ".recovery", true); }

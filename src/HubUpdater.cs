@@ -50,10 +50,12 @@ public sealed class HubUpdater : MonoBehaviour {
             Status = "Could not check for updates right now.";
             yield break;
         }
-        Release = HubRelease.Parse(releaseRequest.downloadHandler.text);
+        // Read refuses a bad or unsigned manifest by throwing; the check then ends Failed with its reason.
+        try { Release = HubRelease.Read(releaseRequest.downloadHandler.text, Target); }
+        catch (Exception exception) { Release = null; State = HubUpdateState.Failed; Status = exception.Message; yield break; }
         HubReleaseArtifact artifact = Release.ForTarget(Target);
         // Requires an artifact for this target and a strictly newer version than the running one.
-        bool available = artifact != null && ReleaseVersion.Parse(Release.version).CompareTo(ReleaseVersion.Parse(Release.model.currentVersion)) > 0;
+        bool available = artifact != null && HubReleaseVersion.Compare(Release.version, HubBuildInfo.ReleaseVersion) > 0;
         State = available ? HubUpdateState.Available : HubUpdateState.Current;
         Status = available ? "Version " + Release.version + " is available." : "You’re using the latest Central Hub version.";
         // A fresh check re-enables the prompt after an earlier dismissal.
