@@ -185,9 +185,6 @@ namespace Zalmevel.Player
         {
             if (!t.gameObject.activeInHierarchy) return;
             var state = PlayerInput.Describe(t.gameObject);
-            foreach (var c in t.GetComponents<MonoBehaviour>())
-                if (c.GetType().Name == "Switch" && c.GetType().GetMethod("IsToggled") is MethodInfo m)
-                    state += " switch " + ((bool)m.Invoke(c, null) ? "on" : "off");
             sb.Append(' ', depth * 2).Append(t.name);
             if (!string.IsNullOrWhiteSpace(state)) sb.Append("  ").Append(state.Trim());
             sb.Append('\n');

@@ -188,7 +188,7 @@ namespace UnityEngine
         {
             if (type == typeof(string)) return new JValue((string)value ?? "");
             if (type.IsEnum) return new JValue(Convert.ToInt64(value));
-            if (type == typeof(float)) return new JValue((double)(float)value);
+            if (type == typeof(float)) return new JValue(double.Parse(((float)value).ToString("R", System.Globalization.CultureInfo.InvariantCulture), System.Globalization.CultureInfo.InvariantCulture));
             if (type.IsPrimitive || type == typeof(decimal)) return new JValue(value);
             if (typeof(Object).IsAssignableFrom(type)) return new JObject { ["instanceID"] = value is Object o && o ? o.GetInstanceID() : 0 };
             if (type.IsArray || type.IsGenericType)
