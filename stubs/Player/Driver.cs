@@ -86,7 +86,7 @@ namespace Zalmevel.Player
                     case "wait": Wait(double.Parse(rest, CultureInfo.InvariantCulture)); return "";
                     case "key": return Key(rest);
                     case "click": return Act(rest, go => PlayerInput.Click(go));
-                    case "type": return WithArgument(rest, 1, (go, a) => PlayerInput.Type(go, a[0]));
+                    case "type": return WithArgument(rest, 1, (go, a) => Input.WhileDown(KeyCode.Return, () => PlayerInput.Type(go, a[0])));
                     case "drag": return WithArgument(rest, 2, (go, a) => PlayerInput.Drag(go, Number(a[0]), Number(a[1])));
                     case "scroll": return WithArgument(rest, 1, (go, a) => PlayerInput.Scroll(go, Number(a[0])));
                     case "set": return WithArgument(rest, 1, (go, a) => PlayerInput.Set(go, a[0]));

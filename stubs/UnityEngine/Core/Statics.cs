@@ -31,6 +31,13 @@ namespace UnityEngine
 
         /// <summary>Stub-only: the keys go down together on the next frame and up on the frame after.</summary>
         public static void Press(params KeyCode[] keys) { lock (queued) queued.Add(keys); }
+        /// <summary>Stub-only: runs the action while the key is down, as when Return ends an edit.</summary>
+        public static T WhileDown<T>(KeyCode key, Func<T> action)
+        {
+            bool wasDown = down.Add(key), wasHeld = held.Add(key);
+            try { return action(); }
+            finally { if (wasDown) down.Remove(key); if (wasHeld) held.Remove(key); }
+        }
         /// <summary>Stub-only: where the pointer is, in screen pixels.</summary>
         public static void SetMousePosition(Vector2 p) => mousePosition = p;
 
