@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
 using UnityEngine;
 using Zalmevel.Player;
 
@@ -13,11 +14,17 @@ namespace Zalmevel.CentralHub.Tests
         public readonly string Data;
         readonly StringWriter output = new StringWriter();
 
-        public Hub(string data = null)
+        [DllImport("libc")] static extern int setenv(string name, string value, int overwrite);
+
+        /// <summary>Sets a setting for managed code and for the native stand-ins, which read the C environment.</summary>
+        public static void Setting(string name, string value) { Environment.SetEnvironmentVariable(name, value); setenv(name, value, 1); }
+
+        public Hub(string data = null, bool server = false)
         {
             Data = data ?? Directory.CreateTempSubdirectory("hub-test").FullName;
-            Environment.SetEnvironmentVariable("ZALMEVEL_DATA", Data);
-            Environment.SetEnvironmentVariable("ZALMEVEL_CREDENTIALS", Path.Combine(Data, "credentials"));
+            Setting("ZALMEVEL_DATA", Data);
+            Setting("ZALMEVEL_CREDENTIALS", Path.Combine(Data, "credentials"));
+            Setting("ZALMEVEL_SERVER", server ? Services.Address : "http://127.0.0.1:9");
             Driver.Boot();
             Driver.Wait(0.5);
         }
@@ -31,6 +38,35 @@ namespace Zalmevel.CentralHub.Tests
         public bool WaitForText(string text, double seconds = 20) => WaitFor(() => Tree().Contains(text), seconds);
         public string Preferences => File.ReadAllText(Path.Combine(Data, "hub-preferences.json"));
 
+        /// <summary>Signs in through the Welcome dialog, approving the code on the server's page as a person would.</summary>
+        public void SignIn(string user, string password)
+        {
+            Click("Sign in");
+            Click("Use ZALMEVEL username and password");
+            var account = Component<HubSignIn>();
+            Xunit.Assert.True(WaitFor(() => account.Code != null, 10));
+            Xunit.Assert.Contains("approved", Services.Approve(account.Code, user, password));
+            Xunit.Assert.True(WaitFor(() => account.Username == user && !account.IsCheckingAccess, 30), account.Message);
+        }
+
         public void Dispose() => Driver.Shutdown();
+    }
+
+    /// <summary>The server replacement, started once in this process on a free port.</summary>
+    public static class Services
+    {
+        static readonly Lazy<string> address = new Lazy<string>(() => ReplacementServer.Start("http://127.0.0.1:0").Urls.First());
+        static readonly System.Net.Http.HttpClient http = new System.Net.Http.HttpClient();
+        public static string Address => address.Value;
+
+        public static string Send(string host, string path, params (string, string)[] form)
+        {
+            var request = new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Post, Address + path) { Content = new System.Net.Http.FormUrlEncodedContent(form.Select(f => new System.Collections.Generic.KeyValuePair<string, string>(f.Item1, f.Item2))) };
+            request.Headers.Host = host;
+            return http.Send(request).Content.ReadAsStringAsync().Result;
+        }
+
+        public static string Approve(string code, string user, string password, string action = "approve") =>
+            Send("auth.zalmevel.example", "/o/device/", ("user_code", code), ("username", user), ("password", password), ("action", action));
     }
 }
