@@ -33,7 +33,13 @@ namespace Zalmevel.CentralHub.Tests
         public string Tree() => Driver.Tree();
         public GameObject Find(string name) => Driver.Find(name);
         public T Component<T>() where T : UnityEngine.Object => UnityEngine.Object.FindFirstObjectByType<T>();
-        public void Click(string name) => Xunit.Assert.Equal("", Run("click " + name));
+        /// <summary>Clicks as soon as the object is there and a pointer reaches it, as a person waits for it.</summary>
+        public void Click(string name)
+        {
+            string result = null;
+            WaitFor(() => (result = Run("click " + name)) == "", 10);
+            Xunit.Assert.True(result == "", name + ": " + result);
+        }
         public bool WaitFor(Func<bool> condition, double seconds = 20) => Driver.WaitFor(condition, seconds);
         public bool WaitForText(string text, double seconds = 20) => WaitFor(() => Tree().Contains(text), seconds);
         public string Preferences => File.ReadAllText(Path.Combine(Data, "hub-preferences.json"));
