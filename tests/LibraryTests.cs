@@ -14,6 +14,7 @@ namespace Zalmevel.CentralHub.Tests
         [Fact]
         public void ArrivalWalksTheStagesToTheLiveCatalogue()
         {
+            HubFieldMap.SetMapVisible(true); // an earlier hub in this process may have closed with its update dialog open
             using var hub = new Hub(server: true);
             hub.SignIn("mara", "pine-ridge-42");
             hub.Click("Launch Ordinance Library");
