@@ -203,7 +203,7 @@ public sealed partial class HubApp : MonoBehaviour {
   // its colours and font; the previous theme is put back after the loop.
   var previous=theme;
   for(int i=0;i<styles.Length;i++){
-   var candidate=styles[i];theme=candidate;font=candidate.font;
+   var candidate=styles[i];theme=candidate;font=candidate.font!=null?candidate.font:Resources.GetBuiltinResource<Font>("LegacyRuntime.ttf");
    float x=30+(i%3)*368f,y=125+(i/3)*198f;
    var card=Panel(modal,"Preview "+candidate.displayName,x,y,350,182,candidate.panel,false);
    Label(card,candidate.displayName,20,10,300,37,25,candidate.text,true);
@@ -213,7 +213,7 @@ public sealed partial class HubApp : MonoBehaviour {
    Button(card,(selected?"Selected: ":"Use ")+candidate.displayName,20,115,310,46,()=>{state.theme=candidate.id;Save();Draw();},true);
    if(selected)Flat(card,"Selected indicator",20,101,310,2,candidate.rule);
   }
-  theme=previous;font=theme.font;
+  theme=previous;font=theme.font!=null?theme.font:Resources.GetBuiltinResource<Font>("LegacyRuntime.ttf");
   Label(modal,"Saved on this device • All styles work offline",30,744,700,40,16,theme.muted);
   var back=Button(modal,"Back to workspace",800,740,330,48,CloseMenu,true);
   firstControl=back;

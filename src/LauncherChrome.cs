@@ -39,6 +39,7 @@ namespace Zalmevel.CentralHub
 
         public void OnDrag(PointerEventData e)
         {
+            if (e.button != PointerEventData.InputButton.Left) return;
             RectTransformUtility.ScreenPointToLocalPointInRectangle((RectTransform)transform.parent, e.position, e.pressEventCamera, out var point);
             var d = point - startPointer;
             if (resizing)

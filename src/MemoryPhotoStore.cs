@@ -79,7 +79,8 @@ namespace Zalmevel.CentralHub
     public static class NativeMemoryPicker
     {
         [Serializable] sealed class Result { public string[] paths; }
-        public static string[] Pick() { throw new NotSupportedException("Native photo selection is currently available in the macOS build."); }
+        [DllImport("ZalmevelMemoryPicker")] static extern IntPtr ZalmevelMemoryPick();
+        public static string[] Pick() { return JsonUtility.FromJson<Result>(Marshal.PtrToStringUTF8(ZalmevelMemoryPick())).paths; }
     }
 
     public sealed class OwnedMemoryTexture : MonoBehaviour
