@@ -167,5 +167,10 @@ namespace Zalmevel.CentralHub
         public void OnPointerExit(PointerEventData e) { hovered = false; Show(); }
         public void OnSelect(BaseEventData e) { selected = true; Show(); }
         public void OnDeselect(BaseEventData e) { selected = false; Show(); }
+        /// <summary>
+        /// Disabling the pin never delivers exit or deselect events, so the flags are cleared here
+        /// to keep the label from staying on.
+        /// </summary>
+        private void OnDisable() { hovered = selected = false; Show(); }
     }
 }

@@ -411,6 +411,9 @@ public sealed class HubClubs : MonoBehaviour
   {
     yield return Connect(version);
     Texture2D texture = null;
+    // A failed connect hands the waiters null without caching it, so the picture is asked for again.
+    if (version == generation && token == null && pendingPictures.Remove(key, out List<Action<Texture2D>> unsent))
+      foreach (var callback in unsent) callback(null);
     if (version == generation && token != null)
     {
       using var request = UnityWebRequest.Get(Origin + Api + "clubs/" + clubId + "/image/" + kind + "/");
