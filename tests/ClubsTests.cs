@@ -36,6 +36,14 @@ namespace Zalmevel.CentralHub.Tests
             Assert.Contains("9–16 of 39 clubs", hub.Tree());
             // Cover and logo pictures arrive as textures.
             Assert.True(hub.WaitFor(() => hub.Find("Club logo")?.GetComponent<UnityEngine.UI.RawImage>()?.texture is Texture2D { width: 128 }));
+            // A hovered pin that is hidden (clustered or off the view) comes back without its label.
+            Assert.True(hub.WaitFor(() => hub.Component<HubClubPinHover>() != null));
+            var pin = hub.Component<HubClubPinHover>();
+            pin.OnPointerEnter(null);
+            Assert.True(pin.label.activeSelf);
+            pin.gameObject.SetActive(false);
+            pin.gameObject.SetActive(true);
+            Assert.False(pin.label.activeSelf);
             hub.Click("Refresh clubhouse");
             Assert.True(hub.WaitFor(() => !clubs.Busy && clubs.Status == "Club directory · updated just now"), clubs.Status);
             // Losing Clubs access drops the club data and leaves the page.
