@@ -244,10 +244,8 @@ public sealed partial class HubApp : MonoBehaviour
             // full window drops the inset so the map fills the frame edge to edge.
             view.rectTransform.offsetMin = fullWindow ? Vector2.zero : new Vector2(9, 9);
             view.rectTransform.offsetMax = fullWindow ? Vector2.zero : new Vector2(-9, -9);
-            // The zoom variable is assigned further down, before the first call of this lambda at
-            // the end of the method; calling showFullWindow earlier would throw on the null zoom.
             // The view leaves the border before it hides and returns after it shows, so the map is never disabled.
-            border.gameObject.SetActive(true); session.SetFullWindow(fullWindow); border.gameObject.SetActive(!fullWindow); fullWindowLayer.gameObject.SetActive(true); zoom.gameObject.SetActive(!fullWindow);
+            border.gameObject.SetActive(true); session.SetFullWindow(fullWindow); border.gameObject.SetActive(!fullWindow); fullWindowLayer.gameObject.SetActive(true);
             mapDisplay.Home();
         };
         session.mode = showFullWindow;

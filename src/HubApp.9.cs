@@ -280,7 +280,7 @@ namespace Zalmevel.CentralHub
                     var index = i; var pin = journal.pins[i];
                     var choice = owner.PaperMenuButton(choices, "Saved map pin " + i, pin.name, 3, i * 45, 221, 43, () => { map.GoTo(pin.lat, pin.lon, pin.zoom); note.gameObject.SetActive(false); }, ink);
                     foreach (var text in choice.GetComponentsInChildren<Text>()) { text.supportRichText = false; text.fontSize = 14; }
-                    owner.PaperMenuButton(choices, "Remove map pin " + i, "×", 231, i * 45, 34, 43, () => map.RemovePin(index), ink);
+                    owner.PaperMenuButton(choices, "Remove map pin " + i, "×", 231, i * 45, 34, 43, () => { map.RemovePin(index); ShowPins(); }, ink);
                 }
                 note.gameObject.SetActive(true); note.SetAsLastSibling();
             }

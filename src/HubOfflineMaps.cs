@@ -64,7 +64,7 @@ IEnumerator Worker(){workers++;try{while(!cancel&&error==null&&next<plan.urls.Co
 // plaintext is cleared afterwards.
 if(!permittedAbsence&&(r.result!=UnityWebRequest.Result.Success||r.responseCode!=200)){error=r.responseCode==401||r.responseCode==403?"Maps access expired. Reconnect and download again.":"A map resource could not download. Your previous regions are safe; retry when connected.";yield break;}bytes=permittedAbsence?Array.Empty<byte>():r.downloadHandler.data;}size+=bytes.Length;if(size>1610612736L){Array.Clear(bytes,0,bytes.Length);error="This download exceeds 1.5 GB. Select a smaller region.";yield break;}var task=Task.Run(()=>{try{HubOfflineCipher.Write(Path.Combine(stage,HubOfflineCipher.Hash(url)+".nhe"),bytes,key,id+"/"+url);}finally{Array.Clear(bytes,0,bytes.Length);}});while(!task.IsCompleted)yield return null;if(task.IsFaulted){error="The encrypted region could not be saved. Check free disk space.";yield break;}
 // For example, 150 of 600 resources gives Progress 0.25.
-finished++;Progress=(float)finished/plan.urls.Count;Status="Downloading & encrypting · "+finished+" / "+plan.urls.Count+" · "+(size/1048576.0).ToString("F1")+" MB";
+finished++;Progress=(float)finished/plan.urls.Count;Status="Downloading & encrypting · "+finished+" / "+plan.urls.Count+" · "+(size/1048576.0).ToString("F1")+" MB";Changed?.Invoke();
 }}finally{workers--;}}
 }finally{Cleanup();}
 // Runs on every exit; unless committed, it removes the key and both the staging and final folders,

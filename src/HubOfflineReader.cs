@@ -52,7 +52,7 @@ namespace Zalmevel.CentralHub
             lock (key)
             try
             {
-                Requests++; url = HubOfflinePlan.Canonical(url);
+                Requests++; Error = null; url = HubOfflinePlan.Canonical(url);
                 if (!urls.Contains(url)) { Missing++; if (missingUrls.Count < 16) missingUrls.Add(url); return null; }
                 return HubOfflineCipher.Decrypt(File.ReadAllBytes(Path.Combine(directory, HubOfflineCipher.Hash(url) + ".nhe")), key, id + "/" + url);
             }
