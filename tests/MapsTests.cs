@@ -82,6 +82,9 @@ namespace Zalmevel.CentralHub.Tests
             Assert.Null(hub.Find("Full window map controls"));
             Assert.Equal("", hub.Run("key F11"));
             Assert.NotNull(hub.Find("Full window map controls"));
+            Assert.Equal("", hub.Run("key F11"));
+            Assert.Null(hub.Find("Full window map controls"));
+            hub.Click("Full window map");
             Assert.Equal("", hub.Run("key Escape"));
             Assert.True(hub.Find("Map leather surround") != null && hub.WaitFor(() => map.HasRendered));
         }
