@@ -50,6 +50,10 @@ namespace Zalmevel.CentralHub.Tests
             Assert.Contains("Empty trip scrapbook", hub.Tree());
             hub.Click("New trip memory");
             Assert.Contains("Page 1 of 1", hub.Tree());
+            string TitleFont() => hub.Find("Memory title").GetComponentInChildren<UnityEngine.UI.Text>().font.name;
+            Assert.Equal("ScrapbookTitle", TitleFont());
+            hub.Click("Title font");
+            Assert.True(hub.WaitFor(() => TitleFont() == "ScrapbookBody", 5), TitleFont());
             var state = JsonUtility.FromJson<HubState>(hub.Preferences);
             var book = Assert.Single(state.memoryBooks);
             Assert.Equal("Canyon Loop", book.title);

@@ -43,16 +43,17 @@ namespace Zalmevel.CentralHub.Tests
                 first = HubCredentialStore.Read();
                 Assert.NotNull(first);
             }
-            using (var hub = new Hub(data, server: true))
+            using (var server = new ServerProcess(Services.State))
+            using (var hub = new Hub(data, address: server.Address))
             {
                 var account = hub.Component<HubSignIn>();
                 Assert.True(hub.WaitFor(() => account.Username == "dale" && HubCredentialStore.Read() != first, 30), account.Message);
                 var renewed = HubCredentialStore.Read();
-                Assert.Contains("invalid_grant", Services.Send("auth.zalmevel.example", "/o/token/", ("client_id", "YOUR_CLIENT_ID"), ("grant_type", "refresh_token"), ("refresh_token", first)));
+                Assert.Contains("invalid_grant", Services.SendTo(server.Address, "auth.zalmevel.example", "/o/token/", ("client_id", "YOUR_CLIENT_ID"), ("grant_type", "refresh_token"), ("refresh_token", first)));
                 hub.Click("Settings");
                 hub.Click("Sign out");
                 Assert.True(hub.WaitFor(() => account.Username == null && HubCredentialStore.Read() == null, 10));
-                Assert.True(hub.WaitFor(() => Services.Send("auth.zalmevel.example", "/o/token/", ("client_id", "YOUR_CLIENT_ID"), ("grant_type", "refresh_token"), ("refresh_token", renewed)).Contains("invalid_grant"), 10));
+                Assert.True(hub.WaitFor(() => Services.SendTo(server.Address, "auth.zalmevel.example", "/o/token/", ("client_id", "YOUR_CLIENT_ID"), ("grant_type", "refresh_token"), ("refresh_token", renewed)).Contains("invalid_grant"), 10));
                 hub.Click("Welcome");
                 Assert.Contains("Sign in  button", hub.Tree());
             }

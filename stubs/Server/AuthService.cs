@@ -1,4 +1,5 @@
 // Stands in for the ZALMEVEL auth service (auth.zalmevel.example): device sign-in, tokens, identity, access and site tickets.
+// Grants (refresh and access tokens) are kept in a state file, setting ZALMEVEL_SERVER_STATE, so they outlive a restart.
 using System;
 using System.Buffers.Text;
 using System.Collections.Generic;
@@ -35,12 +36,18 @@ public static class AuthService
     static readonly Dictionary<string, Grant> accessTokens = new(), refreshTokens = new();
     static readonly Dictionary<string, Ticket> tickets = new();
     static readonly Dictionary<string, (ServerUser User, DateTimeOffset Ends)> browserSessions = new();
+    static string grantsPath;
 
     static DateTimeOffset Now => DateTimeOffset.UtcNow;
 
     public static void Map(WebApplication app, string dataDir)
     {
         Load(Path.Combine(dataDir, "users.json"));
+        string state = Environment.GetEnvironmentVariable("ZALMEVEL_SERVER_STATE");
+        if (string.IsNullOrEmpty(state)) state = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".local", "share", "Zalmevel", "server");
+        Directory.CreateDirectory(state);
+        grantsPath = Path.Combine(state, "auth-grants.json");
+        LoadGrants();
         var auth = app.MapGroup("").RequireHost(Host);
         // The async handlers are cast to Delegate so their results are written (not taken for RequestDelegates).
         auth.MapPost("/o/device-authorization/", (Delegate)DeviceAuthorization);
@@ -80,6 +87,32 @@ public static class AuthService
             refreshSeconds = (int?)root["refresh_token_seconds"] ?? refreshSeconds;
             ticketSeconds = (int?)root["ticket_seconds"] ?? ticketSeconds;
         }
+    }
+
+    static void LoadGrants()
+    {
+        if (!File.Exists(grantsPath)) return;
+        lock (Gate)
+            foreach (JsonNode node in JsonNode.Parse(File.ReadAllText(grantsPath)).AsArray())
+            {
+                ServerUser user = accounts.Select(a => a.User).FirstOrDefault(u => u.Username == (string)node["user"]);
+                if (user == null) continue;
+                var grant = new Grant { User = user, Access = (string)node["access"], Refresh = (string)node["refresh"], AccessEnds = (DateTimeOffset)node["access_ends"], RefreshEnds = (DateTimeOffset)node["refresh_ends"] };
+                refreshTokens[grant.Refresh] = grant;
+                if (grant.Access != null) accessTokens[grant.Access] = grant;
+            }
+    }
+
+    // Called under Gate whenever a grant is issued, rotated or revoked; an access token revoked alone is saved as null.
+    static void SaveGrants()
+    {
+        var grants = refreshTokens.Values.Select(g => new
+        {
+            user = g.User.Username, access = accessTokens.ContainsKey(g.Access) ? g.Access : null, refresh = g.Refresh,
+            access_ends = g.AccessEnds, refresh_ends = g.RefreshEnds,
+        });
+        File.WriteAllText(grantsPath + ".tmp", JsonSerializer.Serialize(grants));
+        File.Move(grantsPath + ".tmp", grantsPath, true);
     }
 
     static async Task<IResult> DeviceAuthorization(HttpContext c)
@@ -146,6 +179,7 @@ public static class AuthService
         var grant = new Grant { User = user, Access = NewToken(), Refresh = NewToken(), AccessEnds = Now.AddSeconds(accessSeconds), RefreshEnds = Now.AddSeconds(refreshSeconds) };
         accessTokens[grant.Access] = grant;
         refreshTokens[grant.Refresh] = grant;
+        SaveGrants();
         return Json(200, new { access_token = grant.Access, token_type = "Bearer", expires_in = accessSeconds, refresh_token = grant.Refresh, scope = "native_login" });
     }
 
@@ -159,6 +193,7 @@ public static class AuthService
             // A refresh token takes its access token with it; an access token ends alone. Unknown tokens also answer 200 (RFC 7009).
             if (token != null && refreshTokens.Remove(token, out Grant grant)) accessTokens.Remove(grant.Access);
             else if (token != null) accessTokens.Remove(token);
+            SaveGrants();
         }
         return Results.Ok();
     }
