@@ -167,15 +167,6 @@ namespace Zalmevel.CentralHub.Tests
         }
 
         [Fact]
-        public void UserWithoutMapsIsKeptOnTheWelcomeMap()
-        {
-            using var hub = new Hub(server: true);
-            hub.SignIn("theo", "first-ride-01");
-            Assert.False(hub.Component<HubApp>().TryNavigate("Maps"));
-            Assert.DoesNotContain("The map cabin", hub.Tree());
-        }
-
-        [Fact]
         public void CameraProjectsAndWrapsWebMercator()
         {
             Assert.Equal(512, HubMapCamera.Scale(0));

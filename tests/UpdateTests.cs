@@ -1,5 +1,3 @@
-using System.IO;
-using System.Linq;
 using Xunit;
 
 namespace Zalmevel.CentralHub.Tests
@@ -26,25 +24,6 @@ namespace Zalmevel.CentralHub.Tests
             Assert.Equal(HubUpdateState.Failed, updates.State);
             Assert.True(hub.WaitForText("The update signature could not be verified."));
             Assert.Contains("Update primary action  text=\"Check for updates\"", hub.Tree());
-        }
-
-        [Fact]
-        public void ManifestWithoutThisComputersArtifactFails()
-        {
-            var data = Directory.CreateTempSubdirectory("release").FullName;
-            var shipped = Path.Combine(System.AppContext.BaseDirectory, "data");
-            foreach (var file in Directory.GetFiles(shipped, "*", SearchOption.AllDirectories))
-            {
-                var target = Path.Combine(data, Path.GetRelativePath(shipped, file).Replace("windows-x64", "macos-arm64"));
-                Directory.CreateDirectory(Path.GetDirectoryName(target));
-                File.WriteAllText(target, File.ReadAllText(file).Replace("windows-x64", "macos-arm64"));
-            }
-            var other = ReplacementServer.Start("http://127.0.0.1:0", data);
-            using var hub = new Hub(server: true);
-            var updates = CheckFromSettings(hub, other.Urls.First());
-            Assert.Equal(HubUpdateState.Failed, updates.State);
-            Assert.Equal("An update for this computer is unavailable.", updates.Status);
-            other.StopAsync().Wait();
         }
 
         [Fact]

@@ -199,7 +199,8 @@ public static class ClubsService
                     content_type = ext switch { ".pdf" => "application/pdf", ".txt" => "text/plain", ".csv" => "text/csv", _ => "application/gpx+xml" },
                 };
                 d.file_path = "/api/v1/hub/clubs/" + club.id + "/documents/" + d.id + "/file/";
-                d.content = Content(club, d, town);
+                // Plain bytes made from the record; the size and sha256 below are taken from them.
+                d.content = Encoding.UTF8.GetBytes(d.id + " " + d.title + " version " + d.version + "\n");
                 d.bytes = d.content.Length;
                 d.sha256 = Convert.ToHexString(SHA256.HashData(d.content)).ToLowerInvariant();
                 documents.Add(d);
@@ -208,69 +209,6 @@ public static class ClubsService
             result.Add(club);
         }
         return result.ToArray();
-    }
-
-    // Document bytes, made the same way every time from the record.
-    static byte[] Content(Club club, Document d, string town)
-    {
-        var rng = new Random(int.Parse(d.id, CultureInfo.InvariantCulture));
-        string[] first = { "Ann", "Bill", "Carla", "Dan", "Erik", "Faye", "Gus", "Hilde", "Ivan", "Jess", "Karl", "Lena", "Mike", "Nora", "Ole", "Pam" };
-        string[] last = { "Berg", "Nowak", "Olson", "Schultz", "Kowalski", "Lindahl", "Meyer", "Dahl", "Jansen", "Hanson" };
-        string Person() => first[rng.Next(first.Length)] + " " + last[rng.Next(last.Length)];
-        var text = new StringBuilder();
-        switch (Path.GetExtension(d.filename))
-        {
-            case ".csv":
-                text.Append("name,crew,role,work_days\n");
-                for (int i = 0, n = 12 + rng.Next(30); i < n; i++) text.Append(Person() + "," + (i % 4 + 1) + "," + (i % 4 == 0 ? "crew leader" : "volunteer") + "," + rng.Next(1, 9) + "\n");
-                return Encoding.UTF8.GetBytes(text.ToString());
-            case ".gpx":
-                text.Append("<?xml version=\"1.0\" encoding=\"UTF-8\"?>\n<gpx version=\"1.1\" creator=\"" + club.name + "\" xmlns=\"http://www.topografix.com/GPX/1/1\">\n<trk><name>" + d.title + "</name><trkseg>\n");
-                double lat = club.lat ?? 45.5, lon = club.lon ?? -89.5;
-                for (int i = 0; i <= 120; i++)
-                {
-                    double a = i * Math.PI / 60, radius = .05 + .01 * Math.Sin(i * .7 + rng.NextDouble());
-                    text.Append(FormattableString.Invariant($"<trkpt lat=\"{lat + radius * Math.Sin(a):F5}\" lon=\"{lon + radius * 1.4 * Math.Cos(a):F5}\"/>\n"));
-                }
-                return Encoding.UTF8.GetBytes(text.Append("</trkseg></trk>\n</gpx>\n").ToString());
-        }
-        var lines = new List<string> { club.name, d.title + " - version " + d.version, d.description, "" };
-        if (d.category == "minutes")
-        {
-            lines.Add("Called to order at 7:02 PM at the " + town + " Community Center, " + (8 + rng.Next(30)) + " members present.");
-            lines.Add("Trail report: " + (rng.Next(2) == 0 ? "brushing complete on the east loop; two culverts need replacing." : "signs replaced at four intersections; one bridge closed for repair."));
-            lines.Add("Treasurer: balance $" + rng.Next(2000, 40000).ToString("N0", CultureInfo.InvariantCulture) + "; grooming fund on budget.");
-            lines.Add("Motion to renew landowner agreements carried. Adjourned 8:" + rng.Next(10, 59) + " PM. Recorded by " + Person() + ".");
-            return Encoding.UTF8.GetBytes(string.Join("\n", lines) + "\n");
-        }
-        for (int i = 1, n = 6 + rng.Next(12); i <= n; i++)
-            lines.Add(d.category switch
-            {
-                "bylaws" => "Article " + i + ". " + new[] { "Membership is open to all who support the trails.", "Officers are elected at the annual meeting.", "Dues are set by the board each year.", "A quorum is ten voting members.", "Trail decisions need landowner consent." }[i % 5],
-                "waiver" => i + ". " + new[] { "I ride at my own risk on club trails.", "I will wear a helmet and obey trail signs.", "I release the club and landowners from claims.", "I am covered by my own insurance." }[i % 4],
-                "trail map" => "Segment " + i + ": " + rng.Next(2, 14) + " miles, " + new[] { "groomed", "two-track", "forest road", "lake crossing" }[rng.Next(4)] + ".",
-                _ => "Item " + i + ": contact " + Person() + " about " + new[] { "grooming shifts", "the fall ride", "trail passes", "sponsor signs" }[rng.Next(4)] + ".",
-            });
-        return Pdf(lines);
-    }
-
-    // A one-page PDF showing the lines in Helvetica.
-    static byte[] Pdf(List<string> lines)
-    {
-        string Esc(string s) => new string(s.Select(ch => ch < 128 ? ch : '-').ToArray()).Replace("\\", "\\\\").Replace("(", "\\(").Replace(")", "\\)");
-        var page = new StringBuilder("BT /F1 11 Tf 14 TL 56 780 Td\n");
-        foreach (var l in lines) page.Append("(" + Esc(l) + ") '\n");
-        page.Append("ET\n");
-        var objects = new[] { "<< /Type /Catalog /Pages 2 0 R >>", "<< /Type /Pages /Kids [3 0 R] /Count 1 >>",
-            "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 612 792] /Resources << /Font << /F1 5 0 R >> >> /Contents 4 0 R >>",
-            "<< /Length " + page.Length + " >>\nstream\n" + page + "endstream", "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica >>" };
-        var pdf = new StringBuilder("%PDF-1.4\n"); var offsets = new List<int>();
-        for (int i = 0; i < objects.Length; i++) { offsets.Add(pdf.Length); pdf.Append(i + 1 + " 0 obj\n" + objects[i] + "\nendobj\n"); }
-        int xref = pdf.Length;
-        pdf.Append("xref\n0 " + (objects.Length + 1) + "\n0000000000 65535 f \n");
-        foreach (var o in offsets) pdf.Append(o.ToString("D10") + " 00000 n \n");
-        pdf.Append("trailer\n<< /Size " + (objects.Length + 1) + " /Root 1 0 R >>\nstartxref\n" + xref + "\n%%EOF\n");
-        return Encoding.ASCII.GetBytes(pdf.ToString());
     }
 
     // Placeholder art: a landscape in the club's colour under a pale sky, and a round badge.
