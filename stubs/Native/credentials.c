@@ -7,14 +7,12 @@
 #include <stdlib.h>
 #include <string.h>
 #include <sys/stat.h>
-#include <time.h>
 #include <unistd.h>
 
 #define EXPORT __attribute__((visibility("default")))
 /* Win32 error codes the callers can see through the last-error value (errno on Linux). */
 #define ERROR_INVALID_DATA 13
 #define ERROR_INVALID_PARAMETER 87
-#define ERROR_INVALID_FLAGS 1004
 #define ERROR_NOT_FOUND 1168
 #define ERROR_NO_SUCH_LOGON_SESSION 1312
 
@@ -83,28 +81,21 @@ static int same_target(const wchar16 *a, const wchar16 *b)
     }
 }
 
-/* Record: "ZCR1", type, flags, persist, written lo/hi, then target, comment, alias, user (each a
- * u32 count of UTF-16 units or 0xFFFFFFFF for none, then the units), then u32 blob size and blob. */
+/* Record: "ZCR2", then the target (a u32 count of UTF-16 units, then the units), then u32 blob
+ * size and blob. */
 static void put(uint8_t **p, const void *v, size_t n) { memcpy(*p, v, n); *p += n; }
 static void put32(uint8_t **p, uint32_t v) { put(p, &v, 4); }
-static void put_text(uint8_t **p, const wchar16 *s) { uint32_t n = s ? (uint32_t)wlen(s) : 0xFFFFFFFFu; put32(p, n); if (s) put(p, s, n * 2); }
 
 EXPORT int CredWriteW(const CREDENTIALW *c, uint32_t flags)
 {
     char path[4400], temp[4500]; static unsigned counter;
-    if (flags) return fail(ERROR_INVALID_FLAGS);
-    if (!c || !c->TargetName || !*c->TargetName || wlen(c->TargetName) > 32767 || c->Type < 1 || c->Type > 6 ||
-        c->Persist < 1 || c->Persist > 3 || c->CredentialBlobSize > 5 * 512 || (c->CredentialBlobSize && !c->CredentialBlob) ||
-        wlen(c->Comment) > 256 || wlen(c->UserName) > 513 || wlen(c->TargetAlias) > 256) return fail(ERROR_INVALID_PARAMETER);
+    (void)flags;
+    if (!c || !c->TargetName || !*c->TargetName || (c->CredentialBlobSize && !c->CredentialBlob)) return fail(ERROR_INVALID_PARAMETER);
     if (!filename(c->TargetName, c->Type, path, sizeof path)) return fail(ERROR_NO_SUCH_LOGON_SESSION);
-    size_t size = 64 + 2 * (wlen(c->TargetName) + wlen(c->Comment) + wlen(c->TargetAlias) + wlen(c->UserName)) + c->CredentialBlobSize;
-    uint8_t *record = malloc(size), *p = record;
+    uint32_t n = (uint32_t)wlen(c->TargetName);
+    uint8_t *record = malloc(12 + 2 * (size_t)n + c->CredentialBlobSize), *p = record;
     if (!record) return fail(ERROR_NO_SUCH_LOGON_SESSION);
-    /* LastWritten is a FILETIME: 100 ns units since 1601. */
-    uint64_t now = (uint64_t)time(NULL) * 10000000ULL + 116444736000000000ULL;
-    put(&p, "ZCR1", 4); put32(&p, c->Type); put32(&p, c->Flags); put32(&p, c->Persist);
-    put32(&p, (uint32_t)now); put32(&p, (uint32_t)(now >> 32));
-    put_text(&p, c->TargetName); put_text(&p, c->Comment); put_text(&p, c->TargetAlias); put_text(&p, c->UserName);
+    put(&p, "ZCR2", 4); put32(&p, n); put(&p, c->TargetName, (size_t)n * 2);
     put32(&p, c->CredentialBlobSize); if (c->CredentialBlobSize) put(&p, c->CredentialBlob, c->CredentialBlobSize);
     /* Written to a private temporary file, flushed, then renamed over the old record in one step. */
     char *slash = strrchr(path, '/');
@@ -121,50 +112,34 @@ EXPORT int CredWriteW(const CREDENTIALW *c, uint32_t flags)
 }
 
 static int take(const uint8_t **p, const uint8_t *end, void *v, size_t n) { if ((size_t)(end - *p) < n) return 0; memcpy(v, *p, n); *p += n; return 1; }
-/* Reads one string field: its unit count (0xFFFFFFFF for none) and where its units start. */
-static int takew(const uint8_t **p, const uint8_t *end, uint32_t *n, const uint8_t **units)
-{
-    if (!take(p, end, n, 4)) return 0;
-    if (*n == 0xFFFFFFFFu) { *units = NULL; return 1; }
-    if ((size_t)(end - *p) / 2 < *n) return 0;
-    *units = *p; *p += (size_t)*n * 2; return 1;
-}
-
-/* One block holds the CREDENTIALW, then its strings, then the blob; CredFree releases it. */
+/* One block holds the CREDENTIALW, then the blob; CredFree releases it. */
 EXPORT int CredReadW(const wchar16 *target, uint32_t type, uint32_t flags, CREDENTIALW **out)
 {
     char path[4400]; struct stat st; uint8_t *record; int fd;
+    (void)flags;
     if (out) *out = NULL;
-    if (flags) return fail(ERROR_INVALID_FLAGS);
-    if (!target || !*target || !out || type < 1 || type > 6) return fail(ERROR_INVALID_PARAMETER);
+    if (!target || !*target || !out) return fail(ERROR_INVALID_PARAMETER);
     if (!filename(target, type, path, sizeof path)) return fail(ERROR_NOT_FOUND);
     if ((fd = open(path, O_RDONLY | O_CLOEXEC)) < 0) return fail(errno == ENOENT ? ERROR_NOT_FOUND : ERROR_NO_SUCH_LOGON_SESSION);
     if (fstat(fd, &st) || st.st_size > 1 << 20 || !(record = malloc((size_t)st.st_size + 1))) { close(fd); return fail(ERROR_INVALID_DATA); }
     ssize_t got = 0, r;
     while (got < st.st_size && (r = read(fd, record + got, (size_t)(st.st_size - got))) > 0) got += r;
     close(fd);
-    const uint8_t *p = record, *end = record + got, *units[4], *blob; uint32_t head[6], n[4], size = 0;
-    int ok = got == st.st_size && take(&p, end, head, 24) && !memcmp(head, "ZCR1", 4);
-    for (int i = 0; ok && i < 4; i++) ok = takew(&p, end, &n[i], &units[i]);
-    ok = ok && take(&p, end, &size, 4) && (size_t)(end - p) >= size && units[0] && head[1] == type;
-    blob = p;
+    const uint8_t *p = record, *end = record + got, *units = NULL; char magic[4]; uint32_t n = 0, size = 0;
+    int ok = got == st.st_size && take(&p, end, magic, 4) && !memcmp(magic, "ZCR2", 4) && take(&p, end, &n, 4) && (size_t)(end - p) / 2 >= n;
+    if (ok) { units = p; p += (size_t)n * 2; }
+    ok = ok && take(&p, end, &size, 4) && (size_t)(end - p) >= size;
     if (ok) {
         /* A hashed name may, in theory, be shared: the stored target must match as well. */
-        wchar16 *stored = malloc(((size_t)n[0] + 1) * 2);
-        if (stored) { memcpy(stored, units[0], (size_t)n[0] * 2); stored[n[0]] = 0; }
+        wchar16 *stored = malloc(((size_t)n + 1) * 2);
+        if (stored) { memcpy(stored, units, (size_t)n * 2); stored[n] = 0; }
         int match = stored && same_target(stored, target);
         free(stored);
         if (!match) { memset(record, 0, (size_t)got); free(record); return fail(ERROR_NOT_FOUND); }
     }
-    size_t total = sizeof(CREDENTIALW) + size;
-    for (int i = 0; ok && i < 4; i++) if (units[i]) total += ((size_t)n[i] + 1) * 2;
-    CREDENTIALW *c = ok ? calloc(1, total) : NULL;
+    CREDENTIALW *c = ok ? calloc(1, sizeof(CREDENTIALW) + size) : NULL;
     if (!c) { memset(record, 0, (size_t)got); free(record); return fail(ok ? ERROR_NO_SUCH_LOGON_SESSION : ERROR_INVALID_DATA); }
-    uint8_t *q = (uint8_t *)(c + 1);
-    wchar16 **fields[4] = { &c->TargetName, &c->Comment, &c->TargetAlias, &c->UserName };
-    for (int i = 0; i < 4; i++) if (units[i]) { *fields[i] = (wchar16 *)q; memcpy(q, units[i], (size_t)n[i] * 2); q += ((size_t)n[i] + 1) * 2; }
-    c->Type = head[1]; c->Flags = head[2]; c->Persist = head[3]; c->LastWritten.lo = head[4]; c->LastWritten.hi = head[5];
-    c->CredentialBlobSize = size; c->CredentialBlob = size ? q : NULL; if (size) memcpy(q, blob, size);
+    c->CredentialBlobSize = size; c->CredentialBlob = size ? (uint8_t *)(c + 1) : NULL; if (size) memcpy(c + 1, p, size);
     memset(record, 0, (size_t)got); free(record);
     *out = c;
     return 1;
@@ -173,8 +148,8 @@ EXPORT int CredReadW(const wchar16 *target, uint32_t type, uint32_t flags, CREDE
 EXPORT int CredDeleteW(const wchar16 *target, uint32_t type, uint32_t flags)
 {
     char path[4400];
-    if (flags) return fail(ERROR_INVALID_FLAGS);
-    if (!target || !*target || type < 1 || type > 6) return fail(ERROR_INVALID_PARAMETER);
+    (void)flags;
+    if (!target || !*target) return fail(ERROR_INVALID_PARAMETER);
     if (!filename(target, type, path, sizeof path)) return fail(ERROR_NOT_FOUND);
     if (unlink(path)) return fail(errno == ENOENT ? ERROR_NOT_FOUND : ERROR_NO_SUCH_LOGON_SESSION);
     return 1;

@@ -154,51 +154,15 @@ static void fail(const char *format, ...)
 }
 EXPORT const char *ZalmevelTilesError(void) { return error_set ? error_text : NULL; }
 
-/* ---- colours: #rgb, #rgba, #rrggbb, #rrggbbaa, rgb(), rgba(), hsl(), hsla(), white, black ---- */
+/* ---- colours: #rrggbb ---- */
 typedef struct { double r, g, b; } RGB;
-static double hue(double p, double q, double t)
-{
-    if (t < 0) t += 1;
-    if (t > 1) t -= 1;
-    return t < 1 / 6.0 ? p + (q - p) * 6 * t : t < 0.5 ? q : t < 2 / 3.0 ? p + (q - p) * (2 / 3.0 - t) * 6 : p;
-}
-static int parse_colour(const char *s, RGB *out)
-{
-    if (!s) return 0;
-    while (*s == ' ') s++;
-    if (!strcmp(s, "white") || !strcmp(s, "black")) { out->r = out->g = out->b = *s == 'w' ? 255 : 0; return 1; }
-    if (*s == '#') {
-        int v[8], n = 0;
-        while (n < 8 && hexv(s[1 + n]) >= 0) { v[n] = hexv(s[1 + n]); n++; }
-        if (n == 3 || n == 4) { out->r = v[0] * 17; out->g = v[1] * 17; out->b = v[2] * 17; return 1; }
-        if (n == 6 || n == 8) { out->r = v[0] * 16 + v[1]; out->g = v[2] * 16 + v[3]; out->b = v[4] * 16 + v[5]; return 1; }
-        return 0;
-    }
-    int hsl = !strncmp(s, "hsl", 3); double a[3];
-    const char *p = strchr(s, '(');
-    if ((!hsl && strncmp(s, "rgb", 3)) || !p) return 0;
-    p++;
-    for (int i = 0; i < 3; i++) {
-        while (*p == ' ' || *p == ',') p++;
-        if (!(digit(*p) || *p == '.' || *p == '-' || *p == '+')) return 0;
-        a[i] = number(&p);
-        if (*p == '%') { if (!hsl) a[i] *= 2.55; p++; }
-    }
-    if (hsl) {
-        double h = fmod(a[0], 360) / 360, sat = fmin(1, fmax(0, a[1] / 100)), l = fmin(1, fmax(0, a[2] / 100));
-        if (h < 0) h += 1;
-        double q = l < 0.5 ? l * (1 + sat) : l + sat - l * sat, m = 2 * l - q;
-        a[0] = hue(m, q, h + 1 / 3.0) * 255; a[1] = hue(m, q, h) * 255; a[2] = hue(m, q, h - 1 / 3.0) * 255;
-    }
-    out->r = fmin(255, fmax(0, a[0])); out->g = fmin(255, fmax(0, a[1])); out->b = fmin(255, fmax(0, a[2]));
-    return 1;
-}
-/* A plain colour, or the first colour inside an expression (e.g. an interpolate's first stop). */
 static int colour_of(J *v, RGB *out)
 {
-    if (v && v->t == 's') return parse_colour(v->s, out);
-    if (v && v->t == 'a') for (J *c = v->kid; c; c = c->next) if (colour_of(c, out)) return 1;
-    return 0;
+    const char *s = js(v); int d[6];
+    if (!s || *s != '#') return 0;
+    for (int i = 0; i < 6; i++) if ((d[i] = hexv(s[1 + i])) < 0) return 0;
+    out->r = d[0] * 16 + d[1]; out->g = d[2] * 16 + d[3]; out->b = d[4] * 16 + d[5];
+    return 1;
 }
 static RGB mix(RGB a, RGB b, double k) { RGB c = { a.r + (b.r - a.r) * k, a.g + (b.g - a.g) * k, a.b + (b.b - a.b) * k }; return c; }
 /* A shade of the background: darker, or lighter on a dark background so it still shows. */
@@ -274,9 +238,7 @@ EXPORT intptr_t ZalmevelTilesCreate(const char *style, const char *cookie, int w
 }
 EXPORT intptr_t ZalmevelTilesCreateWithProvider(const char *style, const char *cookie, int width, int height, int ratio, Callback callback, intptr_t context)
 {
-    (void)cookie;
-    if (!callback) { fail("The resource provider is missing."); return 0; }
-    return create(style, width, height, ratio, callback, context);
+    (void)cookie; return create(style, width, height, ratio, callback, context);
 }
 EXPORT int ZalmevelTilesStyle(intptr_t handle, const char *json)
 {
@@ -346,8 +308,8 @@ static int shown(J *layer, double zoom)
     return !is(jg(jg(layer, "layout"), "visibility"), "none") && zoom >= jnum(jg(layer, "minzoom"), 0) && zoom < jnum(jg(layer, "maxzoom"), 99);
 }
 
-/* What a renderer needs for this view: the sprite, the glyphs of the text layers' fonts, the data
- * of URL GeoJSON sources, and the tiles of each shown source around the view at the view zoom. */
+/* What a renderer needs for this view: the sprite, the glyphs of the text layers' fonts, and the
+ * tiles of each shown source around the view at the view zoom. */
 static void resources(T *h, double zoom, double x0, double y0, double x1, double y1, List *out)
 {
     J *style = h->style, *layers = jg(style, "layers"), *sources = jg(style, "sources");
@@ -369,13 +331,10 @@ static void resources(T *h, double zoom, double x0, double y0, double x1, double
         int used = 0;
         for (J *layer = layers && layers->t == 'a' ? layers->kid : NULL; layer && !used; layer = layer->next) used = is(jg(layer, "source"), source->k) && shown(layer, zoom);
         if (!used) continue;
-        if (is(jg(source, "type"), "geojson") && js(jg(source, "data"))) { add(out, strdup(js(jg(source, "data")))); continue; }
         J *tiles = jg(source, "tiles"), *bounds = jg(source, "bounds");
         const char *tpl = tiles && tiles->t == 'a' ? js(tiles->kid) : NULL;
         if (!tpl) continue;
-        /* 256-pixel raster tiles are taken one zoom level deeper, as they cover half as much. */
-        int deeper = is(jg(source, "type"), "raster") && jnum(jg(source, "tileSize"), 512) == 256;
-        int z = (int)floor(zoom) + deeper;
+        int z = (int)floor(zoom);
         if (z < jnum(jg(source, "minzoom"), 0)) continue;
         z = (int)fmin(z, fmin(24, jnum(jg(source, "maxzoom"), 22)));
         double a = x0, b = y0, c = x1, d = y1, n = ldexp(1, z);
@@ -385,11 +344,10 @@ static void resources(T *h, double zoom, double x0, double y0, double x1, double
         }
         if (a >= c || b >= d) continue;
         int minx = (int)fmax(0, floor(a * n)), maxx = (int)fmin(n - 1, floor(c * n)), miny = (int)fmax(0, floor(b * n)), maxy = (int)fmin(n - 1, floor(d * n));
-        int tms = is(jg(source, "scheme"), "tms");
         for (int x = minx; x <= maxx; x++)
             for (int y = miny; y <= maxy; y++) {
                 char zs[16], xs[16], ys[16];
-                snprintf(zs, sizeof zs, "%d", z); snprintf(xs, sizeof xs, "%d", x); snprintf(ys, sizeof ys, "%d", tms ? (int)n - 1 - y : y);
+                snprintf(zs, sizeof zs, "%d", z); snprintf(xs, sizeof xs, "%d", x); snprintf(ys, sizeof ys, "%d", y);
                 const char *keys[] = { "{z}", "{x}", "{y}" }, *vals[] = { zs, xs, ys };
                 add(out, fill_template(tpl, keys, vals, 3));
             }
@@ -433,7 +391,7 @@ static int fetch(T *h, List *urls)
 
 /* ---- painting and hit testing in device pixels ---- */
 typedef struct { uint32_t *px; int w, h; double cx, cy, scale; } F;
-typedef struct { F *f; int hit_mode, width, hit, area; uint32_t colour; double radius, qx, qy, tolerance; } G;
+typedef struct { F *f; int hit_mode, width, hit, area; uint32_t colour; double qx, qy, tolerance; } G;
 
 static void rect(F *f, int x0, int y0, int x1, int y1, uint32_t c)
 {
@@ -492,29 +450,15 @@ static int path(G *g, J *list, int ring)
     }
     return inside;
 }
-static void dot(G *g, J *c)
-{
-    double x, y; int r = (int)g->radius;
-    if (!position(g->f, c, &x, &y)) return;
-    if (g->hit_mode) { if (hypot(g->qx - x, g->qy - y) <= g->radius + g->tolerance) g->hit = 1; return; }
-    if (x < -r || y < -r || x > g->f->w + r || y > g->f->h + r) return;
-    for (int dy = -r; dy <= r; dy++) for (int dx = -r; dx <= r; dx++) if (dx * dx + dy * dy <= r * r) rect(g->f, (int)x + dx, (int)y + dy, (int)x + dx + 1, (int)y + dy + 1, g->colour);
-}
-static void geometry(G *g, J *geo, int depth)
+static void geometry(G *g, J *geo)
 {
     const char *type = js(jg(geo, "type")); J *c = jg(geo, "coordinates");
-    if (!type || depth > 8) return;
-    if (!strcmp(type, "GeometryCollection")) { J *all = jg(geo, "geometries"); for (J *k = all && all->t == 'a' ? all->kid : NULL; k; k = k->next) geometry(g, k, depth + 1); return; }
-    if (!c || c->t != 'a') return;
-    int multi = !strncmp(type, "Multi", 5); const char *base = type + (multi ? 5 : 0);
-    for (J *m = multi ? c->kid : c; m; m = multi ? m->next : NULL) {
-        if (!strcmp(base, "Point")) dot(g, m);
-        else if (!strcmp(base, "LineString")) path(g, m, 0);
-        else if (!strcmp(base, "Polygon")) { int in = 0; for (J *ring = m->t == 'a' ? m->kid : NULL; ring; ring = ring->next) in ^= path(g, ring, 1); if (in && g->area) g->hit = 1; }
-    }
+    if (!type || !c || c->t != 'a') return;
+    if (!strcmp(type, "LineString")) path(g, c, 0);
+    else if (!strcmp(type, "Polygon")) { int in = 0; for (J *ring = c->kid; ring; ring = ring->next) in ^= path(g, ring, 1); if (in && g->area) g->hit = 1; }
 }
-/* Lists a FeatureCollection's features, or the object itself (a Feature or a bare geometry). */
-static J *geometry_of(J *f) { return is(jg(f, "type"), "Feature") ? jg(f, "geometry") : f; }
+/* Lists a FeatureCollection's features, or the object itself (a Feature). */
+static J *geometry_of(J *f) { return jg(f, "geometry"); }
 static int features(J *data, J **out, int max)
 {
     int n = 0;
@@ -522,20 +466,19 @@ static int features(J *data, J **out, int max)
     else if (data && data->t == 'o' && max > 0) out[n++] = data;
     return n;
 }
-/* The inline GeoJSON of a shown layer, with the layer's colour, width and point radius. */
+/* The inline GeoJSON of a shown layer, with the layer's colour and width. */
 static J *inline_data(T *h, J *layer, double zoom, RGB background, G *g)
 {
     J *source = jg(jg(h->style, "sources"), js(jg(layer, "source"))), *paint = jg(layer, "paint"), *data = jg(source, "data");
     const char *type = js(jg(layer, "type"));
     if (!type || !shown(layer, zoom) || !is(jg(source, "type"), "geojson") || !data || data->t != 'o') return NULL;
-    static const char *keys[] = { "line-color", "fill-outline-color", "fill-color", "circle-color", "text-color", "icon-color" };
+    static const char *keys[] = { "line-color", "fill-color" };
     RGB colour = shade(background, 0.55); char opacity[64];
-    for (int i = 0; i < 6; i++) if (colour_of(jg(paint, keys[i]), &colour)) break;
+    for (int i = 0; i < 2; i++) if (colour_of(jg(paint, keys[i]), &colour)) break;
     snprintf(opacity, sizeof opacity, "%s-opacity", type);
-    double o = jnum(jg(paint, opacity), 1), width = jnum(jg(paint, "line-width"), 1.5), radius = jnum(jg(paint, "circle-radius"), 4);
+    double o = jnum(jg(paint, opacity), 1), width = jnum(jg(paint, "line-width"), 1.5);
     g->colour = pack(mix(background, colour, fmax(0.25, fmin(1, o))));
     g->width = (int)fmax(1, fmin(12, round((strcmp(type, "line") ? 1 : width) * h->ratio)));
-    g->radius = fmax(1, fmin(24, radius * h->ratio));
     /* Only a filled layer is hit inside its polygons; other layers only along the lines they draw. */
     g->area = !strncmp(type, "fill", 4);
     return data;
@@ -579,13 +522,13 @@ EXPORT int ZalmevelTilesDraw(intptr_t handle, int width, int height, double lat,
     }
     /* Inline GeoJSON layers (coverage, saved-region edge) in style order, then the selection on top. */
     for (J *layer = layers && layers->t == 'a' ? layers->kid : NULL; layer && !atomic_load(&h->cancelled); layer = layer->next) {
-        G g = { &f, 0, 1, 0, 0, 0, 4, 0, 0, 0 }; J *list[4096], *data = inline_data(h, layer, zoom, background, &g);
-        for (int i = 0, n = features(data, list, 4096); i < n; i++) geometry(&g, geometry_of(list[i]), 0);
+        G g = { &f, 0, 1, 0, 0, 0, 0, 0, 0 }; J *list[4096], *data = inline_data(h, layer, zoom, background, &g);
+        for (int i = 0, n = features(data, list, 4096); i < n; i++) geometry(&g, geometry_of(list[i]));
     }
     if (h->selection) {
         RGB orange = { 255, 106, 26 }; J *list[4096];
-        G g = { &f, 0, 3 * h->ratio, 0, 0, pack(orange), 6.0 * h->ratio, 0, 0, 0 };
-        for (int i = 0, n = features(h->selection, list, 4096); i < n; i++) geometry(&g, geometry_of(list[i]), 0);
+        G g = { &f, 0, 3 * h->ratio, 0, 0, pack(orange), 0, 0, 0 };
+        for (int i = 0, n = features(h->selection, list, 4096); i < n; i++) geometry(&g, geometry_of(list[i]));
     }
     if (atomic_load(&h->cancelled)) { fail("Map rendering was cancelled."); return 0; }
     h->drawn = 1; h->width = width; h->height = height; h->lat = lat; h->lon = lon; h->zoom = zoom;
@@ -605,13 +548,13 @@ EXPORT const char *ZalmevelTilesQuery(intptr_t handle, double x, double y)
     F f = { NULL, h->width * h->ratio, h->height * h->ratio, mx(h->lon), my(h->lat), 512 * pow(2, h->zoom) * h->ratio };
     RGB grey = { 154, 154, 154 };
     while (h->drawn && depth > 0 && count < 64) {
-        G g = { &f, 1, 1, 0, 0, 0, 4, x * h->ratio, y * h->ratio, 0 }; J *list[4096], *data = inline_data(h, stack[--depth], h->zoom, grey, &g);
+        G g = { &f, 1, 1, 0, 0, 0, x * h->ratio, y * h->ratio, 0 }; J *list[4096], *data = inline_data(h, stack[--depth], h->zoom, grey, &g);
         g.tolerance = g.width / 2.0 + 4 * h->ratio;
         for (int i = 0, n = features(data, list, 4096); i < n && count < 64; i++) {
             int known = 0;
             if (!is(jg(list[i], "type"), "Feature")) continue;
             for (int k = 0; k < count; k++) known |= found[k] == list[i];
-            g.hit = 0; geometry(&g, geometry_of(list[i]), 0);
+            g.hit = 0; geometry(&g, geometry_of(list[i]));
             if (!g.hit || known) continue;
             if (count) put(&out, ",", 1);
             put(&out, list[i]->raw, (size_t)list[i]->rawn);
