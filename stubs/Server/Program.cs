@@ -15,12 +15,12 @@ public sealed class SiteAccess { public bool Linked, Active; }
 public static class ReplacementServer
 {
     /// Builds the app on the given urls, maps every service, starts it and returns the started app.
-    public static WebApplication Start(string urls, string dataDir = null)
+    public static WebApplication Start(string urls)
     {
         foreach (string url in urls.Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
             if (!Uri.TryCreate(url, UriKind.Absolute, out Uri uri) || !(uri.Host == "127.0.0.1" || uri.Host == "localhost"))
                 throw new ArgumentException("The server replacement listens on 127.0.0.1 only: " + url);
-        dataDir ??= Path.Combine(AppContext.BaseDirectory, "data");
+        string dataDir = Path.Combine(AppContext.BaseDirectory, "data");
         var builder = WebApplication.CreateBuilder(new WebApplicationOptions
         {
             ContentRootPath = AppContext.BaseDirectory,
