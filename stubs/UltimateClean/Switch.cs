@@ -10,7 +10,7 @@ namespace UltimateClean
     /// and raises OnSwitchChange. A Button on the same object, when present, gates it by its interactable state.</summary>
     public class Switch : MonoBehaviour, IPointerClickHandler
     {
-        [SerializeField] bool toggled;
+        bool toggled;
 
         public event Action<bool> OnSwitchChange;
 
@@ -26,7 +26,7 @@ namespace UltimateClean
 
         public void OnPointerClick(PointerEventData eventData)
         {
-            if (eventData.button != PointerEventData.InputButton.Left || !isActiveAndEnabled) return;
+            if (!isActiveAndEnabled) return;
             var button = GetComponent<Button>();
             if (button != null && !button.IsInteractable()) return;
             Toggle();

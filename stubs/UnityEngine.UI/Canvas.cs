@@ -1,10 +1,10 @@
-// Stand-in for Unity's Canvas, CanvasGroup, CanvasRenderer, RectOffset and RenderMode (UnityEngine, UI module).
+// Stand-in for Unity's Canvas, CanvasGroup, CanvasRenderer and RenderMode (UnityEngine, UI module).
 using System.Collections.Generic;
 using UnityEngine.UI;
 
 namespace UnityEngine
 {
-    public enum RenderMode { ScreenSpaceOverlay = 0, ScreenSpaceCamera = 1, WorldSpace = 2 }
+    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera }
 
     /// <summary>A root overlay canvas covers the screen: its RectTransform is sized to Screen / scaleFactor,
     /// scaled by scaleFactor and centred, so world units are screen pixels. Nothing is drawn; the canvas
@@ -95,20 +95,6 @@ namespace UnityEngine
         public bool ignoreParentGroups { get; set; }
     }
 
-    /// <summary>Keeps the tint and alpha the UI components give it; nothing is drawn.</summary>
-    public sealed class CanvasRenderer : Component
-    {
-        Color tint = Color.white;
-        internal Color color { get => tint; set => tint = value; }
-        internal float alpha { get => tint.a; set => tint.a = value; }
-    }
-
-    public class RectOffset
-    {
-        public int left, right, top, bottom;
-        public RectOffset() { }
-        public RectOffset(int left, int right, int top, int bottom) { this.left = left; this.right = right; this.top = top; this.bottom = bottom; }
-        internal int horizontal => left + right;
-        internal int vertical => top + bottom;
-    }
+    /// <summary>Nothing is drawn.</summary>
+    public sealed class CanvasRenderer : Component { }
 }

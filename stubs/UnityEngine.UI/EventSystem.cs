@@ -23,7 +23,6 @@ namespace UnityEngine.EventSystems
     public interface IPointerDownHandler : IEventSystemHandler { void OnPointerDown(PointerEventData eventData); }
     public interface IPointerUpHandler : IEventSystemHandler { void OnPointerUp(PointerEventData eventData); }
     public interface IPointerClickHandler : IEventSystemHandler { void OnPointerClick(PointerEventData eventData); }
-    public interface IInitializePotentialDragHandler : IEventSystemHandler { void OnInitializePotentialDrag(PointerEventData eventData); }
     public interface IBeginDragHandler : IEventSystemHandler { void OnBeginDrag(PointerEventData eventData); }
     public interface IDragHandler : IEventSystemHandler { void OnDrag(PointerEventData eventData); }
     public interface IEndDragHandler : IEventSystemHandler { void OnEndDrag(PointerEventData eventData); }
@@ -33,17 +32,11 @@ namespace UnityEngine.EventSystems
     public interface ISubmitHandler : IEventSystemHandler { void OnSubmit(BaseEventData eventData); }
     public interface ICancelHandler : IEventSystemHandler { void OnCancel(BaseEventData eventData); }
 
-    public class BaseEventData
-    {
-        readonly EventSystem system;
-        public BaseEventData(EventSystem eventSystem) { system = eventSystem; }
-        public GameObject selectedObject => system != null ? system.currentSelectedGameObject : null;
-    }
+    public class BaseEventData { }
 
     public class PointerEventData : BaseEventData
     {
-        public enum InputButton { Left = 0, Right = 1, Middle = 2 }
-        public PointerEventData(EventSystem eventSystem) : base(eventSystem) { }
+        public enum InputButton { Left }
         public Vector2 position { get; set; }
         public Vector2 delta { get; set; }
         public Vector2 scrollDelta { get; set; }
@@ -71,19 +64,18 @@ namespace UnityEngine.EventSystems
 
         public GameObject currentSelectedGameObject => selected;
 
-        public void SetSelectedGameObject(GameObject selected) => SetSelectedGameObject(selected, new BaseEventData(this));
-
-        public void SetSelectedGameObject(GameObject selected, BaseEventData pointer)
+        public void SetSelectedGameObject(GameObject selected)
         {
             if (selecting) return;
             if (ReferenceEquals(selected, this.selected)) return;
             selecting = true;
             try
             {
+                var data = new BaseEventData();
                 var previous = this.selected;
-                if (previous != null) UIEvents.Send<IDeselectHandler>(previous, h => h.OnDeselect(pointer));
+                if (previous != null) UIEvents.Send<IDeselectHandler>(previous, h => h.OnDeselect(data));
                 this.selected = selected;
-                if (selected != null) UIEvents.Send<ISelectHandler>(selected, h => h.OnSelect(pointer));
+                if (selected != null) UIEvents.Send<ISelectHandler>(selected, h => h.OnSelect(data));
             }
             finally { selecting = false; }
         }
@@ -102,7 +94,7 @@ namespace UnityEngine.EventSystems
             if (system == null || !system.isActiveAndEnabled) return;
             var target = system.currentSelectedGameObject;
             if (target == null || !target.activeInHierarchy) return;
-            var data = new BaseEventData(system);
+            var data = new BaseEventData();
             if (Input.GetKeyDown(KeyCode.Return) || Input.GetKeyDown(KeyCode.KeypadEnter)) UIEvents.Send<ISubmitHandler>(target, h => h.OnSubmit(data));
             if (Input.GetKeyDown(KeyCode.Escape)) UIEvents.Send<ICancelHandler>(target, h => h.OnCancel(data));
         }

@@ -6,19 +6,15 @@ using UnityEngine.EventSystems;
 
 namespace UnityEngine.UI
 {
-    /// <summary>Collects the vertices and triangles a graphic builds; nothing is drawn from them.</summary>
-    public class VertexHelper : IDisposable
+    /// <summary>Collects the vertices a graphic builds; nothing is drawn from them.</summary>
+    public class VertexHelper
     {
         readonly List<Vector3> positions = new List<Vector3>();
-        readonly List<Color32> colors = new List<Color32>();
-        readonly List<Vector4> uvs = new List<Vector4>();
-        readonly List<int> indices = new List<int>();
 
         public int currentVertCount => positions.Count;
-        public void Clear() { positions.Clear(); colors.Clear(); uvs.Clear(); indices.Clear(); }
-        public void AddVert(Vector3 position, Color32 color, Vector4 uv0) { positions.Add(position); colors.Add(color); uvs.Add(uv0); }
-        public void AddTriangle(int idx0, int idx1, int idx2) { indices.Add(idx0); indices.Add(idx1); indices.Add(idx2); }
-        public void Dispose() => Clear();
+        public void Clear() { positions.Clear(); }
+        public void AddVert(Vector3 position, Color32 color, Vector4 uv0) { positions.Add(position); }
+        public void AddTriangle(int idx0, int idx1, int idx2) { }
     }
 
     /// <summary>Base of everything drawn on a canvas. Changes mark the mesh dirty; the canvas update rebuilds
@@ -26,24 +22,13 @@ namespace UnityEngine.UI
     [RequireComponent(typeof(CanvasRenderer))]
     public abstract class Graphic : UIBehaviour
     {
-        [SerializeField] Color m_Color = Color.white;
-        [SerializeField] bool m_RaycastTarget = true;
-        [SerializeField] Material m_Material;
+        Color tint = Color.white;
 
-        public virtual Color color { get => m_Color; set { if (m_Color == value) return; m_Color = value; SetVerticesDirty(); } }
-        public virtual bool raycastTarget { get => m_RaycastTarget; set => m_RaycastTarget = value; }
-        public virtual Material material { get => m_Material; set { if (m_Material == value) return; m_Material = value; SetAllDirty(); } }
+        public virtual Color color { get => tint; set { if (tint == value) return; tint = value; SetVerticesDirty(); } }
+        public virtual bool raycastTarget { get; set; } = true;
+        public virtual Material material { get; set; }
         public virtual Texture mainTexture => null;
         public RectTransform rectTransform => transform as RectTransform;
-
-        public CanvasRenderer canvasRenderer
-        {
-            get
-            {
-                var r = GetComponent<CanvasRenderer>();
-                return r != null ? r : gameObject.AddComponent<CanvasRenderer>();
-            }
-        }
 
         public virtual void SetAllDirty() => SetVerticesDirty();
         public virtual void SetVerticesDirty() => CanvasUpdate.MarkDirty(this);
@@ -71,70 +56,52 @@ namespace UnityEngine.UI
 
     public class Image : MaskableGraphic
     {
-        public enum Type { Simple, Sliced, Tiled, Filled }
-        [SerializeField] Sprite m_Sprite;
-        [SerializeField] Type m_Type;
-        public Sprite sprite { get => m_Sprite; set { if (m_Sprite == value) return; m_Sprite = value; SetAllDirty(); } }
-        public Type type { get => m_Type; set { if (m_Type == value) return; m_Type = value; SetVerticesDirty(); } }
+        public enum Type { Sliced }
+        public Sprite sprite { get; set; }
+        public Type type { get; set; }
     }
 
     public class RawImage : MaskableGraphic
     {
-        [SerializeField] Texture m_Texture;
-        [SerializeField] Rect m_UVRect = new Rect(0, 0, 1, 1);
-        public override Texture mainTexture => m_Texture;
-        public Texture texture { get => m_Texture; set { if (m_Texture == value) return; m_Texture = value; SetAllDirty(); } }
-        public Rect uvRect { get => m_UVRect; set { if (m_UVRect == value) return; m_UVRect = value; SetVerticesDirty(); } }
+        Texture picture;
+        public override Texture mainTexture => picture;
+        public Texture texture { get => picture; set { if (picture == value) return; picture = value; SetAllDirty(); } }
+        public Rect uvRect { get; set; }
     }
 
     /// <summary>Legacy UI text. Metrics are approximate: each character is half the font size wide and a line
     /// is 1.15 times the font size high.</summary>
     public class Text : MaskableGraphic
     {
-        [SerializeField] Font m_Font;
-        [SerializeField] string m_Text = "";
-        [SerializeField] int m_FontSize = 14;
-        [SerializeField] FontStyle m_FontStyle;
-        [SerializeField] TextAnchor m_Alignment;
-        [SerializeField] bool m_RichText = true, m_BestFit;
-        [SerializeField] int m_MinSize = 10, m_MaxSize = 40;
-        [SerializeField] HorizontalWrapMode m_HorizontalOverflow;
-        [SerializeField] VerticalWrapMode m_VerticalOverflow;
+        string content = "";
+        int size = 14;
+        bool rich = true;
+        HorizontalWrapMode wrapping;
         static readonly Regex tags = new Regex("</?(b|i|size|color|material|quad)(=[^>]*)?>", RegexOptions.IgnoreCase);
 
-        public Font font { get => m_Font; set { m_Font = value; SetAllDirty(); } }
-        public virtual string text { get => m_Text; set { value = value ?? ""; if (m_Text == value) return; m_Text = value; SetVerticesDirty(); } }
-        public int fontSize { get => m_FontSize; set { m_FontSize = value; SetVerticesDirty(); } }
-        public FontStyle fontStyle { get => m_FontStyle; set { m_FontStyle = value; SetVerticesDirty(); } }
-        public TextAnchor alignment { get => m_Alignment; set { m_Alignment = value; SetVerticesDirty(); } }
-        public bool supportRichText { get => m_RichText; set { m_RichText = value; SetVerticesDirty(); } }
-        public bool resizeTextForBestFit { get => m_BestFit; set { m_BestFit = value; SetVerticesDirty(); } }
-        public int resizeTextMinSize { get => m_MinSize; set { m_MinSize = value; SetVerticesDirty(); } }
-        public int resizeTextMaxSize { get => m_MaxSize; set { m_MaxSize = value; SetVerticesDirty(); } }
-        public HorizontalWrapMode horizontalOverflow { get => m_HorizontalOverflow; set { m_HorizontalOverflow = value; SetVerticesDirty(); } }
-        public VerticalWrapMode verticalOverflow { get => m_VerticalOverflow; set { m_VerticalOverflow = value; SetVerticesDirty(); } }
+        public Font font { get; set; }
+        public virtual string text { get => content; set { value = value ?? ""; if (content == value) return; content = value; SetVerticesDirty(); } }
+        public int fontSize { get => size; set { size = value; SetVerticesDirty(); } }
+        public FontStyle fontStyle { get; set; }
+        public TextAnchor alignment { get; set; }
+        public bool supportRichText { get => rich; set { rich = value; SetVerticesDirty(); } }
+        public bool resizeTextForBestFit { get; set; }
+        public int resizeTextMinSize { get; set; }
+        public int resizeTextMaxSize { get; set; }
+        public HorizontalWrapMode horizontalOverflow { get => wrapping; set { wrapping = value; SetVerticesDirty(); } }
+        public VerticalWrapMode verticalOverflow { get; set; }
 
-        float CharWidth => Mathf.Max(1, m_FontSize) * 0.5f;
-        float LineHeight => Mathf.Max(1, m_FontSize) * 1.15f;
-        string Plain => m_RichText ? tags.Replace(m_Text, "") : m_Text;
-
-        public float preferredWidth
-        {
-            get
-            {
-                int longest = 0;
-                foreach (var line in Plain.Split('\n')) longest = Math.Max(longest, line.Length);
-                return longest * CharWidth;
-            }
-        }
+        float CharWidth => Mathf.Max(1, size) * 0.5f;
+        float LineHeight => Mathf.Max(1, size) * 1.15f;
+        string Plain => rich ? tags.Replace(content, "") : content;
 
         public float preferredHeight
         {
             get
             {
-                if (m_Text.Length == 0) return 0;
+                if (content.Length == 0) return 0;
                 float width = rectTransform != null ? rectTransform.rect.width : 0;
-                bool wrap = m_HorizontalOverflow == HorizontalWrapMode.Wrap && width > 0;
+                bool wrap = wrapping == HorizontalWrapMode.Wrap && width > 0;
                 int perLine = Math.Max(1, (int)(width / CharWidth));
                 int lines = 0;
                 foreach (var paragraph in Plain.Split('\n')) lines += wrap ? WrappedLines(paragraph, perLine) : 1;
@@ -161,8 +128,7 @@ namespace UnityEngine.UI
 
     public class Mask : UIBehaviour
     {
-        [SerializeField] bool m_ShowMaskGraphic = true;
-        public bool showMaskGraphic { get => m_ShowMaskGraphic; set => m_ShowMaskGraphic = value; }
+        public bool showMaskGraphic { get; set; }
     }
 
     /// <summary>Clips its children to its rect; PlayerInput's raycast honours it.</summary>
@@ -170,9 +136,7 @@ namespace UnityEngine.UI
 
     public class Outline : UIBehaviour
     {
-        [SerializeField] Color m_EffectColor = new Color(0, 0, 0, .5f);
-        [SerializeField] Vector2 m_EffectDistance = new Vector2(1, -1);
-        public Color effectColor { get => m_EffectColor; set => m_EffectColor = value; }
-        public Vector2 effectDistance { get => m_EffectDistance; set => m_EffectDistance = value; }
+        public Color effectColor { get; set; }
+        public Vector2 effectDistance { get; set; }
     }
 }

@@ -10,44 +10,40 @@ namespace UnityEngine.UI
     /// the text is empty.</summary>
     public class InputField : Selectable, IPointerClickHandler
     {
-        public enum LineType { SingleLine, MultiLineSubmit, MultiLineNewline }
-        [Serializable] public class OnChangeEvent : UnityEvent<string> { }
-        [Serializable] public class SubmitEvent : UnityEvent<string> { }
+        public enum LineType { SingleLine, MultiLineNewline }
 
-        [SerializeField] Text m_TextComponent;
-        [SerializeField] Graphic m_Placeholder;
-        [SerializeField] string m_Text = "";
-        [SerializeField] int m_CharacterLimit;
-        [SerializeField] LineType m_LineType;
-        [SerializeField] OnChangeEvent m_OnValueChanged = new OnChangeEvent();
-        [SerializeField] SubmitEvent m_OnEndEdit = new SubmitEvent();
+        Text shownIn;
+        Graphic hint;
+        string content = "";
+        int limit;
+        LineType lines;
         bool focused;
 
-        public Text textComponent { get => m_TextComponent; set { m_TextComponent = value; Show(); } }
-        public Graphic placeholder { get => m_Placeholder; set { m_Placeholder = value; Show(); } }
-        public int characterLimit { get => m_CharacterLimit; set { m_CharacterLimit = Math.Max(0, value); SetText(m_Text, false); } }
-        public LineType lineType { get => m_LineType; set { m_LineType = value; SetText(m_Text, false); } }
-        public OnChangeEvent onValueChanged { get => m_OnValueChanged; set => m_OnValueChanged = value; }
-        public SubmitEvent onEndEdit { get => m_OnEndEdit; set => m_OnEndEdit = value; }
+        public Text textComponent { get => shownIn; set { shownIn = value; Show(); } }
+        public Graphic placeholder { get => hint; set { hint = value; Show(); } }
+        public int characterLimit { get => limit; set { limit = Math.Max(0, value); SetText(content, false); } }
+        public LineType lineType { get => lines; set { lines = value; SetText(content, false); } }
+        public UnityEvent<string> onValueChanged { get; } = new UnityEvent<string>();
+        public UnityEvent<string> onEndEdit { get; } = new UnityEvent<string>();
         public bool isFocused => focused;
-        public string text { get => m_Text; set => SetText(value, true); }
+        public string text { get => content; set => SetText(value, true); }
         public void SetTextWithoutNotify(string input) => SetText(input, false);
 
         void SetText(string input, bool notify)
         {
             var v = input ?? "";
-            if (m_LineType == LineType.SingleLine) v = v.Replace("\r", "").Replace("\n", "");
-            if (m_CharacterLimit > 0 && v.Length > m_CharacterLimit) v = v.Substring(0, m_CharacterLimit);
-            if (v == m_Text) { Show(); return; }
-            m_Text = v;
+            if (lines == LineType.SingleLine) v = v.Replace("\r", "").Replace("\n", "");
+            if (limit > 0 && v.Length > limit) v = v.Substring(0, limit);
+            if (v == content) { Show(); return; }
+            content = v;
             Show();
-            if (notify) m_OnValueChanged.Invoke(v);
+            if (notify) onValueChanged.Invoke(v);
         }
 
         void Show()
         {
-            if (m_TextComponent != null) m_TextComponent.text = m_Text;
-            if (m_Placeholder != null) m_Placeholder.enabled = m_Text.Length == 0;
+            if (shownIn != null) shownIn.text = content;
+            if (hint != null) hint.enabled = content.Length == 0;
         }
 
         protected override void Start() { base.Start(); Show(); }
@@ -58,17 +54,17 @@ namespace UnityEngine.UI
         {
             if (!focused) return;
             focused = false;
-            m_OnEndEdit.Invoke(m_Text);
+            onEndEdit.Invoke(content);
         }
 
         public override void OnSelect(BaseEventData eventData) { base.OnSelect(eventData); Begin(); }
         public override void OnDeselect(BaseEventData eventData) { End(); base.OnDeselect(eventData); }
-        public virtual void OnPointerClick(PointerEventData eventData) { if (eventData.button == PointerEventData.InputButton.Left) Begin(); }
+        public virtual void OnPointerClick(PointerEventData eventData) => Begin();
         protected override void OnDisable() { focused = false; base.OnDisable(); }
 
         void Update()
         {
-            if (focused && m_LineType != LineType.MultiLineNewline && (Input.GetKeyDown(KeyCode.Return) || Input.GetKeyDown(KeyCode.KeypadEnter))) End();
+            if (focused && lines != LineType.MultiLineNewline && (Input.GetKeyDown(KeyCode.Return) || Input.GetKeyDown(KeyCode.KeypadEnter))) End();
         }
 
         /// <summary>Stub-only, for PlayerInput: starts an edit when there is no EventSystem to select through.</summary>

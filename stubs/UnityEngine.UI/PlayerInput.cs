@@ -32,7 +32,7 @@ namespace UnityEngine.EventSystems
                 parts.Add("dropdown value=" + d.value + " " + Quote(d.value < d.options.Count ? d.options[d.value].text : "") +
                           " [" + string.Join(", ", d.options.Select(o => o.text)) + "]" + State(d));
             foreach (var s in go.GetComponents<ScrollRect>())
-                parts.Add("scroll" + (s.vertical ? " v=" + F(s.verticalNormalizedPosition) : "") + (s.horizontal ? " h=" + F(HorizontalPosition(s)) : ""));
+                parts.Add("scroll" + (s.vertical ? " v=" + F(s.verticalNormalizedPosition) : ""));
             foreach (var f in Describers.ToList())
             {
                 string extra = null;
@@ -43,17 +43,6 @@ namespace UnityEngine.EventSystems
         }
 
         static string State(Selectable s) => s.IsInteractable() ? "" : " (not interactable)";
-
-        static float HorizontalPosition(ScrollRect s)
-        {
-            var view = s.viewport != null ? s.viewport : s.transform as RectTransform;
-            if (s.content == null || view == null) return 0;
-            var corners = new Vector3[4];
-            s.content.GetWorldCorners(corners);
-            float cMin = view.InverseTransformPoint(corners[0]).x, cMax = view.InverseTransformPoint(corners[2]).x;
-            float hidden = (cMax - cMin) - view.rect.width;
-            return hidden <= 0.001f ? 0 : Mathf.Clamp01((view.rect.xMin - cMin) / hidden);
-        }
 
         public static bool Interactable(GameObject go)
         {
@@ -136,7 +125,7 @@ namespace UnityEngine.EventSystems
         }
 
         static PointerEventData Pointer(Vector2 position) =>
-            new PointerEventData(EventSystem.current) { position = position, button = PointerEventData.InputButton.Left };
+            new PointerEventData { position = position };
 
         /// <summary>Exit for objects the pointer leaves, enter for those it comes over (up to the common parent).</summary>
         static void Hover(GameObject go, PointerEventData data)
@@ -162,7 +151,7 @@ namespace UnityEngine.EventSystems
             Hover(go, data);
             var system = EventSystem.current;
             if (system != null && UIEvents.Handler<ISelectHandler>(go) != system.currentSelectedGameObject)
-                system.SetSelectedGameObject(null, data);
+                system.SetSelectedGameObject(null);
             var pressed = UIEvents.SendUp<IPointerDownHandler>(go, h => h.OnPointerDown(data));
             return pressed ?? UIEvents.Handler<IPointerClickHandler>(go);
         }
@@ -187,8 +176,6 @@ namespace UnityEngine.EventSystems
             var data = Pointer(position);
             data.clickCount = 1;
             var pressed = Press(go, data);
-            var drag = UIEvents.Handler<IDragHandler>(go);
-            if (drag != null) UIEvents.Send<IInitializePotentialDragHandler>(drag, h => h.OnInitializePotentialDrag(data));
             UIEvents.Send<IPointerUpHandler>(pressed, h => h.OnPointerUp(data));
             if (pressed != null && pressed == clickTarget) UIEvents.Send<IPointerClickHandler>(pressed, h => h.OnPointerClick(data));
             return null;
@@ -202,7 +189,6 @@ namespace UnityEngine.EventSystems
             if (target == null) return "nothing on '" + go.name + "' or its parents can be dragged";
             var data = Pointer(position);
             var pressed = Press(go, data);
-            UIEvents.Send<IInitializePotentialDragHandler>(target, h => h.OnInitializePotentialDrag(data));
             UIEvents.Send<IBeginDragHandler>(target, h => h.OnBeginDrag(data));
             const int steps = 5;
             var step = new Vector2(dx, dy) / steps;
