@@ -1,11 +1,10 @@
-// Stand-in for the Unity engine's player loop: lifecycle messages, coroutines, invokes, destruction and cloning.
+// Stand-in for the Unity engine's player loop: lifecycle messages, coroutines, destruction and cloning.
 using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using System.Reflection;
-using System.Runtime.CompilerServices;
 
 namespace UnityEngine
 {
@@ -16,20 +15,15 @@ namespace UnityEngine
         static readonly List<Behaviour> behaviours = new List<Behaviour>();
         static readonly List<Coroutine> coroutines = new List<Coroutine>();
         static readonly List<(Object target, double at)> pendingDestroy = new List<(Object, double)>();
-        static readonly List<(MonoBehaviour owner, string method, double at, float repeat)> invokes = new List<(MonoBehaviour, string, double, float)>();
-        static readonly HashSet<AsyncOperation> completedSignalled = new HashSet<AsyncOperation>(ReferenceEqualityComparer.Instance);
         static readonly Dictionary<(Type, string), MethodInfo> methods = new Dictionary<(Type, string), MethodInfo>();
         static readonly Stopwatch clock = Stopwatch.StartNew();
         internal static double realTime, unscaledTime, scaledTime;
-        internal static float deltaTime = 1 / 60f, unscaledDelta = 1 / 60f;
+        internal static float unscaledDelta = 1 / 60f;
         internal static int frameCount;
         static double lastReal;
 
         /// <summary>Root objects of the scene in sibling order.</summary>
         public static IReadOnlyList<GameObject> Roots => roots.Where(g => g).ToList();
-
-        /// <summary>Unhandled exceptions from messages and coroutines, as Unity logs them.</summary>
-        public static event Action<Exception> ExceptionLogged;
 
         /// <summary>Runs one frame. Time advances by the real time since the last frame, at least 1/60 s.</summary>
         public static void Frame()
@@ -38,20 +32,12 @@ namespace UnityEngine
             unscaledDelta = (float)Math.Max(now - lastReal, 1 / 60.0);
             lastReal = now;
             realTime += unscaledDelta; unscaledTime += unscaledDelta;
-            deltaTime = unscaledDelta * Time.timeScale; scaledTime += deltaTime;
+            scaledTime += unscaledDelta;
             frameCount++;
             Input.BeginFrame();
 
             foreach (var b in behaviours.ToList()) if (!b.started && b.enabledCalled && !b.destroyed) { b.started = true; Call(b, "Start"); }
             foreach (var b in behaviours.ToList()) if (b.started && b.enabledCalled && !b.destroyed) Call(b, "Update");
-            foreach (var inv in invokes.ToList())
-            {
-                if (inv.at > scaledTime || !invokes.Contains(inv)) continue;
-                invokes.Remove(inv);
-                if (!inv.owner) continue;
-                if (inv.repeat >= 0) invokes.Add((inv.owner, inv.method, inv.at + Math.Max(inv.repeat, 0.0001), inv.repeat));
-                Call(inv.owner, inv.method);
-            }
             RunCoroutines(false);
             foreach (var b in behaviours.ToList()) if (b.started && b.enabledCalled && !b.destroyed) Call(b, "LateUpdate");
             RunCoroutines(true);
@@ -64,13 +50,13 @@ namespace UnityEngine
         {
             foreach (var b in behaviours.ToList()) if (!b.destroyed) Call(b, "OnApplicationQuit");
             foreach (var g in roots.ToList()) DestroyNow(g);
-            coroutines.Clear(); invokes.Clear(); pendingDestroy.Clear();
+            coroutines.Clear(); pendingDestroy.Clear();
         }
 
         internal static void Log(Exception e)
         {
             if (e is TargetInvocationException t && t.InnerException != null) e = t.InnerException;
-            if (ExceptionLogged != null) ExceptionLogged(e); else Console.Error.WriteLine(e);
+            Console.Error.WriteLine(e);
         }
 
         internal static MethodInfo Find(Type type, string name)
@@ -166,7 +152,6 @@ namespace UnityEngine
                 if (b.awoken) Call(b, "OnDestroy");
                 behaviours.Remove(b);
                 foreach (var co in coroutines.ToList()) if (co.owner == b) { co.done = true; coroutines.Remove(co); }
-                invokes.RemoveAll(i => i.owner == b);
             }
             c.destroyed = true;
         }
@@ -221,13 +206,9 @@ namespace UnityEngine
             {
                 case null: return frameCount > co.yieldFrame;
                 case WaitForEndOfFrame _: return co.endOfFrame;
-                case WaitForSeconds w: return scaledTime >= w.until;
                 case CustomYieldInstruction c: return !c.keepWaiting;
                 case Coroutine other: return other.done;
-                case AsyncOperation op:
-                    if (!op.isDone) return false;
-                    if (completedSignalled.Add(op)) op.InvokeCompleted();
-                    return true;
+                case AsyncOperation op: return op.isDone;
                 default: return frameCount > co.yieldFrame;
             }
         }
@@ -252,18 +233,12 @@ namespace UnityEngine
                 if (!more) { co.stack.Pop(); continue; }
                 var y = top.Current;
                 if (y is IEnumerator nested) { co.stack.Push(nested); continue; }
-                if (y is WaitForSeconds w) w.until = scaledTime + w.seconds;
                 co.waiting = y; co.yieldFrame = frameCount;
                 co.endOfFrame = false;
                 if (y is WaitForEndOfFrame) co.endOfFrame = true;
                 if (y == null) return;
             }
         }
-
-        // ---------- invoke ----------
-        internal static void Invoke(MonoBehaviour owner, string method, float time, float repeat) => invokes.Add((owner, method, scaledTime + time, repeat));
-        internal static void CancelInvoke(MonoBehaviour owner, string method) => invokes.RemoveAll(i => i.owner == owner && (method == null || i.method == method));
-        internal static bool IsInvoking(MonoBehaviour owner, string method) => invokes.Any(i => i.owner == owner && i.method == method);
 
         // ---------- Instantiate ----------
         internal static Object Clone(Object original, Transform parent, bool worldPositionStays)
@@ -299,7 +274,7 @@ namespace UnityEngine
         {
             var go = new GameObject(source.name, source.transform is RectTransform ? new[] { typeof(RectTransform) } : Type.EmptyTypes);
             roots.Remove(go);
-            go.layer = source.layer; go.tag = source.tag; go.active = source.active;
+            go.active = source.active;
             map[source] = go;
             var st = source.transform; var tt = go.transform;
             map[st] = tt;

@@ -26,7 +26,6 @@ namespace UnityEngine
         public static void Register(string path, Func<Object> make) { registered[path] = make; }
 
         public static T Load<T>(string path) where T : Object => Load(path, typeof(T)) as T;
-        public static Object Load(string path) => Load(path, typeof(Object));
         public static Object Load(string path, Type type)
         {
             if (loaded.TryGetValue((path, type), out var cached) && cached) return cached;
@@ -78,8 +77,6 @@ namespace UnityEngine
             if (typeof(T) == typeof(Font)) return (T)(Object)(legacy ??= new Font(Path.GetFileNameWithoutExtension(path)));
             return Load<T>(path);
         }
-        public static void UnloadAsset(Object asset) { }
-        public static AsyncOperation UnloadUnusedAssets() => new AsyncOperation();
     }
 
     public static class JsonUtility

@@ -13,7 +13,6 @@ namespace UnityEngine
         internal Vector3 lp;
         Quaternion lr = Quaternion.identity;
         Vector3 ls = Vector3.one;
-        public bool hasChanged { get; set; }
 
         internal virtual void CopyFrom(Transform o) { lp = o.lp; lr = o.lr; ls = o.ls; parentT = o.parentT; children.AddRange(o.children); }
         internal void Reparent()
@@ -23,7 +22,6 @@ namespace UnityEngine
         }
 
         public Transform parent { get => parentT; set => SetParent(value, true); }
-        public Transform root { get { var t = this; while (t.parentT != null) t = t.parentT; return t; } }
         public int childCount => children.Count;
         public Transform GetChild(int index) => children[index];
         public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
@@ -59,8 +57,6 @@ namespace UnityEngine
             DimensionsChanged();
         }
 
-        List<Transform> Siblings => parentT != null ? parentT.children : Engine.roots.Select(g => g.transform).ToList();
-        public int GetSiblingIndex() => Siblings.IndexOf(this);
         public void SetSiblingIndex(int index)
         {
             if (parentT == null)
@@ -74,24 +70,10 @@ namespace UnityEngine
         public void SetAsFirstSibling() => SetSiblingIndex(0);
         public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
         public bool IsChildOf(Transform p) { for (var t = this; t != null; t = t.parentT) if (t == p) return true; return false; }
-        public void DetachChildren() { foreach (var c in children.ToList()) c.SetParent(null); }
 
-        public Transform Find(string path)
-        {
-            Transform t = this;
-            foreach (var part in path.Split('/'))
-            {
-                if (part.Length == 0) continue;
-                t = t.children.FirstOrDefault(c => c.name == part);
-                if (t == null) return null;
-            }
-            return t;
-        }
-
-        public virtual Vector3 localPosition { get => lp; set { lp = value; hasChanged = true; } }
-        public Quaternion localRotation { get => lr; set { lr = value; hasChanged = true; } }
-        public Vector3 localScale { get => ls; set { ls = value; hasChanged = true; } }
-        public Vector3 localEulerAngles { get => lr.eulerAngles; set => localRotation = Quaternion.Euler(value); }
+        public virtual Vector3 localPosition { get => lp; set { lp = value; } }
+        public Quaternion localRotation { get => lr; set { lr = value; } }
+        public Vector3 localScale { get => ls; set { ls = value; } }
         public Matrix4x4 localToWorldMatrix => (parentT != null ? parentT.localToWorldMatrix : Matrix4x4.identity) * Matrix4x4.TRS(localPosition, lr, ls);
         public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
         public Vector3 position
@@ -104,21 +86,11 @@ namespace UnityEngine
             get => parentT != null ? parentT.rotation * lr : lr;
             set => localRotation = parentT != null ? Quaternion.Inverse(parentT.rotation) * value : value;
         }
-        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
         public Vector3 lossyScale { get { var s = parentT != null ? parentT.lossyScale : Vector3.one; return Vector3.Scale(s, ls); } }
         public Vector3 right => rotation * Vector3.right;
-        public Vector3 up => rotation * Vector3.up;
         public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
-        public void SetPositionAndRotation(Vector3 p, Quaternion r) { rotation = r; position = p; }
         public Vector3 TransformPoint(Vector3 p) => localToWorldMatrix.MultiplyPoint(p);
         public Vector3 InverseTransformPoint(Vector3 p) => worldToLocalMatrix.MultiplyPoint(p);
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
-        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
-        public void Translate(Vector3 d) => position += rotation * d;
-        public void Rotate(Vector3 euler) => localRotation = localRotation * Quaternion.Euler(euler);
-        public void Rotate(float x, float y, float z) => Rotate(new Vector3(x, y, z));
-        public void LookAt(Vector3 target) => rotation = Quaternion.LookRotation(target - position);
-        public void LookAt(Transform target) => LookAt(target.position);
 
         internal virtual void DimensionsChanged() { }
     }
@@ -126,7 +98,6 @@ namespace UnityEngine
     public sealed class RectTransform : Transform
     {
         public enum Axis { Horizontal, Vertical }
-        public enum Edge { Left, Right, Top, Bottom }
         Vector2 aMin = new Vector2(.5f, .5f), aMax = new Vector2(.5f, .5f), pv = new Vector2(.5f, .5f), ap, sd = new Vector2(100, 100);
 
         internal override void CopyFrom(Transform o)
@@ -155,8 +126,7 @@ namespace UnityEngine
         public Vector2 anchorMin { get => aMin; set { aMin = value; DimensionsChanged(); } }
         public Vector2 anchorMax { get => aMax; set { aMax = value; DimensionsChanged(); } }
         public Vector2 pivot { get => pv; set { pv = value; DimensionsChanged(); } }
-        public Vector2 anchoredPosition { get => ap; set { ap = value; hasChanged = true; } }
-        public Vector3 anchoredPosition3D { get => new Vector3(ap.x, ap.y, lp.z); set { ap = value; lp.z = value.z; } }
+        public Vector2 anchoredPosition { get => ap; set { ap = value; } }
         public Vector2 sizeDelta { get => sd; set { sd = value; DimensionsChanged(); } }
         public Vector2 offsetMin
         {
@@ -175,7 +145,7 @@ namespace UnityEngine
         public override Vector3 localPosition
         {
             get { var p = AnchorReference + ap; return new Vector3(p.x, p.y, lp.z); }
-            set { ap = (Vector2)value - AnchorReference; lp.z = value.z; hasChanged = true; }
+            set { ap = (Vector2)value - AnchorReference; lp.z = value.z; }
         }
         public void GetLocalCorners(Vector3[] corners)
         {
@@ -193,20 +163,9 @@ namespace UnityEngine
         {
             int i = (int)axis; var s = sd; s[i] = size - AnchorSpan[i]; sizeDelta = s;
         }
-        public void SetInsetAndSizeFromParentEdge(Edge edge, float inset, float size)
-        {
-            int axis = edge == Edge.Top || edge == Edge.Bottom ? 1 : 0;
-            bool end = edge == Edge.Top || edge == Edge.Right;
-            var mn = aMin; var mx = aMax; mn[axis] = mx[axis] = end ? 1 : 0; aMin = mn; aMax = mx;
-            var s = sd; s[axis] = size; sd = s;
-            var p = ap; p[axis] = end ? -inset - size * (1 - pv[axis]) : inset + size * pv[axis]; ap = p;
-            DimensionsChanged();
-        }
-        public void ForceUpdateRectTransforms() { }
 
         internal override void DimensionsChanged()
         {
-            hasChanged = true;
             var go = gameObject;
             if (go == null || !go.activeInHierarchy) return;
             foreach (var d in SelfAndDescendants()) foreach (var c in d.gameObject.components.ToList())
@@ -221,10 +180,9 @@ namespace UnityEngine
             localPoint = rect.InverseTransformPoint(new Vector3(screenPoint.x, screenPoint.y, rect.position.z));
             return true;
         }
-        public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint) => RectangleContainsScreenPoint(rect, screenPoint, null);
-        public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint, Camera cam)
+        public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint)
         {
-            ScreenPointToLocalPointInRectangle(rect, screenPoint, cam, out var p);
+            ScreenPointToLocalPointInRectangle(rect, screenPoint, null, out var p);
             return rect.rect.Contains(p);
         }
         public static Vector2 WorldToScreenPoint(Camera cam, Vector3 worldPoint) => worldPoint;

@@ -1,108 +1,60 @@
 // Stand-in for Unity's rendering and 3D types (Material, Shader, Mesh, renderers, Camera, TextMesh, LODGroup, CharacterController, ParticleSystem): they keep their values and draw nothing.
 using System;
 using System.Collections.Generic;
-using System.Linq;
 
 namespace UnityEngine
 {
-    public sealed class Shader : Object
-    {
-        static readonly Dictionary<string, Shader> found = new Dictionary<string, Shader>();
-        static readonly Dictionary<string, int> ids = new Dictionary<string, int>();
-        /// <summary>No shaders are compiled here: any name gives one plain Shader object per name.</summary>
-        public static Shader Find(string name)
-        {
-            if (string.IsNullOrEmpty(name)) return null;
-            lock (found) { if (!found.TryGetValue(name, out var s) || s == null) found[name] = s = new Shader { name = name }; return s; }
-        }
-        public static int PropertyToID(string name) { lock (ids) { if (!ids.TryGetValue(name, out var id)) ids[name] = id = ids.Count + 1; return id; } }
-    }
+    public sealed class Shader : Object { }
 
     /// <summary>Named shader properties, shared by Material and MaterialPropertyBlock.</summary>
     internal sealed class ShaderValues
     {
         internal readonly Dictionary<string, object> values = new Dictionary<string, object>();
         internal T Get<T>(string name, T fallback) => values.TryGetValue(name, out var v) && v is T t ? t : fallback;
-        public bool HasProperty(string name) => values.ContainsKey(name);
         internal void CopyFrom(ShaderValues other) { values.Clear(); foreach (var kv in other.values) values[kv.Key] = kv.Value; }
     }
 
     public class Material : Object
     {
         readonly ShaderValues props = new ShaderValues();
-        readonly HashSet<string> keywords = new HashSet<string>();
         public Shader shader { get; set; }
-        public int renderQueue { get; set; } = -1;
 
         /// <summary>A null shader is accepted and kept (Resources.Load of a missing shader gives null).</summary>
         public Material(Shader shader) { this.shader = shader; name = shader != null ? shader.name : ""; }
         public Material(Material source)
         {
             if (source == null) return;
-            shader = source.shader; name = source.name; renderQueue = source.renderQueue;
-            props.CopyFrom(source.props); keywords.UnionWith(source.keywords);
+            shader = source.shader; name = source.name;
+            props.CopyFrom(source.props);
         }
 
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
         public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
-        public bool HasProperty(string name) => props.HasProperty(name);
         public void SetFloat(string name, float value) => props.values[name] = value;
-        public float GetFloat(string name) => props.Get(name, 0f);
-        public void SetInt(string name, int value) => props.values[name] = (float)value;
-        public int GetInt(string name) => (int)props.Get(name, 0f);
         public void SetColor(string name, Color value) => props.values[name] = value;
         public Color GetColor(string name) => props.Get(name, Color.white);
-        public void SetVector(string name, Vector4 value) => props.values[name] = value;
-        public Vector4 GetVector(string name) => props.Get(name, Vector4.zero);
         public void SetTexture(string name, Texture value) => props.values[name] = value;
         public Texture GetTexture(string name) => props.Get<Texture>(name, null);
-        public void EnableKeyword(string keyword) => keywords.Add(keyword);
-        public void DisableKeyword(string keyword) => keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
     }
 
     public sealed class MaterialPropertyBlock
     {
         internal readonly ShaderValues props = new ShaderValues();
-        public bool isEmpty => props.values.Count == 0;
-        public void Clear() => props.values.Clear();
-        public void SetFloat(string name, float value) => props.values[name] = value;
-        public float GetFloat(string name) => props.Get(name, 0f);
         public void SetColor(string name, Color value) => props.values[name] = value;
-        public Color GetColor(string name) => props.Get(name, Color.clear);
-        public void SetTexture(string name, Texture value) => props.values[name] = value;
-        public Texture GetTexture(string name) => props.Get<Texture>(name, null);
     }
 
-    public sealed class Mesh : Object
-    {
-        public Mesh() { name = ""; }
-    }
+    public sealed class Mesh : Object { }
 
     public sealed class MeshFilter : Component
     {
         public Mesh sharedMesh { get; set; }
-        public Mesh mesh { get => sharedMesh ??= new Mesh(); set => sharedMesh = value; }
     }
 
     public class Renderer : Component
     {
         readonly ShaderValues block = new ShaderValues();
         Material[] shared = Array.Empty<Material>();
-        bool instanced;
-        public bool enabled { get; set; } = true;
-        public Material sharedMaterial { get => shared.Length > 0 ? shared[0] : null; set { shared = new[] { value }; instanced = false; } }
-        public Material[] sharedMaterials { get => (Material[])shared.Clone(); set { shared = value != null ? (Material[])value.Clone() : Array.Empty<Material>(); instanced = false; } }
-        /// <summary>As in Unity, reading material gives this renderer its own copy of the shared material.</summary>
-        public Material material { get { Instance(); return sharedMaterial; } set => sharedMaterial = value; }
-        public Material[] materials { get { Instance(); return sharedMaterials; } set => sharedMaterials = value; }
-        void Instance()
-        {
-            if (instanced) return;
-            instanced = true;
-            shared = shared.Select(m => m == null ? null : new Material(m) { name = m.name + " (Instance)" }).ToArray();
-        }
-        public bool HasPropertyBlock() => block.values.Count > 0;
+        public Material sharedMaterial { get => shared.Length > 0 ? shared[0] : null; set { shared = new[] { value }; } }
         public void GetPropertyBlock(MaterialPropertyBlock properties) => properties.props.CopyFrom(block);
         public void SetPropertyBlock(MaterialPropertyBlock properties) { if (properties == null) block.values.Clear(); else block.CopyFrom(properties.props); }
     }
@@ -112,11 +64,10 @@ namespace UnityEngine
     public static class StaticBatchingUtility
     {
         /// <summary>Batching is a drawing optimisation; nothing is drawn here, so the objects stay as they are.</summary>
-        public static void Combine(GameObject staticBatchRoot) { }
         public static void Combine(GameObject[] gos, GameObject staticBatchRoot) { }
     }
 
-    public enum CameraClearFlags { Skybox = 1, Color = 2, SolidColor = 2, Depth = 3, Nothing = 4 }
+    public enum CameraClearFlags { Skybox, SolidColor }
 
     public sealed class Camera : Behaviour
     {
@@ -125,7 +76,6 @@ namespace UnityEngine
         public float nearClipPlane { get; set; } = .3f;
         public float farClipPlane { get; set; } = 1000;
         public int cullingMask { get; set; } = -1;
-        public float depth { get; set; }
         public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
         public Color backgroundColor { get; set; } = new Color(.19f, .3f, .47f, 0);
         public bool allowHDR { get; set; } = true;
@@ -137,10 +87,6 @@ namespace UnityEngine
             get => fixedAspect ?? (targetTexture != null ? targetTexture.width / (float)Math.Max(1, targetTexture.height) : Screen.width / (float)Math.Max(1, Screen.height));
             set => fixedAspect = value;
         }
-        public int pixelWidth => targetTexture != null ? targetTexture.width : Screen.width;
-        public int pixelHeight => targetTexture != null ? targetTexture.height : Screen.height;
-        public void ResetAspect() => fixedAspect = null;
-        public static Camera main => FindObjectsByType<Camera>(FindObjectsSortMode.None).FirstOrDefault(c => c.isActiveAndEnabled && c.CompareTag("MainCamera"));
 
         /// <summary>Draws no geometry: only the clear step, which fills targetTexture with backgroundColor.</summary>
         public void Render()
@@ -155,28 +101,17 @@ namespace UnityEngine
     {
         public string text { get; set; } = "Hello World";
         public Font font { get; set; }
-        public int fontSize { get; set; }
-        public FontStyle fontStyle { get; set; }
         public float characterSize { get; set; } = 1;
-        public float lineSpacing { get; set; } = 1;
-        public TextAnchor anchor { get; set; }
-        public Color color { get; set; } = Color.white;
-        public bool richText { get; set; } = true;
     }
 
-    public sealed class LODGroup : Component
-    {
-        public bool enabled { get; set; } = true;
-        public float size { get; set; } = 1;
-    }
+    public sealed class LODGroup : Component { }
 
     public class Collider : Component
     {
         public bool enabled { get; set; } = true;
-        public bool isTrigger { get; set; }
     }
 
-    [Flags] public enum CollisionFlags { None = 0, Sides = 1, Above = 2, Below = 4 }
+    public enum CollisionFlags { None }
 
     /// <summary>Keeps its shape; Move moves the transform without collisions (there is no physics here).</summary>
     public sealed class CharacterController : Collider
@@ -186,22 +121,18 @@ namespace UnityEngine
         public Vector3 center { get; set; }
         public float stepOffset { get; set; } = .3f;
         public float slopeLimit { get; set; } = 45;
-        public float skinWidth { get; set; } = .08f;
         public bool isGrounded { get; private set; }
-        public Vector3 velocity { get; private set; }
-        public CollisionFlags collisionFlags { get; private set; }
         public CollisionFlags Move(Vector3 motion)
         {
             if (!enabled) return CollisionFlags.None;
             transform.position += motion;
-            velocity = Time.deltaTime > 0 ? motion / Time.deltaTime : Vector3.zero;
             isGrounded = false;
-            return collisionFlags = CollisionFlags.None;
+            return CollisionFlags.None;
         }
     }
 
-    public enum ParticleSystemSimulationSpace { Local, World, Custom }
-    public enum ParticleSystemShapeType { Sphere = 0, Hemisphere = 2, Cone = 4, Box = 5, Mesh = 6, Circle = 10, Edge = 12, Rectangle = 18 }
+    public enum ParticleSystemSimulationSpace { Local }
+    public enum ParticleSystemShapeType { Cone, Box }
 
     public sealed class ParticleSystemRenderer : Renderer { }
 

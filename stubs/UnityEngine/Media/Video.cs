@@ -1,11 +1,10 @@
 // Stand-in for UnityEngine.Video.VideoPlayer: there is no video decoder here, so preparing reports an error through errorReceived.
-using System;
 
 namespace UnityEngine.Video
 {
-    public enum VideoSource { VideoClip, Url }
-    public enum VideoRenderMode { CameraFarPlane, CameraNearPlane, RenderTexture, MaterialOverride, APIOnly }
-    public enum VideoAudioOutputMode { None, AudioSource, Direct, APIOnly }
+    public enum VideoSource { Url }
+    public enum VideoRenderMode { APIOnly }
+    public enum VideoAudioOutputMode { Direct }
 
     public sealed class VideoPlayer : Behaviour
     {
@@ -21,18 +20,14 @@ namespace UnityEngine.Video
         public string url { get; set; }
         public VideoRenderMode renderMode { get; set; }
         public VideoAudioOutputMode audioOutputMode { get; set; }
-        public RenderTexture targetTexture { get; set; }
         public bool isLooping { get; set; }
         public bool isPrepared => false;
         public bool isPlaying => false;
-        public bool isPaused => false;
         public Texture texture => null;
         public uint width => 0;
         public uint height => 0;
         public double time { get; set; }
         public double length => 0;
-        public long frame { get; set; } = -1;
-        public ulong frameCount => 0;
 
         /// <summary>Preparation fails on the next frame (as Unity reports decoder errors asynchronously).</summary>
         public void Prepare() => preparing = true;

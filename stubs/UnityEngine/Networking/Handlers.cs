@@ -9,13 +9,11 @@ namespace UnityEngine.Networking
     /// <summary>Receives the response body. The request calls Begin/Receive/Complete/Abort from its worker thread under its lock.</summary>
     public class DownloadHandler : IDisposable
     {
-        public bool isDone { get; internal set; }
-        public string error { get; internal set; }
         public virtual byte[] data => null;
         public virtual string text { get { var d = data; return d == null ? null : Encoding.UTF8.GetString(d); } }
         internal virtual void Begin() { }
         internal virtual void Receive(byte[] buffer, int count) { }
-        internal virtual void Complete() => isDone = true;
+        internal virtual void Complete() { }
         internal virtual void Abort() { }
         public virtual void Dispose() { }
     }
@@ -26,8 +24,7 @@ namespace UnityEngine.Networking
         byte[] done;
         public override byte[] data { get { lock (body) return done ?? body.ToArray(); } }
         internal override void Receive(byte[] buffer, int count) { lock (body) body.Write(buffer, 0, count); }
-        internal override void Complete() { lock (body) done = body.ToArray(); base.Complete(); }
-        public static string GetContent(UnityWebRequest www) => www.downloadHandler?.text;
+        internal override void Complete() { lock (body) done = body.ToArray(); }
     }
 
     /// <summary>Streams the body to a file created when the response starts.</summary>
@@ -41,7 +38,7 @@ namespace UnityEngine.Networking
         public override string text => throw new NotSupportedException("String access is not supported for DownloadHandlerFile.");
         internal override void Begin() { file ??= new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.ReadWrite | FileShare.Delete); }
         internal override void Receive(byte[] buffer, int count) => file?.Write(buffer, 0, count);
-        internal override void Complete() { file?.Dispose(); file = null; base.Complete(); }
+        internal override void Complete() { file?.Dispose(); file = null; }
         internal override void Abort()
         {
             file?.Dispose(); file = null;
@@ -53,8 +50,6 @@ namespace UnityEngine.Networking
     public class UploadHandler : IDisposable
     {
         public byte[] data { get; protected set; }
-        public string contentType { get; set; }
-        public float progress { get; internal set; }
         public virtual void Dispose() { }
     }
 
@@ -72,7 +67,6 @@ namespace UnityEngine.Networking
             if (body.Length > 0) body.Append('&');
             body.Append(Uri.EscapeDataString(fieldName ?? "")).Append('=').Append(Uri.EscapeDataString(value ?? ""));
         }
-        public void AddField(string fieldName, int i) => AddField(fieldName, i.ToString(System.Globalization.CultureInfo.InvariantCulture));
         public byte[] data => Encoding.UTF8.GetBytes(body.ToString());
         public Dictionary<string, string> headers => new Dictionary<string, string> { ["Content-Type"] = "application/x-www-form-urlencoded" };
     }
@@ -82,6 +76,5 @@ namespace UnityEngine.Networking
         public UnityWebRequest webRequest { get; internal set; }
         internal UnityWebRequestAsyncOperation(UnityWebRequest request) { webRequest = request; }
         public override bool isDone => webRequest.isDone;
-        public override float progress => webRequest.isDone ? 1f : webRequest.downloadProgress;
     }
 }

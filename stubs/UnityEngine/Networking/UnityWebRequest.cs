@@ -3,9 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
 using System.Net.Http;
-using System.Net.Http.Headers;
 using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
@@ -28,10 +26,8 @@ namespace UnityEngine.Networking
         volatile bool done;
         long code, received, expected = -1;
         Result outcome = Result.InProgress;
-        string failure;
 
         public string url { get; set; }
-        public Uri uri { get => new Uri(url); set => url = value?.AbsoluteUri; }
         public string method { get; set; } = "GET";
         public DownloadHandler downloadHandler { get; set; }
         public UploadHandler uploadHandler { get; set; }
@@ -39,11 +35,7 @@ namespace UnityEngine.Networking
         public int timeout { get; set; }
         /// <summary>Redirects followed at most; 0 returns the 3xx answer itself.</summary>
         public int redirectLimit { get; set; } = 32;
-        public bool disposeDownloadHandlerOnDispose { get; set; } = true;
-        public bool disposeUploadHandlerOnDispose { get; set; } = true;
 
-        public UnityWebRequest() { }
-        public UnityWebRequest(string url) { this.url = url; }
         public UnityWebRequest(string url, string method) { this.url = url; this.method = method; }
         public UnityWebRequest(string url, string method, DownloadHandler downloadHandler, UploadHandler uploadHandler)
         { this.url = url; this.method = method; this.downloadHandler = downloadHandler; this.uploadHandler = uploadHandler; }
@@ -58,7 +50,6 @@ namespace UnityEngine.Networking
 
         public bool isDone => done;
         public Result result { get { lock (gate) return outcome; } }
-        public string error { get { lock (gate) return failure; } }
         public long responseCode => Interlocked.Read(ref code);
         public ulong downloadedBytes => (ulong)Interlocked.Read(ref received);
         public float downloadProgress
@@ -70,7 +61,6 @@ namespace UnityEngine.Networking
                 return total > 0 ? Math.Min(1f, Interlocked.Read(ref received) / (float)total) : 0f;
             }
         }
-        public float uploadProgress => done || code != 0 ? 1f : 0f;
 
         public void SetRequestHeader(string name, string value)
         {
@@ -80,7 +70,6 @@ namespace UnityEngine.Networking
         }
         public string GetRequestHeader(string name) => requestHeaders.TryGetValue(name, out var v) ? v : null;
         public string GetResponseHeader(string name) { lock (gate) return responseHeaders != null && responseHeaders.TryGetValue(name, out var v) ? v : null; }
-        public Dictionary<string, string> GetResponseHeaders() { lock (gate) return responseHeaders == null ? null : new Dictionary<string, string>(responseHeaders, StringComparer.OrdinalIgnoreCase); }
 
         public UnityWebRequestAsyncOperation SendWebRequest()
         {
@@ -89,18 +78,18 @@ namespace UnityEngine.Networking
             abort = timeout > 0 ? new CancellationTokenSource(TimeSpan.FromSeconds(timeout)) : new CancellationTokenSource();
             Uri target;
             if (!Uri.TryCreate(url, UriKind.Absolute, out target) || (target.Scheme != "http" && target.Scheme != "https"))
-                Finish(Result.ConnectionError, url == null ? "URL is null" : "Cannot resolve destination host", 0);
+                Finish(Result.ConnectionError, 0);
             else
             {
                 byte[] body = uploadHandler?.data;
-                string contentType = GetRequestHeader("Content-Type") ?? uploadHandler?.contentType ?? (body != null ? "application/octet-stream" : null);
+                string contentType = GetRequestHeader("Content-Type") ?? (body != null ? "application/octet-stream" : null);
                 var headers = requestHeaders.Where(h => !h.Key.Equals("Content-Type", StringComparison.OrdinalIgnoreCase)).ToArray();
                 Task.Run(() => Run(target, method ?? "GET", body, contentType, headers, abort.Token));
             }
             return operation;
         }
 
-        /// <summary>Ends the request at once: isDone turns true with ConnectionError "Request aborted".</summary>
+        /// <summary>Ends the request at once: isDone turns true with ConnectionError.</summary>
         public void Abort()
         {
             lock (gate)
@@ -109,15 +98,15 @@ namespace UnityEngine.Networking
                 if (operation == null) return;
                 abort.Cancel();
                 downloadHandler?.Abort();
-                outcome = Result.ConnectionError; failure = "Request aborted"; done = true;
+                outcome = Result.ConnectionError; done = true;
             }
         }
 
         public void Dispose()
         {
             Abort();
-            if (disposeDownloadHandlerOnDispose) downloadHandler?.Dispose();
-            if (disposeUploadHandlerOnDispose) uploadHandler?.Dispose();
+            downloadHandler?.Dispose();
+            uploadHandler?.Dispose();
         }
 
         static HttpRequestMessage Build(Uri target, string method, byte[] body, string contentType, KeyValuePair<string, string>[] headers)
@@ -181,34 +170,25 @@ namespace UnityEngine.Networking
                         if (done) return;
                         downloadHandler?.Complete();
                     }
-                    if (status >= 400) Finish(Result.ProtocolError, "HTTP/1.1 " + status + " " + response.ReasonPhrase, status);
-                    else Finish(Result.Success, null, status);
+                    if (status >= 400) Finish(Result.ProtocolError, status);
+                    else Finish(Result.Success, status);
                     return;
                 }
             }
-            catch (OperationCanceledException) { Finish(Result.ConnectionError, "Request timeout", 0); }
-            catch (HttpRequestException e) { Finish(Result.ConnectionError, Describe(e), 0); }
-            catch (IOException e) when (e.InnerException is SocketException || e.InnerException is HttpRequestException) { Finish(Result.ConnectionError, e.Message, 0); }
-            catch (Exception e) { Finish(Result.DataProcessingError, e.Message, -1); }
-        }
-
-        static string Describe(HttpRequestException e)
-        {
-            var socket = e.InnerException as SocketException;
-            if (socket?.SocketErrorCode == SocketError.HostNotFound || socket?.SocketErrorCode == SocketError.TryAgain) return "Cannot resolve destination host";
-            if (socket?.SocketErrorCode == SocketError.ConnectionRefused || socket != null) return "Cannot connect to destination host";
-            return e.Message;
+            catch (OperationCanceledException) { Finish(Result.ConnectionError, 0); }
+            catch (HttpRequestException) { Finish(Result.ConnectionError, 0); }
+            catch (IOException e) when (e.InnerException is SocketException || e.InnerException is HttpRequestException) { Finish(Result.ConnectionError, 0); }
+            catch (Exception) { Finish(Result.DataProcessingError, -1); }
         }
 
         /// <summary>A status of 0 or less keeps the response code already received (0 when none came).</summary>
-        void Finish(Result result, string message, long status)
+        void Finish(Result result, long status)
         {
             lock (gate)
             {
                 if (done) return;
                 if (status > 0) Interlocked.Exchange(ref code, status);
-                if (result != Result.Success && downloadHandler != null) downloadHandler.error = message;
-                outcome = result; failure = message; done = true;
+                outcome = result; done = true;
             }
         }
     }
