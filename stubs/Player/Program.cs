@@ -10,7 +10,6 @@ namespace Zalmevel.Player
         public static int Main(string[] args)
         {
             var driver = new Driver { RealTime = true };
-            UnityEngine.Application.CommandLine = args;
             driver.Boot();
             var lines = new BlockingCollection<string>();
             var reader = new Thread(() =>

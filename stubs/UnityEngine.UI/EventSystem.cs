@@ -1,7 +1,6 @@
 // Stand-in for Unity's event system (UnityEngine.EventSystems): UIBehaviour, EventSystem, StandaloneInputModule, event data and handler interfaces.
 using System;
 using System.Collections.Generic;
-using UnityEngine.UI;
 
 namespace UnityEngine.EventSystems
 {

@@ -90,8 +90,6 @@ namespace UnityEngine
         public static string streamingAssetsPath => Setting("ZALMEVEL_STREAMING_ASSETS", Path.Combine(AppContext.BaseDirectory, "StreamingAssets"));
         public static RuntimePlatform platform => OperatingSystem.IsMacOS() ? RuntimePlatform.OSXPlayer : OperatingSystem.IsWindows() ? RuntimePlatform.WindowsPlayer : RuntimePlatform.LinuxPlayer;
         public static int targetFrameRate { get; set; } = -1;
-        /// <summary>The command line the program was started with (the player sets it).</summary>
-        public static string[] CommandLine = Array.Empty<string>();
         /// <summary>Stub-only: raised by Application.Quit.</summary>
         public static event Action QuitRequested;
         /// <summary>Prints the address: a person or a test plays the browser.</summary>
