@@ -97,9 +97,10 @@ public static class AuthService
             {
                 ServerUser user = accounts.Select(a => a.User).FirstOrDefault(u => u.Username == (string)node["user"]);
                 if (user == null) continue;
-                var grant = new Grant { User = user, Access = (string)node["access"], Refresh = (string)node["refresh"], AccessEnds = (DateTimeOffset)node["access_ends"], RefreshEnds = (DateTimeOffset)node["refresh_ends"] };
+                // An access token saved as null was revoked alone; "" keeps it out of accessTokens and safe to Remove.
+                var grant = new Grant { User = user, Access = (string)node["access"] ?? "", Refresh = (string)node["refresh"], AccessEnds = (DateTimeOffset)node["access_ends"], RefreshEnds = (DateTimeOffset)node["refresh_ends"] };
                 refreshTokens[grant.Refresh] = grant;
-                if (grant.Access != null) accessTokens[grant.Access] = grant;
+                if (grant.Access != "") accessTokens[grant.Access] = grant;
             }
     }
 
