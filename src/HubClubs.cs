@@ -114,7 +114,7 @@ public sealed class HubClubs : MonoBehaviour
     // and stop.
     generation++;
     active?.Abort();
-    foreach (UnityWebRequest request in imageRequests) request.Abort();
+    foreach (UnityWebRequest request in imageRequests) { request.Abort(); request.Dispose(); }
     imageRequests.Clear();
     pendingPictures.Clear();
     pendingSelection = null;

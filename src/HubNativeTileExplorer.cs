@@ -345,8 +345,8 @@ connection.text=(results?.Count??0)>0?"Choose a place from the field notes.":mes
 }
 /// <summary>
 /// Disabling marks the component disposed before aborting requests so suspended coroutines stop at
-/// their next check.
+/// their next check, and ends a connect in progress so Retry can start a new one.
 /// </summary>
-void OnDisable(){disposed=true;foreach(var request in requests)request.Abort();requests.Clear();session?.Dispose();session=null;sessionCookie=null;offlineReader=null;if(!memoryOnlyView)journal?.Save(journalPath);if(texture!=null)Destroy(texture);}
+void OnDisable(){disposed=true;opening=false;foreach(var request in requests)request.Abort();requests.Clear();session?.Dispose();session=null;sessionCookie=null;offlineReader=null;if(!memoryOnlyView)journal?.Save(journalPath);if(texture!=null)Destroy(texture);}
 }
 }

@@ -394,10 +394,13 @@ namespace Zalmevel.CentralHub
                 // A result for a token that has since been replaced is ignored. IsCheckingAccess
                 // was reset by whoever replaced it.
                 if (accessToken != token) yield break;
+                // A refused check waits like an unknown status, and renews at most as often as
+                // Update would.
                 if (request.responseCode == 401 || request.responseCode == 403)
                 {
                     IsCheckingAccess = false;
-                    StartRenewal();
+                    nextAccessCheck = Time.realtimeSinceStartupAsDouble + 15;
+                    if (Time.realtimeSinceStartupAsDouble >= nextRenewal) StartRenewal();
                     yield break;
                 }
                 bool? wasMaps = MapsActive, wasOrdinances = OrdinancesActive, wasClubs = ClubsActive;

@@ -187,6 +187,7 @@ namespace Zalmevel.CentralHub
             {
                 gate.interactable = true;
             }
+            IsOpening = false;
             complete();
         }
 
@@ -275,6 +276,9 @@ namespace Zalmevel.CentralHub
             {
                 gate.interactable = true;
             }
+            Destroy(leafObject);
+            Destroy(snapshot);
+            IsTurning = false;
             complete();
         }
 

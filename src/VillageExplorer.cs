@@ -225,6 +225,25 @@ namespace Zalmevel.CentralHub
             Cursor.lockState = CursorLockMode.None;
             Cursor.visible = true;
         }
+        /// <summary>
+        /// Enabled again after OnDisable, the explorer shows its village and applies its render
+        /// and quality settings once more, saving the current ones first.
+        /// </summary>
+        void OnEnable()
+        {
+            if (world == null || environmentSaved) return;
+            world.SetActive(true);
+            oldAmbient = RenderSettings.ambientLight; oldAmbientMode = RenderSettings.ambientMode;
+            oldFog = RenderSettings.fogColor; oldFogEnabled = RenderSettings.fog;
+            oldDensity = RenderSettings.fogDensity; oldFogMode = RenderSettings.fogMode;
+            oldShadowDistance = QualitySettings.shadowDistance; oldLodBias = QualitySettings.lodBias;
+            environmentSaved = true;
+            RenderSettings.ambientMode = UnityEngine.Rendering.AmbientMode.Flat;
+            RenderSettings.ambientLight = new Color(.42f, .48f, .5f);
+            RenderSettings.fog = true; RenderSettings.fogColor = view.backgroundColor;
+            RenderSettings.fogDensity = 0.0095f; RenderSettings.fogMode = FogMode.ExponentialSquared;
+            QualitySettings.shadowDistance = 75; QualitySettings.lodBias = 1.0f;
+        }
         void OnDisable()
         {
             ReleaseLook();
