@@ -124,7 +124,7 @@ namespace Zalmevel.CentralHub
                 {
                     Place(child, p, 0, 0, folder, 0);
                     foreach (RectTransform g in child)
-                        if (g.GetComponent<Text>() != null) { Placement gp = Baseline(g); Place(g, gp, 0, 0, folder, 0); }
+                        if (g.GetComponent<Text>() != null) Place(g, Baseline(g), 0, 0, folder, 0);
                 }
                 else if (name == "Directory filter controls")
                     Place(child, p, folder, 0, 0, 0);
@@ -134,8 +134,7 @@ namespace Zalmevel.CentralHub
                     // empty scroll space.
                     Place(child, p, 0, 0, folder, extraY);
                     RectTransform content = child.GetComponent<ScrollRect>().content;
-                    Placement cp = Baseline(content);
-                    Place(content, cp, 0, 0, folder, extraY);
+                    Place(content, Baseline(content), 0, 0, folder, extraY);
                     foreach (RectTransform row in content)
                     {
                         // Inactive rows are skipped and keep whatever placement they last had

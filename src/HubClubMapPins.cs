@@ -32,9 +32,7 @@ namespace Zalmevel.CentralHub
             previousLat = double.NaN;
             foreach (HubClub c in clubs) if (c.HasLocation)
             {
-                // Gives each click callback its own captured club.
-                HubClub keep = c;
-                var pin = create(transform, c, () => open(keep));
+                var pin = create(transform, c, () => open(c));
                 entries.Add((c, pin));
             }
             Reproject();

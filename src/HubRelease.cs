@@ -60,8 +60,7 @@ namespace Zalmevel.CentralHub
         public long bytes;
 
         public bool Authentic(string version, string appVersion) => Verify(version, appVersion,
-            "laebPDAhplYPBjxodD/3+tPKij20tKwLFyLlEmbnTVdYlStldGxPbDMmsEbkXtg9GIBp+F5nJXtwGt2plktTE1cBBVf6TsG+fHn9T5fUU/qzEE4wXHqzPQEkM3yPeCupWjEYKwrQL4H2iDQfYKDn+b5XzvSLlZ6uS+aFPp7GWWW4+wP818W5391lA6PPYvd80cZr7lCr6IEXkhMV17ZbuE3GerYmUt/mBm1figvgervd+UXv9tpCmVmLy7Td+tJ5SKI+tRD0A8NlMkf5YEfrVhOHCEPL8R0LTq+usbTLoLr1H/pcSeZOn6jDCOC1A5uJi0llwXdj+DNCs+QMxXUu2DF3eLtoOJLJgTyy5xFU2Hm/z3iB7Sv2wLdpGmLuPZWgo69BgdJOSRGKlNvRJ+fZThIcnO6K/F3HSo9pPIRbtWFR5e6VRJK2h9yWpp3jwpJEOHNOCpt/iHTKXGhhd/r6gR7JajQUR6sofb1IPsfjjW/QLn0VbuZR+S6D86fp8UnR",
-            "AQAB");
+            HubBuildInfo.UpdateKeyModulus, HubBuildInfo.UpdateKeyExponent);
 
         public bool Verify(string version, string appVersion, string modulus, string exponent)
         {

@@ -235,7 +235,7 @@ namespace Zalmevel.CentralHub
             credentialLock?.Dispose();
             credentialLock = null;
             HubFieldMap.ForgetLibrarySession();
-            string remember = refreshToken;
+            string refresh = refreshToken;
             refreshToken = null;
             remembered = false;
             string access = accessToken;
@@ -248,7 +248,7 @@ namespace Zalmevel.CentralHub
             SignedOut?.Invoke();
             // Deletion and revocation happen in the background after the state is cleared. The
             // access token is revoked separately from the refresh token.
-            StartCoroutine(ForgetSaved(remember));
+            StartCoroutine(ForgetSaved(refresh));
             if (!string.IsNullOrEmpty(access)) StartCoroutine(Revoke(access));
         }
 
@@ -412,7 +412,7 @@ namespace Zalmevel.CentralHub
                 IsOfflineSession = !ok && HubOfflineAccess.Valid(Username);
                 MapsActive = ok ? HubAccess.ReadMapsAccess(request.downloadHandler.text)
                                 : (IsOfflineSession ? true : (bool?)null);
-                OrdinancesActive = ok && request.responseCode == 200
+                OrdinancesActive = ok
                     ? HubAccess.ReadOrdinanceAccess(request.downloadHandler.text) : null;
                 ClubsActive = ok ? HubAccess.ReadClubsAccess(request.downloadHandler.text) : null;
                 IsCheckingAccess = false;

@@ -164,7 +164,7 @@ public sealed class HubUpdater : MonoBehaviour {
             }
             // The upper 16 bits hold Unix mode bits; 0xA000 in the file-type field marks a
             // symbolic link.
-            if ((((int)entry.ExternalAttributes >> 16) & 0xF000) == 0xA000) throw new IOException("Symbolic links are unsupported in update packages.");
+            if (((entry.ExternalAttributes >> 16) & 0xF000) == 0xA000) throw new IOException("Symbolic links are unsupported in update packages.");
         }
     }
 
@@ -187,8 +187,7 @@ public sealed class HubUpdater : MonoBehaviour {
             ValidatePackage(package, artifact, Target);
             string log = Path.Combine(Application.persistentDataPath, "update-install.log");
             string script = Path.Combine(Application.streamingAssetsPath, "Updater", Target.StartsWith("macos", StringComparison.Ordinal) ? "install-macos.sh" : "install-windows.ps1");
-            int processId = DiagnosticsProcess.GetCurrentProcess().Id;
-            var config = new InstallConfig { archive = package, sha256 = artifact.sha256, appVersion = Release.app_version, processId = processId, log = log, original = DiagnosticsProcess.GetCurrentProcess().MainModule.FileName };
+            var config = new InstallConfig { archive = package, sha256 = artifact.sha256, appVersion = Release.app_version, processId = DiagnosticsProcess.GetCurrentProcess().Id, log = log, original = DiagnosticsProcess.GetCurrentProcess().MainModule.FileName };
             config.target = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Programs", "ZALMEVEL Central Hub");
             // Refuse a populated directory that does not carry the install ownership token.
             string marker = Path.Combine(config.target, ".zalmevel-central-hub-install");
