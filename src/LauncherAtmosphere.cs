@@ -56,8 +56,8 @@ public sealed class LauncherAtmosphere : MaskableGraphic {
             float t = i / 69f; float x = w * (.48f + t * .49f);
             float y = h * .49f + Mathf.Sin(t*7)*27 + t*30;
             // Raising to the 6th power narrows each bright pulse travelling along the trail.
-            float round = Mathf.Pow(Mathf.Max(0, Mathf.Sin(t*8 - clock*.65f)), 6);
-            Glow(vh, new Vector2(x,y), 1.2f + round*2f, new Color(1,.83f,.49f,.15f + round*.45f));
+            float pulse = Mathf.Pow(Mathf.Max(0, Mathf.Sin(t*8 - clock*.65f)), 6);
+            Glow(vh, new Vector2(x,y), 1.2f + pulse*2f, new Color(1,.83f,.49f,.15f + pulse*.45f));
         }
     }
 

@@ -392,9 +392,9 @@ namespace Zalmevel.CentralHub
                     float sway = Mathf.Sin(turned) * u * w;
                     // Because of the 2300 divisor, the size only grows by about one part in 2300
                     // for each unit of sideways sway.
-                    float height = 1 + sway / 2300f;
-                    var p = new Vector2(dir * Mathf.Cos(turned) * u * w * height,
-                        (v - .5f) * h * height);
+                    float scale = 1 + sway / 2300f;
+                    var p = new Vector2(dir * Mathf.Cos(turned) * u * w * scale,
+                        (v - .5f) * h * scale);
                     Vector2 uv;
                     if (phase < .5f)
                     {
@@ -463,17 +463,17 @@ namespace Zalmevel.CentralHub
         /// 24 chords of 15° each approximate the circle.
         /// </summary>
         private void Circle(float x, float y, float r) { for (int i = 0; i < 24; i++) { float a = i * Mathf.PI / 12, b = (i + 1) * Mathf.PI / 12; Line(x + Mathf.Cos(a) * r, y + Mathf.Sin(a) * r, x + Mathf.Cos(b) * r, y + Mathf.Sin(b) * r); } }
-        private void Line(float x, float y, float u, float v)
+        private void Line(float x1, float y1, float x2, float y2)
         {
             var r = rectTransform.rect;
-            var a = new Vector2(r.x + x * r.width, r.y + y * r.height);
-            var z = new Vector2(r.x + u * r.width, r.y + v * r.height);
+            var a = new Vector2(r.x + x1 * r.width, r.y + y1 * r.height);
+            var b = new Vector2(r.x + x2 * r.width, r.y + y2 * r.height);
             // The perpendicular half-width is 3.5% of the icon width, but never under 1 unit. A
             // 40-wide icon gets 1.4, so each stroke is 2.8 wide.
-            var d = new Vector2(-(z - a).y, (z - a).x).normalized * Mathf.Max(1, r.width * .035f);
+            var d = new Vector2(-(b - a).y, (b - a).x).normalized * Mathf.Max(1, r.width * .035f);
             int i = mesh.currentVertCount;
             mesh.AddVert(a - d, color, Vector2.zero); mesh.AddVert(a + d, color, Vector2.zero);
-            mesh.AddVert(z + d, color, Vector2.zero); mesh.AddVert(z - d, color, Vector2.zero);
+            mesh.AddVert(b + d, color, Vector2.zero); mesh.AddVert(b - d, color, Vector2.zero);
             mesh.AddTriangle(i, i + 1, i + 2); mesh.AddTriangle(i, i + 2, i + 3);
         }
     }

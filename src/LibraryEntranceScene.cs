@@ -103,7 +103,7 @@ namespace Zalmevel.CentralHub
             EntryProgress = Mathf.Clamp01(progress);
             float p = EntryProgress;
             // Smoothstep easing, so the camera starts and arrives with zero speed.
-            float action = p * p * (3 - 2 * p);
+            float eased = p * p * (3 - 2 * p);
             // The door reaches its full 106 degrees by progress 0.31, and later progress only
             // moves the camera.
             DoorAngle = 106 * Mathf.SmoothStep(0, 1, Mathf.Clamp01(p / 0.31f));
@@ -111,10 +111,10 @@ namespace Zalmevel.CentralHub
             Vector3 settle = new Vector3(Eye.x, Eye.y, DeskZ);
             // A cubic Bezier from the journey start to the set-down at the desk.
             view.transform.position =
-                Mathf.Pow(1 - action, 3) * journeyStart +
-                3 * Mathf.Pow(1 - action, 2) * action * new Vector3(Eye.x, Eye.y, -5.9f) +
-                3 * (1 - action) * action * action * new Vector3(Eye.x, Eye.y, 1.5f) +
-                action * action * action * settle;
+                Mathf.Pow(1 - eased, 3) * journeyStart +
+                3 * Mathf.Pow(1 - eased, 2) * eased * new Vector3(Eye.x, Eye.y, -5.9f) +
+                3 * (1 - eased) * eased * eased * new Vector3(Eye.x, Eye.y, 1.5f) +
+                eased * eased * eased * settle;
             UpdateRoom();
         }
 

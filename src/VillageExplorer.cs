@@ -40,8 +40,7 @@ namespace Zalmevel.CentralHub
         public void Initialize(RawImage image, IHubAccess access, int finish, int layout, string trip)
         {
             output = image;
-            GameObject source = Resources.Load<GameObject>("Village/BasecampVillage");
-            world = Instantiate(source);
+            world = Instantiate(Resources.Load<GameObject>("Village/BasecampVillage"));
             world.name = "ZALMEVEL • walkable village";
             // Disallowed cabins are switched off before the lookup below, which only finds active
             // components, so Buildings holds just the permitted cabins.
@@ -195,10 +194,10 @@ namespace Zalmevel.CentralHub
             // The step is capped at 0.05 s so a long frame cannot push the body through geometry
             // in one move.
             body.Move(move * Mathf.Min(delta, .05f));
-            Vector3 safe = walker.transform.position;
+            Vector3 position = walker.transform.position;
             // Leaving the bounds or falling below -4 returns the visitor to the start area facing
             // forward.
-            if (Mathf.Abs(safe.x) > 46 || safe.z < -36 || safe.z > 38 || safe.y < -4)
+            if (Mathf.Abs(position.x) > 46 || position.z < -36 || position.z > 38 || position.y < -4)
                 Teleport(new Vector3(0, .6f, -20), 0);
         }
 
