@@ -6,7 +6,7 @@ namespace Zalmevel.CentralHub {
 /// northern latitude limit, and one world unit is 512 pixels at zoom 0.
 /// </summary>
 public static class HubMapCamera {
-    const double LatitudeLimit = 85.05112878;
+    internal const double LatitudeLimit = 85.05112878;
 
     public static double X(double lon) => (lon + 180) / 360;
 

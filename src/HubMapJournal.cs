@@ -28,7 +28,7 @@ public sealed class HubMapJournal {
     /// and zoom 3..18. NaN and infinities fail every comparison and are refused.
     /// </summary>
     public static bool Valid(double lat, double lon, double zoom) =>
-        lat >= -85.05112878 && lat <= 85.05112878 && lon >= -180 && lon <= 180 && zoom >= 3 && zoom <= 18;
+        lat >= -HubMapCamera.LatitudeLimit && lat <= HubMapCamera.LatitudeLimit && lon >= -180 && lon <= 180 && zoom >= 3 && zoom <= 18;
 
     /// <summary>
     /// A missing or unreadable file gives the default view. A bad centre resets only the view,

@@ -1,7 +1,7 @@
 using System; using System.Collections; using System.Collections.Generic; using System.Diagnostics; using System.Globalization; using System.IO; using System.IO.Compression; using System.Linq; using System.Reflection; using System.Runtime.InteropServices; using System.Security.Cryptography; using System.Text; using System.Text.RegularExpressions; using System.Threading; using System.Threading.Tasks; using UnityEngine; using UnityEngine.EventSystems; using UnityEngine.Networking; using UnityEngine.UI; using Newtonsoft.Json; using Newtonsoft.Json.Linq; using UltimateClean; namespace Zalmevel.CentralHub { public sealed class HubNativeTileExplorer : MonoBehaviour, IBeginDragHandler,IDragHandler,IEndDragHandler,IScrollHandler,IPointerClickHandler,IPointerDownHandler {
 string revision = "live";
 string style;
-string selection = "{\"type\":\"FeatureCollection\",\"features\":[]}";
+string selection = HubNativeMapStyle.EmptySelection;
 public RawImage image; public Text loading,connection,position; public Action<JArray> SearchResults;
 public Action<string,string> SelectionChanged;
 public Action JournalChanged;
@@ -61,15 +61,15 @@ pixelRatio=Screen.height>=1400?2:1;session=new HubNativeTileSession(null,pixelRa
 journal.offlineRegionId=region.id;RebuildStyle();
 // Width uses east minus west, so a region crossing the antimeridian would give a negative span
 // here.
-var nativeWidth=(HubMapCamera.X(region.bounds.east)-HubMapCamera.X(region.bounds.west));
-var nativeHeight=(HubMapCamera.Y(region.bounds.south)-HubMapCamera.Y(region.bounds.north));
+var regionWidth=HubMapCamera.X(region.bounds.east)-HubMapCamera.X(region.bounds.west);
+var regionHeight=HubMapCamera.Y(region.bounds.south)-HubMapCamera.Y(region.bounds.north);
 // Picks the zoom at which the region's projected width and height both fit the render size at 512
 // pixels per world unit, minus 0.1 for a small margin. Example: a region spanning 1/512 of the
 // world across a 1024 pixel render gives log2(2) - 0.1 = 0.9.
-var nativeZoom=Math.Log(Math.Min(RenderWidth/(512.0*nativeWidth),RenderHeight/(512.0*nativeHeight)),2)-.1;
+var fitZoom=Math.Log(Math.Min(RenderWidth/(512.0*regionWidth),RenderHeight/(512.0*regionHeight)),2)-.1;
 GoTo((region.bounds.north+region.bounds.south)/2,
 (region.bounds.west+region.bounds.east)/2,
-Math.Min(region.maxZoom,nativeZoom));
+Math.Min(region.maxZoom,fitZoom));
 image.texture=null;image.color=HubTheme.Hex("F1E8D0");loading.text="Opening encrypted region…";
 }
 catch(Exception ex){Fail(ex.Message);}
@@ -113,10 +113,10 @@ RebuildStyle();opening=false;dirty=true;nextRefresh=Time.unscaledTime+60;
 }
 IEnumerator FetchStyle(){
 string stylePayload=null,areaPayload=null;
-using(var styleRequest=UnityWebRequest.Get("https://maps.zalmevel.example/osm/assets/zalmevel-outdoors-routes-20261106/outdoors-style-v3.json?v=detail-20261115-opacity30"))
+using(var styleRequest=UnityWebRequest.Get(HubMasterCartography.StyleUrl))
 {styleRequest.timeout=15;requests.Add(styleRequest);yield return styleRequest.SendWebRequest();requests.Remove(styleRequest);
 if(styleRequest.result==UnityWebRequest.Result.Success)stylePayload=styleRequest.downloadHandler.text;}
-using(var areaRequest=UnityWebRequest.Get("https://maps.zalmevel.example/osm/assets/zalmevel-outdoors-wisconsin-v7-20261108/areas.json"))
+using(var areaRequest=UnityWebRequest.Get(HubMasterCartography.AreasUrl))
 {areaRequest.timeout=15;requests.Add(areaRequest);yield return areaRequest.SendWebRequest();requests.Remove(areaRequest);
 if(areaRequest.result==UnityWebRequest.Result.Success)areaPayload=areaRequest.downloadHandler.text;}
 // The style is composed only when both downloads succeed; a malformed payload leaves the previous
@@ -155,13 +155,13 @@ if(OfflineRegion!=null)
 {
 // The saved-region outline is added to a parsed copy of the built style, so toggling night, roads,
 // trails or labels keeps the boundary layer.
-var restore=JObject.Parse(style);var b=OfflineRegion.bounds;
-restore["sources"]["hub-saved-boundary"]=new JObject{["type"]="geojson",
+var parsedStyle=JObject.Parse(style);var b=OfflineRegion.bounds;
+parsedStyle["sources"]["hub-saved-boundary"]=new JObject{["type"]="geojson",
 ["data"]=new JObject{["type"]="Feature",["properties"]=new JObject(),["geometry"]=new JObject{["type"]="LineString",
 ["coordinates"]=new JArray(new[]{new JArray(b.west,b.south),new JArray(b.east,b.south),new JArray(b.east,b.north),new JArray(b.west,b.north),new JArray(b.west,b.south)})}}};
-((JArray)restore["layers"]).Add(new JObject{["id"]="hub-offline-edge",["type"]="line",["source"]="hub-saved-boundary",
+((JArray)parsedStyle["layers"]).Add(new JObject{["id"]="hub-offline-edge",["type"]="line",["source"]="hub-saved-boundary",
 ["paint"]=new JObject{["line-color"]="#8b4930",["line-width"]=2,["line-dasharray"]=new JArray(3,2)}});
-style=restore.ToString(Formatting.None);
+style=parsedStyle.ToString(Formatting.None);
 }
 dirty=true;failed=false;SaveSoon();
 }
@@ -233,7 +233,7 @@ if(OfflineRegion!=null){lat=Math.Max(OfflineRegion.bounds.south,Math.Min(Offline
 zoom=Math.Min(OfflineRegion.maxZoom,zoom);}
 // 85.05112878 is the Web Mercator latitude limit; longitude goes through X and back to wrap it
 // into range, and zoom stays between 3 and 18.
-journal.lat=Math.Max(-85.05112878,Math.Min(85.05112878,lat));journal.lon=HubMapCamera.Longitude(HubMapCamera.X(lon));journal.zoom=Math.Max(3,Math.Min(18,zoom));Changed();
+journal.lat=Math.Max(-HubMapCamera.LatitudeLimit,Math.Min(HubMapCamera.LatitudeLimit,lat));journal.lon=HubMapCamera.Longitude(HubMapCamera.X(lon));journal.zoom=Math.Max(3,Math.Min(18,zoom));Changed();
 }
 public void Zoom(double delta) { ZoomAt(delta,Vector2.zero); }
 void ZoomAt(double delta,Vector2 offset){
@@ -319,7 +319,7 @@ catch(JsonException)
 SelectionChanged?.Invoke("Field notes","The feature details could not be read. Select another feature to retry.");
 }
 }
-public void ClearSelection(){selection="{\"type\":\"FeatureCollection\",\"features\":[]}";SelectedName=null;dirty=true;}
+public void ClearSelection(){selection=HubNativeMapStyle.EmptySelection;SelectedName=null;dirty=true;}
 public void PinView() {
 // New pins go to the front and only 24 are kept, so the oldest drop off once the limit is reached.
 var pins=journal.pins.ToList();pins.Insert(0,new HubMapPin {name=SelectedName ?? "Field view "+DateTime.Now.ToString("MMM d · HH:mm"),lat=journal.lat,lon=journal.lon,zoom=journal.zoom});

@@ -61,18 +61,18 @@ namespace Zalmevel.CentralHub
                         byte[] encrypted = encryptor.TransformFinalBlock(plain, 0, plain.Length);
                         // Layout: 4-byte header "NHE" plus version 1, 16-byte IV, ciphertext,
                         // 32-byte HMAC. A 100-byte plaintext pads to 112, giving 164 bytes.
-                        var sealed_ = new byte[4 + 16 + encrypted.Length + 32];
-                        sealed_[0] = (byte)'N';
-                        sealed_[1] = (byte)'H';
-                        sealed_[2] = (byte)'E';
-                        sealed_[3] = 1;
-                        Buffer.BlockCopy(aes.IV, 0, sealed_, 4, 16);
-                        Buffer.BlockCopy(encrypted, 0, sealed_, 20, encrypted.Length);
+                        var sealedBytes = new byte[4 + 16 + encrypted.Length + 32];
+                        sealedBytes[0] = (byte)'N';
+                        sealedBytes[1] = (byte)'H';
+                        sealedBytes[2] = (byte)'E';
+                        sealedBytes[3] = 1;
+                        Buffer.BlockCopy(aes.IV, 0, sealedBytes, 4, 16);
+                        Buffer.BlockCopy(encrypted, 0, sealedBytes, 20, encrypted.Length);
                         // The tag covers the header, IV and ciphertext, everything before the tag
                         // itself.
-                        Buffer.BlockCopy(Tag(key, identity, sealed_, sealed_.Length - 32), 0,
-                            sealed_, sealed_.Length - 32, 32);
-                        return sealed_;
+                        Buffer.BlockCopy(Tag(key, identity, sealedBytes, sealedBytes.Length - 32), 0,
+                            sealedBytes, sealedBytes.Length - 32, 32);
+                        return sealedBytes;
                     }
                 }
             }
@@ -119,10 +119,9 @@ namespace Zalmevel.CentralHub
 
         public static void Write(string path, byte[] plain, byte[] key, string identity)
         {
-            var sealed_ = Encrypt(plain, key, identity);
             // Writes to a temporary file, then replaces the target, so an interrupted write never
             // leaves a partial sealed file at the path.
-            File.WriteAllBytes(path + ".tmp", sealed_);
+            File.WriteAllBytes(path + ".tmp", Encrypt(plain, key, identity));
             if (File.Exists(path)) File.Replace(path + ".tmp", path, null);
             else File.Move(path + ".tmp", path);
         }

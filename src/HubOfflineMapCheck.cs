@@ -20,7 +20,7 @@ namespace Zalmevel.CentralHub
             Array.IndexOf(Environment.GetCommandLineArgs(), "--offline-map-reopen-check") >= 0;
         private HubNativeTileExplorer map;
         private string user;
-        private string name;
+        private string regionName;
         private int step;
         private float deadline;
 
@@ -57,8 +57,8 @@ namespace Zalmevel.CentralHub
                 user = GetComponentInParent<HubApp>().GetComponent<HubSignIn>().Username;
                 // The time suffix keeps names distinct between runs, because step 1 finds the
                 // region by name.
-                name = "Rhinelander offline check " + DateTime.Now.ToString("HHmmss");
-                map.DownloadArea(name, new HubMapBounds
+                regionName = "Rhinelander offline check " + DateTime.Now.ToString("HHmmss");
+                map.DownloadArea(regionName, new HubMapBounds
                 {
                     west = -89.44, east = -89.40, south = 45.62, north = 45.65,
                 }, 12, null);
@@ -70,7 +70,7 @@ namespace Zalmevel.CentralHub
             {
                 // A missing region after the downloader goes idle means the download failed; its
                 // status becomes the message.
-                var created = HubOfflineMaps.Regions(user).FirstOrDefault(x => x.name == name);
+                var created = HubOfflineMaps.Regions(user).FirstOrDefault(x => x.name == regionName);
                 if (created == null) { Record(false, map.Offline.Status); enabled = false; return; }
                 map.OpenRegion(created);
                 step = 2;

@@ -59,16 +59,16 @@ namespace Zalmevel.CentralHub
                 if (w >= e || s >= n) continue;
                 // Raster sources with 256-pixel tiles get one extra zoom level. A 256 tile at zoom
                 // z+1 covers what a 512 tile covers at z.
-                int r = (string)source["type"] == "raster" && (int?)source["tileSize"] == 256 ? 1 : 0;
-                for (int zoom = (int?)source["minzoom"] ?? 0, limit = Math.Min(maxZoom + r, (int?)source["maxzoom"] ?? 14); zoom <= limit; zoom++)
+                int extraZoom = (string)source["type"] == "raster" && (int?)source["tileSize"] == 256 ? 1 : 0;
+                for (int zoom = (int?)source["minzoom"] ?? 0, limit = Math.Min(maxZoom + extraZoom, (int?)source["maxzoom"] ?? 14); zoom <= limit; zoom++)
                 {
-                    int tiles2 = 1 << zoom;
+                    int gridSize = 1 << zoom;
                     // One extra tile is taken on each side and then clamped to the grid. At zoom 3
                     // the grid is 8 tiles wide, so indices stay within 0..7.
-                    var minX = Math.Max(0, (int)Math.Floor(HubMapCamera.X(w) * tiles2) - 1); var maxX = Math.Min(tiles2 - 1, (int)Math.Floor(HubMapCamera.X(e) * tiles2) + 1);
-                    var minY = Math.Max(0, (int)Math.Floor(HubMapCamera.Y(n) * tiles2) - 1); var maxY = Math.Min(tiles2 - 1, (int)Math.Floor(HubMapCamera.Y(s) * tiles2) + 1);
+                    var minX = Math.Max(0, (int)Math.Floor(HubMapCamera.X(w) * gridSize) - 1); var maxX = Math.Min(gridSize - 1, (int)Math.Floor(HubMapCamera.X(e) * gridSize) + 1);
+                    var minY = Math.Max(0, (int)Math.Floor(HubMapCamera.Y(n) * gridSize) - 1); var maxY = Math.Min(gridSize - 1, (int)Math.Floor(HubMapCamera.Y(s) * gridSize) + 1);
                     // TMS numbers rows from the bottom. At zoom 2, row y=0 becomes 3.
-                    for (int x = minX; x <= maxX; x++) for (int y = minY; y <= maxY; y++) Add(((string)tiles[0]).Replace("{z}", zoom.ToString()).Replace("{x}", x.ToString()).Replace("{y}", ((string)source["scheme"] == "tms" ? tiles2 - 1 - y : y).ToString()));
+                    for (int x = minX; x <= maxX; x++) for (int y = minY; y <= maxY; y++) Add(((string)tiles[0]).Replace("{z}", zoom.ToString()).Replace("{x}", x.ToString()).Replace("{y}", ((string)source["scheme"] == "tms" ? gridSize - 1 - y : y).ToString()));
                 }
             }
             // Both the standard sprite and the @2x sprite are fetched, each as a JSON and PNG

@@ -13,7 +13,7 @@ namespace Zalmevel.CentralHub
         [DllImport("Advapi32.dll", CharSet = CharSet.Unicode, SetLastError = true)] static extern bool CredWriteW(ref Credential c, uint flags);
         [DllImport("Advapi32.dll", CharSet = CharSet.Unicode, SetLastError = true)] static extern bool CredDeleteW(string target, uint type, uint flags);
         [DllImport("Advapi32.dll")] static extern void CredFree(IntPtr p);
-        static string Slot(string slot)
+        static string TargetName(string slot)
         {
             // The slot length is limited, so the prefixed target name stays within credential-name
             // limits.
@@ -22,7 +22,7 @@ namespace Zalmevel.CentralHub
         }
         public static byte[] Read(string slot)
         {
-            slot = Slot(slot);
+            slot = TargetName(slot);
             if (!CredReadW(slot, 1, 0, out var p)) return null;
             // Records larger than 4096 bytes are refused before any copy. That matches the cap on
             // writing.
@@ -33,7 +33,7 @@ namespace Zalmevel.CentralHub
         public static bool Write(string slot, byte[] bytes)
         {
             // Empty keys and keys over 4096 bytes are refused without any call to the OS.
-            slot = Slot(slot); if (bytes == null || bytes.Length == 0 || bytes.Length > 4096) return false;
+            slot = TargetName(slot); if (bytes == null || bytes.Length == 0 || bytes.Length > 4096) return false;
             var p = Marshal.AllocHGlobal(bytes.Length);
             try { Marshal.Copy(bytes, 0, p, bytes.Length);
                 // Type 1 is a generic credential. Persist 2 keeps it for this user on this machine
@@ -44,12 +44,12 @@ namespace Zalmevel.CentralHub
         }
         public static bool Delete(string slot)
         {
-            slot = Slot(slot);
+            slot = TargetName(slot);
             // Error 1168 means not found. Deleting a key that is already gone counts as success.
             return CredDeleteW(slot, 1, 0) || Marshal.GetLastWin32Error() == 1168;
         }
         [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
-        struct Credential { public uint flags, type; public string target, comment; public FT written; public uint length; public IntPtr blob; public uint persist, count; public IntPtr attributes; public string alias, user; }
-        struct FT { public uint lo, hi; }
+        struct Credential { public uint flags, type; public string target, comment; public FileTime written; public uint length; public IntPtr blob; public uint persist, count; public IntPtr attributes; public string alias, user; }
+        struct FileTime { public uint lo, hi; }
     }
 }

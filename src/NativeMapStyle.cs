@@ -31,10 +31,10 @@ namespace Zalmevel.CentralHub {
                     var value = (JObject)source.Value.DeepClone();
                     if (area != null) {
                         var package = areas[area];
-                        var override_ = package["sourceOverrides"]?[source.Name] as JObject;
+                        var overrides = package["sourceOverrides"]?[source.Name] as JObject;
                         // Override values replace fields of the cloned source one by one; fields
                         // without an override remain.
-                        if (override_ != null) foreach (var access in override_.Properties()) value[access.Name] = access.Value.DeepClone();
+                        if (overrides != null) foreach (var field in overrides.Properties()) value[field.Name] = field.Value.DeepClone();
                         // Bounds specific to the source win over the package bounds. If both are
                         // missing, DeepClone on null throws.
                         value["bounds"] = (package["sourceBounds"]?[source.Name] ?? package["bounds"]).DeepClone();
@@ -118,9 +118,9 @@ namespace Zalmevel.CentralHub {
                 // comparison. It is replaced so off-road also matches type code 0x07, which the
                 // base mapping classes as unknown.
                 if (offroad) filter[2] = JArray.Parse("[\"any\",[\"==\",[\"get\",\"route_kind\"],\"offroad\"],[\"in\",[\"get\",\"type_code\"],[\"literal\",[\"0x0a\",\"0x07\"]]]]");
-                foreach (var score in new[] { "NO ATV", "NO UTV", "NOT ATV", "NON-MOTORIZED", "NON MOTORIZED",
+                foreach (var exclusion in new[] { "NO ATV", "NO UTV", "NOT ATV", "NON-MOTORIZED", "NON MOTORIZED",
                         "HIKING ONLY", "SNOWMOBILE ONLY", "MOTORCYCLE ONLY", "CYCLE ONLY", "MCCCT" })
-                    filter.Add(new JArray("!", new JArray("in", score, new JArray("upcase", new JArray("coalesce", new JArray("get", "name"), "")))));
+                    filter.Add(new JArray("!", new JArray("in", exclusion, new JArray("upcase", new JArray("coalesce", new JArray("get", "name"), "")))));
                 var casing = (JObject)vector.DeepClone();
                 casing["id"] = (string)vector["id"] + "-casing";
                 casing["paint"]["line-color"] = offroad ? "#ff3038" : "#51472c";
@@ -227,8 +227,8 @@ namespace Zalmevel.CentralHub {
 
             foreach (var layer in layers.OfType<JObject>()) {
                 if (night) {
-                    if (layer["metadata"]?["zalmevel:night-paint"] is JObject np)
-                        layer["paint"] = np.DeepClone();
+                    if (layer["metadata"]?["zalmevel:night-paint"] is JObject nightPaint)
+                        layer["paint"] = nightPaint.DeepClone();
                 }
 
                 // This runs after the metadata night paint, so these fixed colours override it for
@@ -273,7 +273,7 @@ namespace Zalmevel.CentralHub {
             // An explicit route_kind wins. Otherwise the type code maps to offroad, onroad or
             // unknown. Unknown matches neither layer, so such features stay hidden unless Routes
             // widens the filter.
-            var needed = JArray.Parse(
+            var routeKind = JArray.Parse(
                 "[\"coalesce\",[\"get\",\"route_kind\"],[\"match\",[\"get\",\"type_code\"]," +
                 "\"0x0a\",\"offroad\",[\"0x03\",\"0x05\",\"0x08\",\"0x09\",\"0x0b\",\"0x0f\"],\"onroad\",\"unknown\"]]");
             foreach (var route in new[] { ("onroad", roads, "#dd65a2"), ("offroad", trails, "#f5d328") }) {
@@ -281,7 +281,7 @@ namespace Zalmevel.CentralHub {
                     ["id"] = "hub-" + route.Item1, ["type"] = "line", ["source"] = "hub-riding",
                     ["source-layer"] = "garmin",
                     ["filter"] = new JArray("all", new JArray("==", new JArray("geometry-type"), "LineString"),
-                        new JArray("==", needed.DeepClone(), route.Item1)),
+                        new JArray("==", routeKind.DeepClone(), route.Item1)),
                     ["layout"] = new JObject {
                         ["visibility"] = route.Item2 ? "visible" : "none",
                         ["line-cap"] = "round", ["line-join"] = "round" },
