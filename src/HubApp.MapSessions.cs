@@ -99,8 +99,7 @@ namespace Zalmevel.CentralHub
             background.transform.SetAsFirstSibling(); background.raycastTarget = false;
             var explorer = screen.gameObject.AddComponent<VillageExplorer>();
 
-            var header = Flat(screen, "Village header", 24, 22, desktopWidth - 48, 90, new Color(.08f, .14f, .12f, .89f));
-            var headerRect = header.rectTransform;
+            var headerRect = Flat(screen, "Village header", 24, 22, desktopWidth - 48, 90, new Color(.08f, .14f, .12f, .89f)).rectTransform;
             var mark = Rect(headerRect, "Official ZALMEVEL logo", 20, 17, 150, 42).gameObject.AddComponent<RawImage>();
             mark.texture = Resources.Load<Texture2D>("Brand/zalmevel-white"); mark.raycastTarget = false;
             explorer.location = Label(headerRect, "ZALMEVEL / LAKESIDE VILLAGE", 197, 15, desktopWidth - 770, 32, 22, ivory, true);
@@ -215,7 +214,7 @@ namespace Zalmevel.CentralHub
             internal void RestoreMap() { mode(false); }
             internal void CloseMapEditing() { mode(false); }
             internal void BackOrClose() { if (map.SelectingArea) map.CancelArea(); else if (owner.mapsFullWindow) mode(false); }
-            internal void SetSelectMode() { map.CancelArea(); mode(!owner.mapsFullWindow); }
+            internal void ToggleFullWindow() { map.CancelArea(); mode(!owner.mapsFullWindow); }
             internal void ToggleRoads(bool v) { journal.roads = v; map.RebuildStyle(); }
             internal void ToggleTrails(bool v) { journal.trails = v; map.RebuildStyle(); }
             internal void ToggleLabels(bool v) { journal.labels = v; map.RebuildStyle(); }
@@ -361,7 +360,7 @@ namespace Zalmevel.CentralHub
                 }
                 overlay.gameObject.SetActive(true); overlay.SetAsLastSibling();
             }
-            Action lx;
+            Action toggleDetail;
             /// <summary>
             /// The detail level cycles 12 → 14 → 16 → 12. Any other value resets to 12.
             /// </summary>
@@ -371,8 +370,8 @@ namespace Zalmevel.CentralHub
                 selected = bounds; heading.text = "Save this part of the map"; BuildBody();
                 owner.Label(content, "REGION NAME", 10, 8, 610, 24, 12, ink, true);
                 var nameBox = owner.Flat(content, "Offline region name", 10, 40, 625, 42, new Color(1, 1, 1, .5f));
-                var nameField = nameBox.rectTransform.gameObject.AddComponent<InputField>();
-                nameField.targetGraphic = nameBox.rectTransform.GetComponent<Image>(); nameField.targetGraphic.raycastTarget = true;
+                var nameField = nameBox.gameObject.AddComponent<InputField>();
+                nameField.targetGraphic = nameBox; nameField.targetGraphic.raycastTarget = true;
                 nameField.textComponent = owner.Label(nameBox.rectTransform, "", 10, 4, 603, 34, 20, ink); nameField.textComponent.supportRichText = false;
                 nameField.characterLimit = 60;
                 // The default name uses the local date, for example "Field region · Mar 4". The
@@ -391,7 +390,7 @@ namespace Zalmevel.CentralHub
                     try { var plan = map.EstimateArea(selected, detail); estimate.text = plan.urls.Count.ToString("N0") + " resources · estimated " + (plan.EstimatedBytes / 1048576d).ToString("F0") + " MB\nActual size varies. Roads, terrain, contours, symbols and labels are included.\n30-day offline account access renews when you connect."; if (download != null) download.interactable = !map.Offline.Busy; }
                     catch (Exception ex) { estimate.text = ex.Message; if (download != null) download.interactable = false; } };
                 // The toggle delegate is created once and reused across prompts.
-                owner.PaperMenuButton(content, "Offline region detail", "Change detail", 407, 151, 228, 37, lx ?? (lx = ToggleDetailLevel), ink);
+                owner.PaperMenuButton(content, "Offline region detail", "Change detail", 407, 151, 228, 37, toggleDetail ?? (toggleDetail = ToggleDetailLevel), ink);
                 // Starting the download returns straight to the saved-regions list.
                 download = owner.PaperMenuButton(content, "Download encrypted region", "Download encrypted region", 10, 337, 616, 44, () => { map.DownloadArea(nameField.text, selected, detail, null); showRegions(); }, ink);
                 refreshEstimate();

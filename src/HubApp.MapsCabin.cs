@@ -226,7 +226,6 @@ public sealed partial class HubApp : MonoBehaviour
         topBar.offsetMin = new Vector2(0, -65); topBar.offsetMax = Vector2.zero;
         Button fullToggle = PaperMenuButton(screen, "Full window map", "Full window  ↗", 0, 119, 176, 40, () => {}, ivory);
         Right(fullToggle.transform as RectTransform, 206, 119);
-        RectTransform zoom = null;
         FieldMapSession session = new FieldMapSession { owner = this, view = viewFrame, full = fullWindowLayer, border = border, fullControls = fullWindowControls, map = mapDisplay, journal = journal, ink = ink };
         // Switching views re-homes the map each time, so a pan or zoom made in one view does not
         // carry into the other.
@@ -260,7 +259,7 @@ public sealed partial class HubApp : MonoBehaviour
         Right(PaperMenuButton(fullWindowControls, "Full window home", "Northwoods", 0, 12, 150, 40, mapDisplay.Home, ivory).transform as RectTransform, 335, 12);
         Right(PaperMenuButton(fullWindowControls, "Exit full window map", "Exit full window  ↙", 0, 12, 190, 40, session.RestoreMap, ivory).transform as RectTransform, 210, 12);
         HubMapWindowKeys keys = fullWindowLayer.gameObject.AddComponent<HubMapWindowKeys>();
-        keys.Exit = session.BackOrClose; keys.Toggle = session.SetSelectMode;
+        keys.Exit = session.BackOrClose; keys.Toggle = session.ToggleFullWindow;
         MapLayerSwitch(journalNotebook, "Mapped roads", 174, journal.roads, HubTheme.Hex("C03F83"), session.ToggleRoads);
         MapLayerSwitch(journalNotebook, "Trail corridors", 222, journal.trails, HubTheme.Hex("B59119"), session.ToggleTrails);
         MapLayerSwitch(journalNotebook, "Place / road names", 270, journal.labels, ink, session.ToggleLabels);
@@ -274,8 +273,7 @@ public sealed partial class HubApp : MonoBehaviour
         InputField input = searchRow.gameObject.AddComponent<InputField>();
         Text typedText = Label(searchRow, "", 14, 3, 610, 34, 18, ink); typedText.supportRichText = false;
         input.textComponent = typedText; input.targetGraphic = searchRow.GetComponent<Image>(); input.targetGraphic.raycastTarget = true; input.characterLimit = 150;
-        Text searchPlaceholder = Label(searchRow, "Search Wisconsin places, streets, or coordinates…", 14, 3, 610, 34, 16, HubTheme.Hex("756D5B"));
-        input.placeholder = searchPlaceholder;
+        input.placeholder = Label(searchRow, "Search Wisconsin places, streets, or coordinates…", 14, 3, 610, 34, 16, HubTheme.Hex("756D5B"));
         session.input = input; input.onEndEdit.AddListener(session.SearchFromField);
         PaperMenuButton(screen, "Find map place", "Find", 1012, 119, 85, 40, session.SearchButton, ivory);
         RectTransform footer = Flat(screen, "Map cabin footer", 0, 809, 1440, 91, new Color(.06f, .09f, .07f, .91f)).rectTransform;
@@ -285,7 +283,7 @@ public sealed partial class HubApp : MonoBehaviour
         mapDisplay.connection.supportRichText = false;
         mapDisplay.position = Label(footer, "", 33, 46, 900, 22, 12, ivory, false);
         Label(footer, "© OpenStreetMap contributors · Protomaps · ZALMEVEL / VVMapping · USGS · ESA WorldCover/Copernicus · USDA FS", 595, 48, 800, 22, 11, ivory, false);
-        zoom = Rect(viewFrame, "Map zoom controls", 0, 15, 47, 113); Right(zoom, 62, 15); session.zoom = zoom;
+        RectTransform zoom = Rect(viewFrame, "Map zoom controls", 0, 15, 47, 113); Right(zoom, 62, 15); session.zoom = zoom;
         MapTool(zoom, "Map zoom in", "+", 0, 0, 47, 44, session.ZoomIn); MapTool(zoom, "Map zoom out", "−", 0, 49, 47, 44, session.ZoomOut);
         MapDestinationMarker liveMarker = Rect(viewFrame, "Map loading compass", 20, 135, 38, 38).gameObject
             .AddComponent<MapDestinationMarker>();
@@ -309,9 +307,8 @@ public sealed partial class HubApp : MonoBehaviour
         choiceScroll.viewport = results; choiceScroll.horizontal = false;
         choiceScroll.vertical = true; choiceScroll.movementType = ScrollRect.MovementType.Clamped;
         choiceScroll.scrollSensitivity = 28;
-        RectTransform choices = null;
         session.note = drawer; session.noteTitle = noteTitle; session.noteBody = noteText;
-        session.results = results; session.resultScroll = choiceScroll; session.choices = choices;
+        session.results = results; session.resultScroll = choiceScroll;
         mapDisplay.SelectionChanged = session.OpenNote;
         mapDisplay.SearchResults = session.ShowPlaceChoices;
         Button pinsButton = PaperMenuButton(screen, "Map saved pins", "Pinned views", 0, 779, 177, 30, () => {}, ivory);

@@ -11,7 +11,7 @@ namespace Zalmevel.CentralHub
     {
         void MapLayerSwitch(Transform parent, string name, float y, bool on, Color color, Action<bool> changed)
         {
-            var control = (RectTransform)Flat(parent, "Map layer " + name, 18, y, 224, 41, new Color(0, 0, 0, 0)).rectTransform;
+            var control = Flat(parent, "Map layer " + name, 18, y, 224, 41, new Color(0, 0, 0, 0)).rectTransform;
             control.GetComponent<Image>().raycastTarget = true;
             var toggleImage = PackControl(theme.toggleControl, control, name + " switch", 3, 6, 29, 29);
             Vector2 size = ((RectTransform)theme.toggleControl.transform).sizeDelta;
@@ -60,7 +60,7 @@ namespace Zalmevel.CentralHub
             scrim.color = new Color(0, 0, 0, 0.5f);
             scrim.raycastTarget = true;
 
-            var page = (RectTransform)Flat(overlay, "Offline field folio", 0, 0, 700, 710, paper).rectTransform;
+            var page = Flat(overlay, "Offline field folio", 0, 0, 700, 710, paper).rectTransform;
             page.anchorMin = page.anchorMax = new Vector2(.5f, .5f);
             page.pivot = new Vector2(.5f, .5f);
             page.anchoredPosition = Vector2.zero;
@@ -76,8 +76,8 @@ namespace Zalmevel.CentralHub
             // Status text can include exception and file messages, so rich-text tags in it are
             // shown as typed rather than parsed.
             status.supportRichText = false;
-            RectTransform progressRail = (RectTransform)Flat(page, "Region download progress rail", 28, 648, 640, 4, new Color(.25f, .3f, .2f, .15f)).rectTransform;
-            RectTransform progressFill = (RectTransform)Flat(progressRail, "Region download progress", 0, 0, 0, 4, HubTheme.Hex("8B4930")).rectTransform;
+            RectTransform progressRail = Flat(page, "Region download progress rail", 28, 648, 640, 4, new Color(.25f, .3f, .2f, .15f)).rectTransform;
+            RectTransform progressFill = Flat(progressRail, "Region download progress", 0, 0, 0, 4, HubTheme.Hex("8B4930")).rectTransform;
             var folio = new OfflineMapUi { overlay = overlay, status = status, heading = heading, ink = ink, map = map, owner = this };
             PaperMenuButton(page, "Cancel region download", "Cancel download", 28, 666, 200, 31, map.Offline.Cancel, ink);
             PaperMenuButton(page, "Clean partial regions", "Clean partials", 238, 666, 180, 31, () => folio.CleanPartials(), ink);
@@ -97,10 +97,7 @@ namespace Zalmevel.CentralHub
             scroll.scrollSensitivity = 30;
             scroll.movementType = ScrollRect.MovementType.Clamped;
 
-            RectTransform content = null;
-            RectTransform selected = null;
-            int detail = 14;
-            folio.body = body; folio.scroll = scroll; folio.detail = detail;
+            folio.body = body; folio.scroll = scroll; folio.detail = 14;
             Action showRegions = folio.showRegions = folio.ShowRegions;
             Action refreshEstimate = () => folio.refreshEstimate?.Invoke();
             // Runs when the user finishes dragging an area: the folio asks for a name and detail.
@@ -119,8 +116,7 @@ namespace Zalmevel.CentralHub
             {
                 overlay.gameObject.SetActive(true);
                 showRegions();
-                // refreshEstimate may still be null here, so it is checked before the call.
-                if (refreshEstimate != null) refreshEstimate();
+                refreshEstimate();
             }, ivory);
             var binding = overlay.gameObject.AddComponent<HubOfflineFolioBinding>();
             binding.manager = map.Offline;
@@ -170,7 +166,7 @@ namespace Zalmevel.CentralHub
             pageArt.texture = Resources.Load<Texture2D>("Artwork/scrapbook-hd");
             pageArt.raycastTarget = false;
             book.gameObject.AddComponent<ScrapbookPageTurn>();
-            var titlePaper = (RectTransform)Flat(book, "Memory title", 60, 28, 660, 68, new Color(1, 1, 1, .12f)).rectTransform;
+            var titlePaper = Flat(book, "Memory title", 60, 28, 660, 68, new Color(1, 1, 1, .12f)).rectTransform;
             var titleInput = titlePaper.gameObject.AddComponent<InputField>();
             var titleText = Label(titlePaper, memory.title, 8, 0, 644, 68, 34, ink, false);
             titleText.font = ScrapbookFont(true);
@@ -222,7 +218,7 @@ namespace Zalmevel.CentralHub
                 Label(itemLayer, "Add photos and movies to this page, then arrange them your way.", 35, 140, 680, 80, 22, ink, false).font = ScrapbookFont(false);
                 firstMediaButton = PaperMenuButton(itemLayer, "Enlarge memory photo", "+ Add photos / movies", 35, 245, 440, 48, PickMemoryPhotos, ink);
             }
-            var notePaper = (RectTransform)Flat(book, "Memory note", 680, 535, 550, 67, new Color(1, 1, .94f, .25f)).rectTransform;
+            var notePaper = Flat(book, "Memory note", 680, 535, 550, 67, new Color(1, 1, .94f, .25f)).rectTransform;
             var input = notePaper.gameObject.AddComponent<InputField>();
             Text noteText = Label(notePaper, "", 10, 5, 530, 57, 19, ink, false);
             noteText.font = ScrapbookFont(false);
@@ -259,11 +255,11 @@ namespace Zalmevel.CentralHub
             // With one page, turning would only wrap back to the same page, so both arrows are
             // disabled.
             previous.interactable = next.interactable = MemoryCount > 1;
-            var dots = Rect(screen, "Page number plaque", 620, 730, 200, 43).gameObject.AddComponent<RawImage>();
-            dots.texture = Resources.Load<Texture2D>("Artwork/scrapbook-hd");
-            dots.uvRect = new Rect(.12f, .40f, .25f, .18f);
-            dots.raycastTarget = false;
-            Text pageNumber = Label(dots.transform, "Page " + (page + 1) + " of " + MemoryCount, 10, 0, 180, 43, 22, ink, true);
+            var plaque = Rect(screen, "Page number plaque", 620, 730, 200, 43).gameObject.AddComponent<RawImage>();
+            plaque.texture = Resources.Load<Texture2D>("Artwork/scrapbook-hd");
+            plaque.uvRect = new Rect(.12f, .40f, .25f, .18f);
+            plaque.raycastTarget = false;
+            Text pageNumber = Label(plaque.transform, "Page " + (page + 1) + " of " + MemoryCount, 10, 0, 180, 43, 22, ink, true);
             pageNumber.alignment = TextAnchor.MiddleCenter;
             PaperMenuButton(screen, "Close trip book", "All trip books", 55, 90, 230, 38, () =>
             {
@@ -434,7 +430,6 @@ namespace Zalmevel.CentralHub
                     if (status != null) status.text = "Adding memories… " + count;
                     // Yields after each file so the status counter repaints between items.
                     yield return null;
-                    imported = null;
                 }
                 if (count > 0)
                 {

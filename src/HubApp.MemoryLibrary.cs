@@ -46,8 +46,8 @@ namespace Zalmevel.CentralHub {
         void OpenMemoryMovie(RectTransform overlay, MemoryMedia item) {
             Label(overlay, item.caption, 80,30,1000,55,32,ivory,true);
             // The movie is its own frame. No hidden cover may capture play/close.
-            var screen = Flat(overlay, "Movie screen", 80,110,1280,620,Color.black);
-            var image = Rect(screen.rectTransform, "Movie picture", 0,0,1280,620)
+            var movieScreen = Flat(overlay, "Movie screen", 80,110,1280,620,Color.black);
+            var image = Rect(movieScreen.rectTransform, "Movie picture", 0,0,1280,620)
                 .gameObject.AddComponent<RawImage>();
             // The picture ignores raycasts so clicks reach the play and close buttons.
             image.raycastTarget = false;
@@ -163,13 +163,11 @@ namespace Zalmevel.CentralHub {
             var nameField = Flat(panel, "Trip book name", 45,330,260,57, new Color(1,1,1,.65f));
             var rt = nameField.rectTransform;
             var input = rt.gameObject.AddComponent<InputField>();
-            var txt = Label(rt, "", 10,5,240,47,22,dark);
-            input.textComponent = txt;
-            input.targetGraphic = rt.GetComponent<Image>();
+            input.textComponent = Label(rt, "", 10,5,240,47,22,dark);
+            input.targetGraphic = nameField;
             input.targetGraphic.raycastTarget = true;
             input.characterLimit = 64;
-            var hint = Label(rt, "Name your trip…", 10,5,240,47,18,HubTheme.Hex("586052"));
-            input.placeholder = hint;
+            input.placeholder = Label(rt, "Name your trip…", 10,5,240,47,18,HubTheme.Hex("586052"));
             var create = PaperMenuButton(panel, "Create trip book", "+ Create trip book",
                 45,410,260,54, delegate { CreateMemoryBook(input.text); }, dark);
             create.interactable = false;
@@ -257,16 +255,16 @@ namespace Zalmevel.CentralHub {
             darkness.alpha=0;
             var stage=Rect(screen,"Scrapbook pickup",source.anchoredPosition.x,
                 -source.anchoredPosition.y,source.sizeDelta.x,source.sizeDelta.y);
-            Func<string,Texture2D,Rect,RectTransform> page=delegate(string n,Texture2D st,Rect u){
-                var f=Rect(stage,n,0,0,1,1);
-                f.anchorMin=new Vector2(0,0); f.anchorMax=new Vector2(1,1);
+            Func<string,Texture2D,Rect,RectTransform> pageLayer=delegate(string n,Texture2D texture,Rect uv){
+                var layer=Rect(stage,n,0,0,1,1);
+                layer.anchorMin=new Vector2(0,0); layer.anchorMax=new Vector2(1,1);
                 // A pivot on the left edge makes the pages turn around the spine.
-                f.pivot=new Vector2(0,.5f); f.offsetMin=f.offsetMax=Vector2.zero;
-                var r=f.gameObject.AddComponent<RawImage>();
-                r.texture=st; r.uvRect=u; r.raycastTarget=false; return f; };
+                layer.pivot=new Vector2(0,.5f); layer.offsetMin=layer.offsetMax=Vector2.zero;
+                var image=layer.gameObject.AddComponent<RawImage>();
+                image.texture=texture; image.uvRect=uv; image.raycastTarget=false; return layer; };
             var outer=Resources.Load<Texture2D>("Artwork/scrapbook-hd");
-            var reveal=page("Uncovered pages",outer,new Rect(.5f,0,.5f,1));
-            var cover=page("Leather cover hinge",
+            var reveal=pageLayer("Uncovered pages",outer,new Rect(.5f,0,.5f,1));
+            var cover=pageLayer("Leather cover hinge",
                 Resources.Load<Texture2D>("Artwork/closed-trip-book"),new Rect(0,0,1,1));
             var coverText=Label(cover,book.title,65,80,177,70,25,HubTheme.Hex("354237"),true);
             coverText.alignment=TextAnchor.MiddleCenter;
@@ -281,7 +279,7 @@ namespace Zalmevel.CentralHub {
             coverMark.rectTransform.anchorMax=new Vector2(.74f,.31f);
             coverMark.rectTransform.offsetMin=coverMark.rectTransform.offsetMax=Vector2.zero;
             // A negative uv width mirrors the left half of the texture for the back of the cover.
-            var insideCover=page("Inside cover hinge",outer,new Rect(.5f,0,-.5f,1));
+            var insideCover=pageLayer("Inside cover hinge",outer,new Rect(.5f,0,-.5f,1));
             insideCover.gameObject.SetActive(false);
             var opening=screen.gameObject.AddComponent<ScrapbookOpening>();
             opening.pageScale=state.personalMemories.Exists(
@@ -383,15 +381,15 @@ namespace Zalmevel.CentralHub {
                 x,y+37,700,30,16,theme.muted);
             var switchControl = PackControl(theme.switchControl,parent,
                 "Reduced motion switch",x+740,y+4,160,50);
-            var game=switchControl.GetComponent<UltimateClean.Switch>();
+            var motionSwitch=switchControl.GetComponent<UltimateClean.Switch>();
             // Toggle only when the switch and the saved setting differ, so the control matches the
             // setting without flipping it twice.
-            if (game.IsToggled()!=state.reducedMotion) game.Toggle();
+            if (motionSwitch.IsToggled()!=state.reducedMotion) motionSwitch.Toggle();
             var value=Label(parent,state.reducedMotion?"On":"Off",x+940,y,70,50,18,theme.text);
             // Each change saves right away and re-applies motion settings on the next frame.
-            game.OnSwitchChange += (bool signal) => {
-                state.reducedMotion=signal;
-                value.text=signal?"On":"Off";
+            motionSwitch.OnSwitchChange += (bool reduced) => {
+                state.reducedMotion=reduced;
+                value.text=reduced?"On":"Off";
                 Save(); StartCoroutine(ApplyMotionNextFrame());
             };
             StartCoroutine(SettleSwitch(switchControl.GetComponent<Animator>()));

@@ -84,9 +84,9 @@ public sealed partial class HubApp : MonoBehaviour {
   // cannot commit twice.
   scrapbookItem.changed=()=>{if(before!=null)CommitBook(bookId,before);before=null;};
   scrapbookItem.Apply();
-  var button=MediaPhoto(frame,item,12,12,item.width-24,item.height-70);
-  button.rectTransform.anchorMin=Vector2.zero;button.rectTransform.anchorMax=Vector2.one;
-  button.rectTransform.offsetMin=new(12,58);button.rectTransform.offsetMax=new(-12,-12);
+  var photo=MediaPhoto(frame,item,12,12,item.width-24,item.height-70);
+  photo.rectTransform.anchorMin=Vector2.zero;photo.rectTransform.anchorMax=Vector2.one;
+  photo.rectTransform.offsetMin=new(12,58);photo.rectTransform.offsetMax=new(-12,-12);
   var captionFrame=Flat(frame,"Caption "+item.id,10,0,item.width-48,42,new(1,1,1,.08f)).rectTransform;
   captionFrame.anchorMin=new(0,0);captionFrame.anchorMax=new(1,0);captionFrame.pivot=new(0,0);
   captionFrame.offsetMin=new(10,8);captionFrame.offsetMax=new(-36,50);
@@ -109,7 +109,7 @@ public sealed partial class HubApp : MonoBehaviour {
   arrange.targetGraphic.color=new(.07f,.12f,.09f,.94f);
   // Resize affordance in the lower-right corner.
   var handle=Flat(frame,"Resize "+item.id,0,0,32,32,HubTheme.Hex("355B45")).rectTransform;
-  RectTransform handleTransform=handle;handleTransform.anchorMax=handleTransform.anchorMin=new Vector2(1,0);
+  handle.anchorMax=handle.anchorMin=new Vector2(1,0);
   handle.pivot=new Vector2(1,0);handle.anchoredPosition=new Vector2(-3,3);handle.GetComponent<Image>().raycastTarget=true;
   Label(handle,"↘",0,0,32,32,24,ivory,true).alignment=TextAnchor.MiddleCenter;
   handle.gameObject.AddComponent<ScrapbookResizeHandle>().owner=scrapbookItem;
@@ -292,7 +292,7 @@ public sealed partial class HubApp : MonoBehaviour {
   bool ready=updates.State==HubUpdateState.Ready,available=updates.State==HubUpdateState.Available,busy=updates.State==HubUpdateState.Downloading||updates.State==HubUpdateState.Verifying;
   updateTitle.text=ready?"Your update is ready.":available||busy?"A new adventure awaits.":"Central Hub updates";
   updateStatus.text=updates.Status;
-  updateNotes.text="Installed 0.1.17-preview.1"+(updates.Release==null?"":"\nNew version "+updates.Release.version+"\n\n"+updates.Release.title);
+  updateNotes.text="Installed "+HubBuildInfo.ReleaseVersion+(updates.Release==null?"":"\nNew version "+updates.Release.version+"\n\n"+updates.Release.title);
   primaryUpdateText.text=ready?"Install and restart":available?"OK":"Check for updates";primaryUpdate.interactable=!updates.Busy;
   cancelUpdate.gameObject.SetActive(updates.State==HubUpdateState.Downloading);
   secondaryUpdateText.text=available?"Remind me next time":busy?"Continue using the app":"Later";
