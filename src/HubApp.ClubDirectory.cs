@@ -122,7 +122,7 @@ private void ClubDirectory()
             // The list is at least 286 tall and grows by 33 per club. For example, 12 clubs give
             // 396, which allows scrolling.
             var list=NewsScroll(popup,"Cluster club choices",12,50,352,286);list.sizeDelta=new Vector2(352,Mathf.Max(286,clubs.Length*33));
-            int row=0;foreach(var club in clubs.OrderBy(c=>c.name)){var selected=club;DirectoryButton(list,"Cluster club "+club.id,club.name,0,row++*33,350,30,()=>{Destroy(popup.gameObject);open(selected,0);},false,false);}
+            int row=0;foreach(var club in clubs.OrderBy(c=>c.name)){DirectoryButton(list,"Cluster club "+club.id,club.name,0,row++*33,350,30,()=>{Destroy(popup.gameObject);open(club,0);},false,false);}
         };
         renderBook=()=>{
             // If the club has left the list, the book closes instead of showing stale data. The

@@ -113,21 +113,21 @@ namespace Zalmevel.CentralHub
         private void NewsPhoto(Transform p, HubClubs service, HubClub club, float x, float y, float w, float h, Action click = null)
         {
             var frame = Rect(p, "Club public photo " + club.id, x, y, w, h);
-            var ui = frame.gameObject.AddComponent<RawImage>();
-            ui.color = HubTheme.Hex("D8D8C5");
+            var photo = frame.gameObject.AddComponent<RawImage>();
+            photo.color = HubTheme.Hex("D8D8C5");
             // Only a clickable photo catches raycasts, so a plain photo does not block scrolling
             // of the panel underneath.
-            ui.raycastTarget = click != null;
+            photo.raycastTarget = click != null;
 
             NewsText(frame, club.name, 12, 12, w - 24, h - 24, 17, true, newsMuted);
             if (click != null)
             {
                 var openClub = frame.gameObject.AddComponent<Button>();
-                openClub.targetGraphic = ui;
+                openClub.targetGraphic = photo;
                 openClub.onClick.AddListener(() => click());
             }
             var picture = frame.gameObject.AddComponent<HubClubProfilePicture>();
-            picture.image = ui;
+            picture.image = photo;
             // Cover art is requested only for a signed-in account; otherwise the grey frame with
             // the club name stays.
             if (account.Username != null)
@@ -168,8 +168,7 @@ namespace Zalmevel.CentralHub
             // centred over the marker.
             var name = NewsText(pin, club.name, -68, -30, 166, 25, 12);
             name.alignment = TextAnchor.MiddleCenter;
-            var nameOutline = name.gameObject.AddComponent<Outline>();
-            nameOutline.effectColor = newsPaper;
+            name.gameObject.AddComponent<Outline>().effectColor = newsPaper;
             // The name label starts hidden; the hover component is handed it as its label.
             name.gameObject.SetActive(false);
             var hover = pin.gameObject.AddComponent<HubClubPinHover>();
@@ -330,8 +329,7 @@ namespace Zalmevel.CentralHub
             // after focus.
             colors.selectedColor = colors.highlightedColor;
             button.colors = colors;
-            var label = NewsText(rect, caption, 8, 3, w - 16, h - 6, 13, false, selected || dark ? ivory : newsInk);
-            label.alignment = TextAnchor.MiddleCenter;
+            NewsText(rect, caption, 8, 3, w - 16, h - 6, 13, false, selected || dark ? ivory : newsInk).alignment = TextAnchor.MiddleCenter;
             if (dark || selected)
             {
                 var o = rect.gameObject.AddComponent<Outline>();
@@ -349,9 +347,9 @@ namespace Zalmevel.CentralHub
             var rect = Flat(p, name, x, y, w, 30, directoryWhite).rectTransform;
             var image = rect.GetComponent<Image>();
             image.raycastTarget = true;
-            var template = rect.gameObject.AddComponent<Outline>();
-            template.effectColor = new Color(.18f, .25f, .2f, .24f);
-            template.effectDistance = new Vector2(1, -1);
+            var outline = rect.gameObject.AddComponent<Outline>();
+            outline.effectColor = new Color(.18f, .25f, .2f, .24f);
+            outline.effectDistance = new Vector2(1, -1);
             // Dropdown is added after the caption and arrow labels exist, and the template is
             // assigned before options are added.
             var d = rect.gameObject.AddComponent<Dropdown>();
@@ -381,8 +379,7 @@ namespace Zalmevel.CentralHub
             var toggle = item.gameObject.AddComponent<Toggle>();
             toggle.targetGraphic = itemImage;
             toggle.isOn = false;
-            var check = NewsText(item, "✓", 7, 3, 18, 24, 14);
-            toggle.graphic = check;
+            toggle.graphic = NewsText(item, "✓", 7, 3, 18, 24, 14);
             d.itemText = NewsText(item, "", 28, 5, w - 34, 21, 13);
             d.template = panel;
             panel.gameObject.SetActive(false);

@@ -220,7 +220,7 @@ namespace Zalmevel.CentralHub
             var expedition = Rect(screen, "Folding expedition map", 720, 450, 1080, 650); expedition.pivot = new Vector2(.5f, .5f);
             var contactShadow = Rect(expedition, "Paper contact shadow", 8, 12, 1080, 650).gameObject.AddComponent<PaperContactShadow>();
             contactShadow.color = new Color(0, 0, 0, .30f); contactShadow.raycastTarget = false;
-            var hinges = new RectTransform[3]; var printed = new RectTransform[3]; var faces = new GameObject[3]; var covers = new GameObject[3];
+            var hinges = new RectTransform[3]; var faces = new GameObject[3]; var covers = new GameObject[3];
             hinges[1] = Rect(expedition, "Centre map panel", 360, 0, 360, 650);
             // The left hinge sits at x 360 with its pivot on its right edge, so it folds about the
             // edge it shares with the centre panel.
@@ -236,7 +236,7 @@ namespace Zalmevel.CentralHub
                 image.texture = Resources.Load<Texture2D>("Artwork/expedition-map-print"); image.uvRect = new Rect(panel / 3f, 0, 1 / 3f, 1);
                 image.raycastTarget = false;
                 Rect(mapPanel, "Paper creases", 0, 0, 360, 650).gameObject.AddComponent<MapPaperSurface>().panel = panel;
-                var tile = Rect(mapPanel, "Printed menu", 0, 0, 360, 650); tiles[panel] = tile.gameObject.AddComponent<CanvasGroup>();
+                tiles[panel] = Rect(mapPanel, "Printed menu", 0, 0, 360, 650).gameObject.AddComponent<CanvasGroup>();
                 // The printed menus stay invisible and ignore input until the intro reveals them.
                 tiles[panel].alpha = 0; tiles[panel].blocksRaycasts = false; tiles[panel].interactable = false;
 
@@ -252,7 +252,7 @@ namespace Zalmevel.CentralHub
                 Label(cover, "Find your next adventure.", 30, 566, 300, 40, 23, ivory, true); Label(cover, "ZALMEVEL CENTRAL HUB  •  EXPEDITION SERIES", 30, 611, 310, 20, 10, ivory);
                 cover.gameObject.SetActive(false);
             }
-            var ivoryInk = HubTheme.Hex("28382F"); var pine = HubTheme.Hex("5D6654"); var rust = HubTheme.Hex("944A32");
+            var ivoryInk = HubTheme.Hex("28382F");
             Transform head = tiles[0].transform;
             var logo = Rect(head, "Official ZALMEVEL logo", 32, 38, 245, 67).gameObject.AddComponent<RawImage>();
             logo.texture = Resources.Load<Texture2D>("Brand/zalmevel-color"); logo.raycastTarget = false;
@@ -278,7 +278,7 @@ namespace Zalmevel.CentralHub
                 // right panel is pushed 30 down. Markers shrink to 58 once more than three rows
                 // are needed.
                 float y = 65 + (i % rows) * rowHeight + ((1 + i / rows) == 2 ? 30 : 0); float x = i % 2 == 0 ? 58 : 138; float markerSize = rows > 3 ? 58 : 78;
-                UnityEngine.UI.Button button = MapDestination(parent, "Launch " + target, target, target == "Clubs" ? "Club Command" : target, x, y, () => Navigate(target), markerSize);
+                Button button = MapDestination(parent, "Launch " + target, target, target == "Clubs" ? "Club Command" : target, x, y, () => Navigate(target), markerSize);
                 // Trail stops are in whole-map units: the panel offset, plus x, plus 87 (half the
                 // 174-wide button), and a y near the bottom of the marker.
                 stops.Add(new Vector2((1 + i / rows) * 360 + x + 87, y + markerSize * .97f));
@@ -313,31 +313,31 @@ namespace Zalmevel.CentralHub
         {
             // The button height covers the marker plus its caption, with extra room for the
             // "Coming soon" line.
-            var button = Rect(parent, name, x, y, 174, size + (comingSoon ? 54 : 34));
-            var image = button.gameObject.AddComponent<Image>(); image.color = Color.clear;
-            var b = button.gameObject.AddComponent<Button>(); b.targetGraphic = image;
-            var marker = Rect(button, "Destination marker", (174 - size) / 2f, 0, size, size).gameObject.AddComponent<MapDestinationMarker>();
+            var rect = Rect(parent, name, x, y, 174, size + (comingSoon ? 54 : 34));
+            var image = rect.gameObject.AddComponent<Image>(); image.color = Color.clear;
+            var b = rect.gameObject.AddComponent<Button>(); b.targetGraphic = image;
+            var marker = Rect(rect, "Destination marker", (174 - size) / 2f, 0, size, size).gameObject.AddComponent<MapDestinationMarker>();
             marker.kind = kind; marker.reducedMotion = state.reducedMotion;
-            if (!comingSoon) button.gameObject.AddComponent<MapDestinationHover>().marker = marker;
+            if (!comingSoon) rect.gameObject.AddComponent<MapDestinationHover>().marker = marker;
             // Clicks go through the MapDestinationZoom on an ancestor, which runs the action after
             // zooming. Without that ancestor the action never runs.
             if (!comingSoon) b.onClick.AddListener(() =>
             {
-                var zoom = button.GetComponentInParent<MapDestinationZoom>();
+                var zoom = rect.GetComponentInParent<MapDestinationZoom>();
                 if (zoom != null) zoom.Open(marker.rectTransform, action);
             });
-            var text = Label(button, caption, 0, size + 4, 174, 24, 18, HubTheme.Hex("263A2D"), true); text.alignment = TextAnchor.MiddleCenter;
+            var text = Label(rect, caption, 0, size + 4, 174, 24, 18, HubTheme.Hex("263A2D"), true); text.alignment = TextAnchor.MiddleCenter;
             var outline = text.gameObject.AddComponent<Outline>(); outline.effectColor = HubTheme.Hex("F7EDCC"); outline.effectDistance = new Vector2(1.5f, -1.5f);
             if (comingSoon)
             {
                 // Coming-soon destinations are dimmed, not clickable, and skipped by keyboard
                 // navigation. They return before any hover or feedback is added.
-                button.gameObject.AddComponent<CanvasGroup>().alpha = .42f; marker.reducedMotion = true;
+                rect.gameObject.AddComponent<CanvasGroup>().alpha = .42f; marker.reducedMotion = true;
                 b.interactable = false; image.raycastTarget = false; b.navigation = new Navigation { mode = Navigation.Mode.None };
-                Label(button, "Coming soon", 0, size + 30, 174, 20, 12, HubTheme.Hex("263A2D")).alignment = TextAnchor.MiddleCenter;
+                Label(rect, "Coming soon", 0, size + 30, 174, 20, 12, HubTheme.Hex("263A2D")).alignment = TextAnchor.MiddleCenter;
                 return b;
             }
-            var feedback = button.gameObject.AddComponent<MenuFeedback>(); feedback.artwork = marker.rectTransform; feedback.reducedMotion = state.reducedMotion; feedback.accent = HubTheme.Hex("9B4D31"); feedback.ConfigureFocusRing(null);
+            var feedback = rect.gameObject.AddComponent<MenuFeedback>(); feedback.artwork = marker.rectTransform; feedback.reducedMotion = state.reducedMotion; feedback.accent = HubTheme.Hex("9B4D31"); feedback.ConfigureFocusRing(null);
             return b;
         }
     }

@@ -249,8 +249,7 @@ namespace Zalmevel.CentralHub
             Label(card, "Give your next trip a name", 28, 68, 1040, 40, 26, theme.text, true);
             var fieldArea = Panel(card, "Trip name", 28, 125, 700, 55, ivory, false);
             var input = fieldArea.gameObject.AddComponent<InputField>();
-            var text = Label(fieldArea, state.tripName, 14, 5, 670, 45, 22, HubTheme.Hex("25382D"), false);
-            input.textComponent = text;
+            input.textComponent = Label(fieldArea, state.tripName, 14, 5, 670, 45, 22, HubTheme.Hex("25382D"), false);
             input.targetGraphic = fieldArea.GetComponent<Image>();
             input.targetGraphic.raycastTarget = true;
             // The trip name is limited to 64 characters on one line. It is saved only when editing
@@ -262,9 +261,7 @@ namespace Zalmevel.CentralHub
             Label(card, "PRE-DEPARTURE CHECKLIST", 28, 217, 1040, 28, 14, theme.muted, false);
             for (int i = 0; i < Checklist.Length; i++)
             {
-                // The loop index is copied so each closure captures its own checklist entry.
-                int index = i;
-                ChecklistToggle(card, index, Checklist[i], 28, 265 + i * 60, 1084, 48);
+                ChecklistToggle(card, i, Checklist[i], 28, 265 + i * 60, 1084, 48);
             }
             Label(card, "Your plan stays on this device. Cloud sync and route planning are not connected yet.", 28, 590, 1084, 46, 17, theme.muted, false);
         }
@@ -275,8 +272,7 @@ namespace Zalmevel.CentralHub
             var forest = HubTheme.Hex("47604B");
             var cream = HubTheme.Hex("F2E9CE");
             var ochre = HubTheme.Hex("A45C37");
-            var layout = Rect(screen.parent, "Adventure picnic table", 0, 0, 1440, 900);
-            var table = layout.gameObject.AddComponent<RawImage>();
+            var table = Rect(screen.parent, "Adventure picnic table", 0, 0, 1440, 900).gameObject.AddComponent<RawImage>();
             table.texture = Resources.Load<Texture2D>("Artwork/picnic-table");
             table.raycastTarget = false;
             table.rectTransform.anchorMin = Vector2.zero;
@@ -306,8 +302,7 @@ namespace Zalmevel.CentralHub
             Label(notebook, "Give this adventure a name", 29, 58, 410, 36, 26, ink, true);
             var fieldArea = Flat(notebook, "Trip name", 29, 102, 480, 53, new Color(1, .99f, .91f, .72f)).rectTransform;
             var input = fieldArea.gameObject.AddComponent<InputField>();
-            var text = Label(fieldArea, state.tripName, 12, 3, 456, 47, 23, ink, false);
-            input.textComponent = text;
+            input.textComponent = Label(fieldArea, state.tripName, 12, 3, 456, 47, 23, ink, false);
             input.targetGraphic = fieldArea.GetComponent<Image>(); input.targetGraphic.raycastTarget = true;
             input.characterLimit = 64; input.lineType = InputField.LineType.SingleLine; input.text = state.tripName;
             input.onEndEdit.AddListener(value => { state.tripName = value; Save(); });
