@@ -38,9 +38,9 @@ namespace Zalmevel.CentralHub
             // passed it.
             mesh = vh;
             vh.Clear();
-            Color teal = HubTheme.Hex("2B8E96"), dispatch = HubTheme.Hex("E8AD43"), rust = HubTheme.Hex("CF6545"), wildcard = HubTheme.Hex("537EA9"), green = HubTheme.Hex("548862");
+            Color teal = HubTheme.Hex("2B8E96"), amber = HubTheme.Hex("E8AD43"), rust = HubTheme.Hex("CF6545"), blue = HubTheme.Hex("537EA9"), green = HubTheme.Hex("548862");
             // Backing pin first.
-            Color pin = kind == "Maps" ? teal : kind == "My Memories" ? wildcard : kind == "Garage" ? rust : kind == "Junior Explorers" ? dispatch : green;
+            Color pin = kind == "Maps" ? teal : kind == "My Memories" ? blue : kind == "Garage" ? rust : kind == "Junior Explorers" ? amber : green;
             Triangle(new Vector2(40, 28), new Vector2(50, 3), new Vector2(60, 28), pin);
             Disk(50, 55, 40, new Color(.18f, .22f, .14f, .2f)); // grounding shadow
             Disk(50, 56, 38, pin);
@@ -51,54 +51,54 @@ namespace Zalmevel.CentralHub
             switch (kind)
             {
                 case "Basecamp":
-                    Fill(27, 37, 46, 29, dispatch);
+                    Fill(27, 37, 46, 29, amber);
                     Triangle(new Vector2(21, 65), new Vector2(50, 84), new Vector2(79, 65), rust);
                     Fill(44, 37, 13, 24, ink); Fill(31, 49, 8, 10, teal); Fill(62, 49, 8, 10, teal);
                     break;
                 case "My Adventure":
                     Triangle(new Vector2(24, 35), new Vector2(50, 80), new Vector2(77, 35), rust);
-                    Triangle(new Vector2(50, 80), new Vector2(50, 35), new Vector2(77, 35), dispatch);
+                    Triangle(new Vector2(50, 80), new Vector2(50, 35), new Vector2(77, 35), amber);
                     Triangle(new Vector2(39, 35), new Vector2(50, 62), new Vector2(61, 35), ink);
                     Stroke(24, 35, 77, 35); Stroke(50, 80, 50, 66);
                     break;
                 case "Ordinance Library":
                     Fill(27, 33, 46, 39, green); Triangle(new Vector2(21, 71), new Vector2(50, 87), new Vector2(79, 71), rust);
-                    Fill(35, 43, 30, 22, paper); Fill(49, 43, 2, 22, dispatch); Stroke(39, 57, 45, 57); Stroke(55, 57, 61, 57);
+                    Fill(35, 43, 30, 22, paper); Fill(49, 43, 2, 22, amber); Stroke(39, 57, 45, 57); Stroke(55, 57, 61, 57);
                     break;
                 case "Maps":
                     Quad(new Vector2(26, 35), new Vector2(42, 30), new Vector2(42, 73), new Vector2(26, 78), green);
-                    Quad(new Vector2(42, 30), new Vector2(58, 38), new Vector2(58, 81), new Vector2(42, 73), dispatch);
+                    Quad(new Vector2(42, 30), new Vector2(58, 38), new Vector2(58, 81), new Vector2(42, 73), amber);
                     Quad(new Vector2(58, 38), new Vector2(75, 31), new Vector2(75, 74), new Vector2(58, 81), teal);
                     Disk(53, 61, 8, rust); Disk(53, 61, 3, paper);
                     break;
                 case "My Memories":
-                    Fill(25, 36, 50, 35, wildcard); Fill(36, 71, 23, 7, rust); Fill(29, 59, 9, 6, dispatch);
-                    Disk(52, 53, 16, ink); Disk(52, 53, 12, teal); Disk(52, 53, 7, wildcard); Disk(48, 58, 3, paper);
+                    Fill(25, 36, 50, 35, blue); Fill(36, 71, 23, 7, rust); Fill(29, 59, 9, 6, amber);
+                    Disk(52, 53, 16, ink); Disk(52, 53, 12, teal); Disk(52, 53, 7, blue); Disk(48, 58, 3, paper);
                     break;
                 case "Garage":
                     Fill(26, 37, 48, 26, rust);
                     Quad(new Vector2(30, 63), new Vector2(36, 78), new Vector2(65, 78), new Vector2(71, 63), rust);
                     Quad(new Vector2(36, 64), new Vector2(40, 74), new Vector2(61, 74), new Vector2(66, 64), teal);
-                    Fill(29, 48, 10, 6, dispatch); Fill(61, 48, 10, 6, dispatch); Fill(43, 44, 14, 4, ink);
+                    Fill(29, 48, 10, 6, amber); Fill(61, 48, 10, 6, amber); Fill(43, 44, 14, 4, ink);
                     Disk(34, 35, 6, ink); Disk(66, 35, 6, ink);
                     break;
                 case "Club Command":
                     Fill(29, 34, 43, 32, green); Triangle(new Vector2(23, 65), new Vector2(50, 83), new Vector2(78, 65), rust);
-                    Fill(44, 34, 13, 22, dispatch); Fill(32, 49, 8, 9, paper); Fill(60, 49, 8, 9, paper);
+                    Fill(44, 34, 13, 22, amber); Fill(32, 49, 8, 9, paper); Fill(60, 49, 8, 9, paper);
                     break;
                 case "Junior Explorers":
-                    Disk(50, 56, 23, dispatch); Triangle(new Vector2(50, 80), new Vector2(43, 52), new Vector2(59, 58), rust); Triangle(new Vector2(50, 32), new Vector2(43, 52), new Vector2(59, 58), teal); Disk(50, 56, 4, paper);
+                    Disk(50, 56, 23, amber); Triangle(new Vector2(50, 80), new Vector2(43, 52), new Vector2(59, 58), rust); Triangle(new Vector2(50, 32), new Vector2(43, 52), new Vector2(59, 58), teal); Disk(50, 56, 4, paper);
                     break;
                 case "Print Studio":
-                    Fill(31, 62, 38, 17, paper); Fill(24, 38, 52, 28, wildcard); Fill(34, 31, 32, 20, dispatch); Fill(38, 40, 24, 3, ink); Disk(66, 58, 3, green);
+                    Fill(31, 62, 38, 17, paper); Fill(24, 38, 52, 28, blue); Fill(34, 31, 32, 20, amber); Fill(38, 40, 24, 3, ink); Disk(66, 58, 3, green);
                     break;
                 case "Operations":
                     Fill(31, 31, 39, 47, teal);
-                    Fill(40, 75, 21, 7, dispatch);
+                    Fill(40, 75, 21, 7, amber);
                     for (int i = 0; i < 3; i++) { Fill(38, 42 + i * 11, 5, 5, paper); Fill(48, 43 + i * 11, 16, 3, paper); }
                     break;
                 default:
-                    Fill(29, 34, 11, 22, teal); Fill(45, 34, 11, 34, dispatch); Fill(61, 34, 11, 46, rust);
+                    Fill(29, 34, 11, 22, teal); Fill(45, 34, 11, 34, amber); Fill(61, 34, 11, 46, rust);
                     break;
             }
             symbol = false;
